@@ -112,7 +112,7 @@ namespace SpecialAttackPlugin
                 // The reload is cancelled before the booking changes and queued again afterwards,
                 // so the reload that runs picks up the new tranquilizer state.
                 CrossbowReloadAccess.CancelReloadAction(player);
-                CrossbowSwapSystem.SetPending(player, weapon, enable: false);
+                CrossbowSwapSystem.SetPending(player, weapon, wantTranq: false);
                 CrossbowReloadAccess.QueueReloadAction(player);
                 // Returning true reports the shot as intercepted even though the booking was only
                 // cleared; firing again on a loaded tranquilizer bolt toggles it off.
@@ -137,7 +137,7 @@ namespace SpecialAttackPlugin
             CrossbowReloadAccess.CancelReloadAction(player);
             // Skill, ammo, cooldown and skill-limit checks have all passed by this point, so a
             // booking is made only when every one of them allows the shot.
-            CrossbowSwapSystem.SetPending(player, weapon, enable: true);
+            CrossbowSwapSystem.SetPending(player, weapon, wantTranq: true);
             CrossbowReloadAccess.QueueReloadAction(player);
 
             return true;

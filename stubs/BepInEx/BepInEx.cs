@@ -269,3 +269,12 @@ namespace BepInEx.Configuration
         }
     }
 }
+
+namespace HarmonyLib
+{
+    /// <summary>The loader's Harmony build has UnpatchSelf; on Lib.Harmony it is UnpatchAll of the instance's own id.</summary>
+    public static class HarmonyLoaderExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}

@@ -10,6 +10,7 @@ namespace UnityEngine
     {
         public static Shader Find(string name) => new Shader { name = name };
         public static int PropertyToID(string name) => name.GetHashCode();
+        public bool isSupported => true;
     }
 
     public class Texture : Object { public int width { get; set; } public int height { get; set; } public FilterMode filterMode { get; set; } public TextureWrapMode wrapMode { get; set; } }
@@ -71,6 +72,9 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
+        public bool isReadable { get; set; } = true;
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { }
@@ -128,6 +132,7 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
+        public void BakeMesh(Mesh mesh) { mesh.vertices = sharedMesh != null ? sharedMesh.vertices : new Vector3[0]; }
     }
 
     public enum LineAlignment { View, TransformZ }
@@ -347,7 +352,8 @@ namespace UnityEngine
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public class AnimatorControllerParameter { public string name; public AnimatorControllerParameterType type; public int nameHash => Animator.StringToHash(name); }
-    public class AnimationClip : Object { public float length { get; set; } = 1f; }
+    public struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+    public class AnimationClip : Object { public float length { get; set; } = 1f; public void SampleAnimation(GameObject go, float time) { } }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
     public struct AnimatorClipInfo { public AnimationClip clip { get; set; } public float weight { get; set; } }
     public struct AnimatorStateInfo
@@ -398,7 +404,7 @@ namespace UnityEngine
         public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
         public bool IsInTransition(int layer) => false;
         public void CrossFadeInFixedTime(string n, float d) => current = new AnimatorStateInfo { shortNameHash = StringToHash(n), fullPathHash = StringToHash(n), length = 1f, speed = 1f };
-        public void CrossFadeInFixedTime(int id, float d, int layer = -1) => current = new AnimatorStateInfo { shortNameHash = id, fullPathHash = id, length = 1f, speed = 1f };
+        public void CrossFadeInFixedTime(int id, float d, int layer = -1, float fixedTimeOffset = 0f) => current = new AnimatorStateInfo { shortNameHash = id, fullPathHash = id, length = 1f, speed = 1f };
         public void CrossFade(string n, float d) => CrossFadeInFixedTime(n, d);
         public void Play(string n) => CrossFadeInFixedTime(n, 0f);
         public void Update(float dt) { }
