@@ -286,7 +286,7 @@ namespace SpecialAttackPlugin
             // 시전자 소실/사망 — 그 자리에 도끼만 드롭한다.
             if (state.Attacker == null || state.Attacker.IsDead())
             {
-                var aborted = SpearPinItemRecovery.DropAtPoint(state.WeaponData, hitPoint);
+                var aborted = ImpactBurstSystem.DropWeaponItem(state.WeaponData, hitPoint);
                 RegisterDropMarker(aborted, state.WeaponData, state.SourcePlayer);
                 return;
             }
@@ -307,7 +307,7 @@ namespace SpecialAttackPlugin
                 // Water drops spawn 1 unit up and land drops 0.3 units up, so the item does not
                 // appear inside the surface.
                 var place = water ? hitPoint + Vector3.up * 1.0f : hitPoint + Vector3.up * 0.3f;
-                var spawned = SpearPinItemRecovery.DropAtPoint(state.WeaponData, place);
+                var spawned = ImpactBurstSystem.DropWeaponItem(state.WeaponData, place);
                 RegisterDropMarker(spawned, state.WeaponData, state.SourcePlayer);
                 return;
             }
@@ -317,7 +317,7 @@ namespace SpecialAttackPlugin
             // 대상당 박힌 도끼는 1개 — 이미 활성 효과가 있으면 도끼만 드롭한다.
             if (hitChar.GetComponent<HatchetHookEffect>() != null)
             {
-                var dupZdoid = SpearPinItemRecovery.DropAtPoint(state.WeaponData, hitPoint);
+                var dupZdoid = ImpactBurstSystem.DropWeaponItem(state.WeaponData, hitPoint);
                 RegisterDropMarker(dupZdoid, state.WeaponData, state.SourcePlayer);
                 return;
             }
@@ -355,7 +355,7 @@ namespace SpecialAttackPlugin
         {
             if (!_thrown.TryGetValue(proj, out var state)) return false;
             _thrown.Remove(proj);
-            var recovered = SpearPinItemRecovery.DropAtPoint(state.WeaponData, pos);
+            var recovered = ImpactBurstSystem.DropWeaponItem(state.WeaponData, pos);
             RegisterDropMarker(recovered, state.WeaponData, state.SourcePlayer);
             return true;
         }
@@ -676,7 +676,7 @@ namespace SpecialAttackPlugin
                 !HatchetHookPersistence.ZdoStillExists(_zdoidCache))
             {
                 _recovered = true;
-                var recovered = SpearPinItemRecovery.DropAtPoint(_weapon, _lastVisualWorldPos);
+                var recovered = ImpactBurstSystem.DropWeaponItem(_weapon, _lastVisualWorldPos);
                 WeaponMapMarker.RegisterDropped(recovered, _weapon, _throwerZdoid, Skills.SkillType.Axes, Plugin.HhDropMarkerLevel.Value);
                 WeaponMapMarker.RemoveTracking(_zdoidCache);   // 드롭 완료 → 추적 해제
                 HatchetHookPersistence.Clear(_target);
@@ -728,7 +728,7 @@ namespace SpecialAttackPlugin
 
             if (!added)
             {
-                var recovered = SpearPinItemRecovery.DropAtPoint(_weapon, puller.transform.position);
+                var recovered = ImpactBurstSystem.DropWeaponItem(_weapon, puller.transform.position);
                 WeaponMapMarker.RegisterDropped(recovered, _weapon, _throwerZdoid, Skills.SkillType.Axes, Plugin.HhDropMarkerLevel.Value);
             }
 

@@ -399,7 +399,7 @@ namespace SpecialAttackPlugin
         // ────────────────────────────────────────────────────────────────
         // 드롭 / 캐리어 / VFX
         // ────────────────────────────────────────────────────────────────
-        private static ZDOID DropWeaponItem(ItemDrop.ItemData itemData, Vector3 pos)
+        internal static ZDOID DropWeaponItem(ItemDrop.ItemData itemData, Vector3 pos)
         {
             if (itemData?.m_dropPrefab == null) return ZDOID.None;
             GameObject go = UnityEngine.Object.Instantiate(itemData.m_dropPrefab, pos, Quaternion.identity);

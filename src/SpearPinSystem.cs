@@ -179,7 +179,7 @@ namespace SpecialAttackPlugin
             if (hitCharacter.GetComponent<SpearPinEffect>() != null)
             {
                 // 이미 부착된 대상 — 창을 지면에 드롭하고 맵 마커로 회수 가능하게 한다.
-                var dropId = SpearPinItemRecovery.DropAtPoint(weapon, hitPoint);
+                var dropId = ImpactBurstSystem.DropWeaponItem(weapon, hitPoint);
                 WeaponMapMarker.RegisterDropped(dropId, weapon, ((Character)player).GetZDOID(), Skills.SkillType.Spears, Plugin.SpDropMarkerLevel.Value);
                 return;
             }

@@ -65,6 +65,8 @@ public class ZDO
     public float GetFloat(string name, float def = 0f) => Get(name, def);
     public bool GetBool(string name, bool def = false) => Get(name, def);
     public Vector3 GetVec3(string name, Vector3 def) => Get(name, def);
+    public void Set(string name, Quaternion value) => m_values[name] = value;
+    public Quaternion GetQuaternion(string name, Quaternion def) => Get(name, def);
     public ZDOID GetZDOID(int hash) => Get("#" + hash, ZDOID.None);
 }
 
@@ -84,6 +86,7 @@ public class ZDOMan
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    void Awake() => instance = this;
     public double GetTimeSeconds() => Time.time;
     public bool IsServer() => true;
 }
@@ -105,9 +108,15 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
+    void Awake() => instance = this;
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p != null && p.name == name);
     public GameObject FindInstance(ZDOID id) => UnityEngine.Object.FindObjectsOfType<ZNetView>().FirstOrDefault(v => v.GetZDO()?.m_uid == id)?.gameObject;
-    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+    public void Destroy(GameObject go)
+    {
+        var view = go.GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) ZDOMan.instance.m_objects.Remove(view.GetZDO().m_uid);
+        UnityEngine.Object.Destroy(go);
+    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -115,12 +124,15 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    void Awake() => instance = this;
+    public void CopyOtherDB(ObjectDB other) { m_items = new List<GameObject>(other.m_items); m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects); }
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(p => p != null && p.name == name);
 }
 
 public class Minimap : MonoBehaviour
 {
     public static Minimap instance;
+    void Awake() => instance = this;
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4, Death, Bed, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
     public class PinData { public string m_name; public Sprite m_icon; public PinType m_type; public Vector3 m_pos; public RectTransform m_uiElement; }
     public readonly List<PinData> m_pins = new List<PinData>();
@@ -132,6 +144,7 @@ public class Minimap : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
+    void Awake() => instance = this;
     public GameObject m_rootObject;
     public TMPro.TMP_Text m_hoverName;
     public TMPro.TMP_Text m_pieceDescription;
@@ -140,12 +153,13 @@ public class Hud : MonoBehaviour
 public class MessageHud : MonoBehaviour
 {
     public static MessageHud instance;
+    void Awake() => instance = this;
     public enum MessageType { TopLeft = 1, Center = 2 }
     public string m_lastMessage;
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool fixedPos = false, bool localize = true) { m_lastMessage = text; Debug.Log("[Message] " + text); }
 }
 
-public class GameCamera : MonoBehaviour { public static GameCamera instance; }
+public class GameCamera : MonoBehaviour { public static GameCamera instance; void Awake() => instance = this; }
 
 /// <summary>Named buttons; the host holds them through SetButton.</summary>
 public static class ZInput
@@ -313,6 +327,7 @@ public class ItemDrop : MonoBehaviour
     {
         var go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, position, rotation) : new GameObject(item.m_shared.m_name);
         go.transform.position = position;
+        if (go.GetComponent<ZNetView>() == null) go.AddComponent<ZNetView>();
         var drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
@@ -866,6 +881,9 @@ public class Projectile : MonoBehaviour, IProjectile
     public EffectList m_hitEffects = new EffectList();
     protected Vector3 m_vel;
     protected Character m_owner;
+    protected ItemDrop.ItemData m_weapon;
+    protected ItemDrop.ItemData m_ammo;
+    protected HitData m_originalHitData;
     protected Skills.SkillType m_skill;
     protected float m_raiseSkillAmount;
     protected int m_statusEffectHash;
@@ -874,7 +892,7 @@ public class Projectile : MonoBehaviour, IProjectile
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner; m_vel = velocity;
+        m_owner = owner; m_vel = velocity; m_weapon = item; m_ammo = ammo; m_originalHitData = hitData?.Clone();
         if (hitData != null) { m_damage = hitData.m_damage; m_attackForce = hitData.m_pushForce; m_backstabBonus = hitData.m_backstabBonus; m_skill = hitData.m_skill; m_raiseSkillAmount = hitData.m_skillRaiseAmount; }
         if (item != null && m_respawnItemOnHit) m_spawnItem = item.Clone();
         transform.forward = velocity.normalized;
