@@ -21,6 +21,7 @@ namespace SpecialAttackExample
             {
                 case "Start":
                     Console.WriteLine("config: " + world.ConfigFile + " (" + (File.Exists(world.ConfigFile) ? "written" : "missing") + ")");
+                    Console.WriteLine("[QuadSlash] Cooldown read: " + Plugin.QsCooldown.Value);
                     return 0;
                 default:
                     Console.WriteLine("unknown job: " + job);
@@ -40,7 +41,6 @@ namespace SpecialAttackExample
             Host.Reset();
             Paths.ConfigPath = configDir ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             string cfg = Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg");
-            if (File.Exists(cfg)) File.Delete(cfg);
             var world = new World { ConfigFile = cfg };
             var manager = new GameObject("BepInEx_Manager");
             world.Plugin = manager.AddComponent<Plugin>();

@@ -19,8 +19,14 @@ namespace SpecialAttack.Tests
 
             Assert.Contains("SpecialAttack 1.2.7 로드 완료", log.ToString());
             Assert.Contains("실패 0개", log.ToString());
-            string cfg = File.ReadAllText(Path.Combine(dir, "com.specialattack.plugin.cfg"));
+            string path = Path.Combine(dir, "com.specialattack.plugin.cfg");
+            string cfg = File.ReadAllText(path);
             Assert.Contains("[HuntersVolley]", cfg);
+
+            // A value changed in the file is the one read at the next start.
+            File.WriteAllText(path, cfg.Replace("Cooldown = 22", "Cooldown = 7"));
+            World.Load(dir);
+            Assert.Equal(7f, SpecialAttackPlugin.Plugin.QsCooldown.Value);
         }
     }
 }
