@@ -3,6 +3,7 @@
 // builds a small world on the stand-ins, holds a job's input, steps frames and prints the result.
 // One argument names the job: dotnet run --project example -- Start
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -16,13 +17,15 @@ namespace SpecialAttackExample
         public static int Main(string[] args)
         {
             string job = args.Length > 0 ? args[0] : "Start";
-            var world = World.Load();
+            bool mistake = args.Length > 1 && args[1] == "mistake";
             switch (job)
             {
                 case "Start":
+                    var world = World.Load();
                     Console.WriteLine("config: " + world.ConfigFile + " (" + (File.Exists(world.ConfigFile) ? "written" : "missing") + ")");
                     Console.WriteLine("[QuadSlash] Cooldown read: " + Plugin.QsCooldown.Value);
                     return 0;
+                case "SmokeVanish": Jobs.SmokeVanish(mistake); return 0;
                 default:
                     Console.WriteLine("unknown job: " + job);
                     return 1;
@@ -30,21 +33,128 @@ namespace SpecialAttackExample
         }
     }
 
+    /// <summary>The jobs: each builds its world, holds the input and prints what came of it.</summary>
+    public static class Jobs
+    {
+        public static World SmokeVanish(bool lowSkill)
+        {
+            var w = World.Load().Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
+                Skills.SkillType.Knives, lowSkill ? 10f : 30f, creatures: 2, distance: 5f);
+            w.Run(1f);
+            w.PrintTargets("before");
+            w.PressSpecialKey();
+            w.PrintTargets("after the key");
+            w.Run(5f);
+            w.PrintTargets("5 s later");
+            w.PrintCooldown("SmokeVanish", SmokeVanishCooldown.CollectEntry);
+            w.Run(Plugin.SvDuration.Value);
+            w.PrintTargets("after Duration");
+            return w;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
+        internal delegate bool CooldownQuery(Character c, out CooldownEntry entry);
+
         public Plugin Plugin;
         public string ConfigFile;
+        public Player Player;
+        public readonly List<Humanoid> Creatures = new List<Humanoid>();
 
         public static World Load(string configDir = null)
         {
             Host.Reset();
             Paths.ConfigPath = configDir ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-            string cfg = Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg");
-            var world = new World { ConfigFile = cfg };
-            var manager = new GameObject("BepInEx_Manager");
-            world.Plugin = manager.AddComponent<Plugin>();
+            var world = new World { ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg") };
+            world.Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             return world;
         }
+
+        /// <summary>A weapon item with its drop prefab (an ItemDrop with a visible mesh child) and an icon.</summary>
+        public static ItemDrop.ItemData Weapon(string prefabName, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float damage = 20f)
+        {
+            var prefab = new GameObject(prefabName);
+            new GameObject("attach").AddComponent<MeshRenderer>().transform.SetParent(prefab.transform, false);
+            var drop = prefab.AddComponent<ItemDrop>();
+            var item = drop.m_itemData;
+            item.m_dropPrefab = prefab;
+            item.m_shared.m_name = "$item_" + prefabName.ToLowerInvariant();
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_skillType = skill;
+            item.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) };
+            item.m_shared.m_damages.m_slash = damage;
+            item.m_shared.m_attack.m_attackAnimation = "swing";
+            item.m_shared.m_secondaryAttack.m_attackAnimation = "secondary";
+            prefab.SetActive(false);
+            ObjectDB.instance?.m_items.Add(prefab);
+            return item;
+        }
+
+        /// <summary>The scene, a player holding the weapon at the skill level, and creatures in front of the player.</summary>
+        public World Build(ItemDrop.ItemData weapon, Skills.SkillType skill, float level, int creatures = 2, float distance = 3f)
+        {
+            var scene = new GameObject("_GameMain");
+            scene.AddComponent<ZNet>();
+            scene.AddComponent<ZNetScene>();
+            if (ObjectDB.instance == null) scene.AddComponent<ObjectDB>();
+            scene.AddComponent<Minimap>();
+            scene.AddComponent<MessageHud>();
+            scene.AddComponent<Hud>().m_rootObject = new GameObject("HudRoot");
+            scene.AddComponent<GameCamera>();
+            var fx = new GameObject("fx_Adrenaline1");
+            fx.SetActive(false);
+            ZNetScene.instance.m_prefabs.Add(fx);
+            if (weapon.m_dropPrefab != null && !ObjectDB.instance.m_items.Contains(weapon.m_dropPrefab)) ObjectDB.instance.m_items.Add(weapon.m_dropPrefab);
+
+            var go = new GameObject("Player");
+            go.AddComponent<ZSyncAnimation>();
+            go.AddComponent<VisEquipment>();
+            go.AddComponent<CapsuleCollider>();
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(go.transform, false);
+            visual.AddComponent<Animator>();
+            visual.AddComponent<CharacterAnimEvent>();
+            Player = go.AddComponent<Player>();
+            Player.m_name = "Tester";
+            Player.GetSkills().SetSkillLevel(skill, level);
+            Player.GetInventory().AddItem(weapon);
+            Player.EquipItem(weapon);
+
+            for (int i = 0; i < creatures; i++)
+            {
+                var c = new GameObject("Greyling");
+                c.transform.position = new Vector3((i - (creatures - 1) * 0.5f) * 1.5f, 0f, distance);
+                c.transform.forward = Vector3.back;
+                c.AddComponent<ZSyncAnimation>();
+                c.AddComponent<CapsuleCollider>();
+                var h = c.AddComponent<Humanoid>();
+                h.m_name = "$enemy_greyling";
+                c.AddComponent<MonsterAI>();
+                Creatures.Add(h);
+            }
+            return this;
+        }
+
+        public void Run(float seconds) => Host.Run(seconds);
+
+        /// <summary>Presses the special attack key ([General] SpecialAttackKey) for one frame.</summary>
+        public void PressSpecialKey()
+        {
+            Input.SetKey(Plugin.SpecialKey.Value, true);
+            Host.Step();
+            Input.SetKey(Plugin.SpecialKey.Value, false);
+            Host.Step();
+        }
+
+        public void PrintTargets(string when) => Console.WriteLine(when + ": " + string.Join(", ",
+            Creatures.Select((c, i) => $"creature {i + 1} target={(c.GetComponent<MonsterAI>().GetTargetCreature() is Character t ? t.m_name : "none")}")));
+
+        public void PrintHealth(string when) => Console.WriteLine(when + ": " + string.Join(", ",
+            Creatures.Select((c, i) => $"creature {i + 1} health={c.GetHealth():0.#}")));
+
+        internal void PrintCooldown(string name, CooldownQuery query) =>
+            Console.WriteLine(name + " cooldown: " + (query(Player, out var e) ? $"{e.Remaining:0} s left of {e.Duration:0} s" : "none"));
     }
 }

@@ -957,7 +957,8 @@ public class CharacterAnimEvent : MonoBehaviour
     protected Character m_character;
     protected Animator m_animator;
     protected bool m_chain;
-    void Awake() { m_character = GetComponentInParent<Character>(); m_animator = GetComponent<Animator>(); }
+    void Awake() => m_animator = GetComponent<Animator>();
+    void Start() => m_character = GetComponentInParent<Character>();
     void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
     void CustomFixedUpdate(float dt) { if (m_animator != null) m_animator.speed = 1f; }
     void Speed(float speedScale) { if (m_animator != null) m_animator.speed = speedScale; }
