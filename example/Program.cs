@@ -26,6 +26,7 @@ namespace SpecialAttackExample
                     Console.WriteLine("[QuadSlash] Cooldown read: " + Plugin.QsCooldown.Value);
                     return 0;
                 case "SmokeVanish": Jobs.SmokeVanish(mistake); return 0;
+                case "HuntersVolley": Jobs.HuntersVolley(mistake ? 1 : 10); return 0;
                 default:
                     Console.WriteLine("unknown job: " + job);
                     return 1;
@@ -34,7 +35,7 @@ namespace SpecialAttackExample
     }
 
     /// <summary>The jobs: each builds its world, holds the input and prints what came of it.</summary>
-    public static class Jobs
+    public static partial class Jobs
     {
         public static World SmokeVanish(bool lowSkill)
         {
@@ -49,6 +50,27 @@ namespace SpecialAttackExample
             w.PrintCooldown("SmokeVanish", SmokeVanishCooldown.CollectEntry);
             w.Run(Plugin.SvDuration.Value);
             w.PrintTargets("after Duration");
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        public static World HuntersVolley(int arrows)
+        {
+            var bow = World.Weapon("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows);
+            var w = World.Load().Build(bow, Skills.SkillType.Bows, 45f, creatures: 2, distance: 6f);
+            w.GiveArrows(arrows);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            w.PressSpecialKey();
+            w.PressButton("Attack");
+            w.Run(0.4f);
+            Console.WriteLine("projectiles in flight: " + UnityEngine.Object.FindObjectsOfType<Projectile>().Count(p => p.gameObject.activeInHierarchy));
+            w.Run(1f);
+            Console.WriteLine("arrows left: " + w.Player.GetInventory().CountItems("$item_arrowwood"));
+            w.PrintHealth("after");
+            w.PrintCooldown("HuntersVolley", HuntersVolleyCooldown.CollectEntry);
             return w;
         }
     }
@@ -87,6 +109,13 @@ namespace SpecialAttackExample
             item.m_shared.m_damages.m_slash = damage;
             item.m_shared.m_attack.m_attackAnimation = "swing";
             item.m_shared.m_secondaryAttack.m_attackAnimation = "secondary";
+            if (type == ItemDrop.ItemData.ItemType.Bow)
+            {
+                item.m_shared.m_ammoType = "$ammo_arrows";
+                item.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+                item.m_shared.m_attack.m_attackAnimation = "bow_fire";
+                item.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.None;
+            }
             prefab.SetActive(false);
             ObjectDB.instance?.m_items.Add(prefab);
             return item;
@@ -128,7 +157,7 @@ namespace SpecialAttackExample
                 c.transform.position = new Vector3((i - (creatures - 1) * 0.5f) * 1.5f, 0f, distance);
                 c.transform.forward = Vector3.back;
                 c.AddComponent<ZSyncAnimation>();
-                c.AddComponent<CapsuleCollider>();
+                c.AddComponent<CapsuleCollider>().center = Vector3.up;
                 var h = c.AddComponent<Humanoid>();
                 h.m_name = "$enemy_greyling";
                 c.AddComponent<MonsterAI>();
@@ -138,6 +167,31 @@ namespace SpecialAttackExample
         }
 
         public void Run(float seconds) => Host.Run(seconds);
+
+        /// <summary>A stack of wood arrows in the player's inventory; each arrow fires a flying projectile.</summary>
+        public void GiveArrows(int count)
+        {
+            var projectile = new GameObject("bow_projectile");
+            projectile.AddComponent<Projectile>();
+            projectile.SetActive(false);
+            var arrows = new ItemDrop.ItemData { m_stack = count };
+            arrows.m_shared.m_name = "$item_arrowwood";
+            arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+            arrows.m_shared.m_ammoType = "$ammo_arrows";
+            arrows.m_shared.m_maxStackSize = 100;
+            arrows.m_shared.m_damages.m_pierce = 22f;
+            arrows.m_shared.m_attack.m_attackProjectile = projectile;
+            Player.GetInventory().AddItem(arrows);
+        }
+
+        /// <summary>Presses one of the game's named buttons (ZInput) for one frame.</summary>
+        public void PressButton(string name)
+        {
+            ZInput.SetButton(name, true);
+            Host.Step();
+            ZInput.SetButton(name, false);
+            Host.Step();
+        }
 
         /// <summary>Presses the special attack key ([General] SpecialAttackKey) for one frame.</summary>
         public void PressSpecialKey()

@@ -168,7 +168,7 @@ public static class ZInput
     static readonly Dictionary<string, int> s_downFrame = new Dictionary<string, int>();
     public static void SetButton(string name, bool held)
     {
-        if (held && !GetButton(name)) s_downFrame[name] = Time.frameCount;
+        if (held && !GetButton(name)) s_downFrame[name] = Time.frameCount + 1;
         s_held[name] = held;
     }
     public static bool GetButton(string name) => s_held.TryGetValue(name, out var h) && h;
@@ -854,6 +854,7 @@ public class Attack
         {
             var go = prefab != null ? UnityEngine.Object.Instantiate(prefab, origin, Quaternion.LookRotation(aim)) : new GameObject("projectile");
             go.transform.position = origin;
+            go.SetActive(true);
             var proj = go.GetComponent<Projectile>() ?? go.AddComponent<Projectile>();
             var hit = MakeHit(null);
             if (m_ammoItem != null) { var ammoDamage = m_ammoItem.GetDamage(); hit.m_damage.m_pierce += ammoDamage.m_pierce; hit.m_damage.m_damage += ammoDamage.m_damage; }

@@ -42,5 +42,22 @@ namespace SpecialAttack.Tests
             w.Run(0.1f);
             Assert.Same(w.Player, Target(w.Creatures[0]));
         }
+    
+        [Fact]
+        public void HuntersVolley_fires_the_band_count_and_spends_the_arrows()
+        {
+            var w = Jobs.HuntersVolley(10);
+            Assert.Equal(6, w.Player.GetInventory().CountItems("$item_arrowwood"));
+            Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 100f));
+            Assert.True(HuntersVolleyCooldown.CollectEntry(w.Player, out var e) && e.Duration == 45f);
+        }
+
+        [Fact]
+        public void HuntersVolley_with_too_few_arrows_shoots_once_and_keeps_the_cooldown()
+        {
+            var w = Jobs.HuntersVolley(1);
+            Assert.Equal(0, w.Player.GetInventory().CountItems("$item_arrowwood"));
+            Assert.False(HuntersVolleyCooldown.CollectEntry(w.Player, out _));
+        }
     }
 }
