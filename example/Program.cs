@@ -124,17 +124,27 @@ namespace SpecialAttackExample
         /// <summary>The scene, a player holding the weapon at the skill level, and creatures in front of the player.</summary>
         public World Build(ItemDrop.ItemData weapon, Skills.SkillType skill, float level, int creatures = 2, float distance = 3f)
         {
+            // The scene's singletons wake up with their prefabs in place, as the game's scene does.
             var scene = new GameObject("_GameMain");
+            scene.SetActive(false);
+            var netScene = scene.AddComponent<ZNetScene>();
+            var fx = new GameObject("fx_Adrenaline1");
+            fx.SetActive(false);
+            netScene.m_prefabs.Add(fx);
+            var creaturePrefab = new GameObject("Greyling");
+            creaturePrefab.SetActive(false);
+            creaturePrefab.AddComponent<ZSyncAnimation>();
+            creaturePrefab.AddComponent<CapsuleCollider>().center = Vector3.up;
+            creaturePrefab.AddComponent<Humanoid>().m_name = "$enemy_greyling";
+            creaturePrefab.AddComponent<MonsterAI>();
+            netScene.m_prefabs.Add(creaturePrefab);
             scene.AddComponent<ZNet>();
-            scene.AddComponent<ZNetScene>();
             if (ObjectDB.instance == null) scene.AddComponent<ObjectDB>();
             scene.AddComponent<Minimap>();
             scene.AddComponent<MessageHud>();
             scene.AddComponent<Hud>().m_rootObject = new GameObject("HudRoot");
             scene.AddComponent<GameCamera>();
-            var fx = new GameObject("fx_Adrenaline1");
-            fx.SetActive(false);
-            ZNetScene.instance.m_prefabs.Add(fx);
+            scene.SetActive(true);
             if (weapon.m_dropPrefab != null && !ObjectDB.instance.m_items.Contains(weapon.m_dropPrefab)) ObjectDB.instance.m_items.Add(weapon.m_dropPrefab);
 
             var go = new GameObject("Player");
@@ -153,14 +163,9 @@ namespace SpecialAttackExample
 
             for (int i = 0; i < creatures; i++)
             {
-                var c = new GameObject("Greyling");
-                c.transform.position = new Vector3((i - (creatures - 1) * 0.5f) * 1.5f, 0f, distance);
-                c.transform.forward = Vector3.back;
-                c.AddComponent<ZSyncAnimation>();
-                c.AddComponent<CapsuleCollider>().center = Vector3.up;
-                var h = c.AddComponent<Humanoid>();
-                h.m_name = "$enemy_greyling";
-                c.AddComponent<MonsterAI>();
+                var c = UnityEngine.Object.Instantiate(creaturePrefab, new Vector3((i - (creatures - 1) * 0.5f) * 1.5f, 0f, distance), Quaternion.LookRotation(Vector3.back));
+                c.SetActive(true);
+                var h = c.GetComponent<Humanoid>();
                 Creatures.Add(h);
             }
             return this;

@@ -98,7 +98,7 @@ namespace UnityEngine
         {
             if (m_activeSelf == value) return;
             m_activeSelf = value;
-            foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) if (value && b.gameObject.activeInHierarchy) b.Enable(); else if (!value) b.Disable();
+            foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) if (value && b.gameObject.activeInHierarchy) { b.CallAwake(); b.Enable(); } else if (!value) b.Disable();
         }
 
         void Attach(Component c) { c.m_gameObject = this; m_components.Add(c); }
