@@ -27,6 +27,9 @@ namespace SpecialAttackExample
                     return 0;
                 case "SmokeVanish": Jobs.SmokeVanish(mistake); return 0;
                 case "HuntersVolley": Jobs.HuntersVolley(mistake ? 1 : 10); return 0;
+                case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
+                case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
+                case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
                 default:
                     Console.WriteLine("unknown job: " + job);
                     return 1;
@@ -39,7 +42,8 @@ namespace SpecialAttackExample
     {
         public static World SmokeVanish(bool lowSkill)
         {
-            var w = World.Load().Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
+            var w = World.Load();
+            w.Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
                 Skills.SkillType.Knives, lowSkill ? 10f : 30f, creatures: 2, distance: 5f);
             w.Run(1f);
             w.PrintTargets("before");
@@ -58,8 +62,9 @@ namespace SpecialAttackExample
     {
         public static World HuntersVolley(int arrows)
         {
+            var w = World.Load();
             var bow = World.Weapon("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows);
-            var w = World.Load().Build(bow, Skills.SkillType.Bows, 45f, creatures: 2, distance: 6f);
+            w.Build(bow, Skills.SkillType.Bows, 45f, creatures: 2, distance: 6f);
             w.GiveArrows(arrows);
             w.Run(0.5f);
             w.PrintHealth("before");
@@ -71,6 +76,69 @@ namespace SpecialAttackExample
             Console.WriteLine("arrows left: " + w.Player.GetInventory().CountItems("$item_arrowwood"));
             w.PrintHealth("after");
             w.PrintCooldown("HuntersVolley", HuntersVolleyCooldown.CollectEntry);
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A battle hammer's secondary, the special key held for 3 s then released.</summary>
+        public static World SpinningSweep(float skill)
+        {
+            var w = World.Load();
+            var hammer = World.Weapon("BattleHammerIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, damage: 30f);
+            hammer.m_shared.m_secondaryAttack.m_attackAngle = 360f;
+            w.Build(hammer, Skills.SkillType.Clubs, skill, creatures: 2, distance: 1.5f);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            Input.SetKey(Plugin.SpecialKey.Value, true);
+            w.Run(3f);
+            var spin = w.Player.GetComponent<SpinningSweepController>();
+            Console.WriteLine("spinning while held: " + (spin != null && spin.IsActive) + ", loops: " + (spin != null ? spin.Loops : 0));
+            Input.SetKey(Plugin.SpecialKey.Value, false);
+            w.Run(1f);
+            Console.WriteLine("spinning after release: " + (spin != null && spin.IsActive));
+            w.PrintHealth("after");
+            Console.WriteLine("Clubs skill: " + w.Player.GetSkillLevel(Skills.SkillType.Clubs).ToString("0.00"));
+            w.PrintCooldown("SpinningSweep", SpinningSweepCooldown.CollectEntry);
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A one-handed club's secondary on two monsters; the creature list is exported when the scene loads.</summary>
+        public static World ConcussionBlow(string creature)
+        {
+            var w = World.Load();
+            Plugin.CbExportCreatureList.Value = true;
+            var club = World.Weapon("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs);
+            w.Build(club, Skills.SkillType.Clubs, 20f, creatures: 2, distance: 1.5f, creature: creature);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            w.PressSpecialKey();
+            w.Run(0.5f);
+            w.PrintHealth("after the swing");
+            Console.WriteLine("stunned: " + string.Join(", ", w.Creatures.Select(c => ConcussionBlowApi.IsStunned(c))));
+            w.Run(Plugin.CbStunDuration.Value + 0.5f);
+            Console.WriteLine("stunned after " + Plugin.CbStunDuration.Value + " s: " + string.Join(", ", w.Creatures.Select(c => ConcussionBlowApi.IsStunned(c))));
+            w.PrintCooldown("ConcussionBlow", ConcussionBlowCooldown.CollectEntry);
+            string list = Path.Combine(Paths.ConfigPath, "SpecialAttack_CreatureList.txt");
+            if (File.Exists(list)) foreach (var line in File.ReadAllLines(list)) Console.WriteLine("creature list: " + line);
+            return w;
+        }
+
+        /// <summary>A sledgehammer's secondary: after the slam a growing shock wave follows.</summary>
+        public static World Aftershock(float skill)
+        {
+            var w = World.Load();
+            var sledge = World.Weapon("SledgeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, damage: 30f);
+            w.Build(sledge, Skills.SkillType.Clubs, skill, creatures: 2, distance: 3f);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            w.PressSpecialKey();
+            for (int i = 0; i < 4; i++) { w.Run(0.5f); w.PrintHealth($"{0.5f * (i + 1):0.0} s after the key"); }
+            w.PrintCooldown("Aftershock", (Character c, out CooldownEntry e) => AftershockCooldown.CollectEntry(c, out e));
             return w;
         }
     }
@@ -94,7 +162,7 @@ namespace SpecialAttackExample
             return world;
         }
 
-        /// <summary>A weapon item with its drop prefab (an ItemDrop with a visible mesh child) and an icon.</summary>
+        /// <summary>A weapon item (made after Load, which clears the scene) with its drop prefab (an ItemDrop with a visible mesh child) and an icon.</summary>
         public static ItemDrop.ItemData Weapon(string prefabName, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float damage = 20f)
         {
             var prefab = new GameObject(prefabName);
@@ -122,7 +190,7 @@ namespace SpecialAttackExample
         }
 
         /// <summary>The scene, a player holding the weapon at the skill level, and creatures in front of the player.</summary>
-        public World Build(ItemDrop.ItemData weapon, Skills.SkillType skill, float level, int creatures = 2, float distance = 3f)
+        public World Build(ItemDrop.ItemData weapon, Skills.SkillType skill, float level, int creatures = 2, float distance = 3f, string creature = "Greyling")
         {
             // The scene's singletons wake up with their prefabs in place, as the game's scene does.
             var scene = new GameObject("_GameMain");
@@ -131,11 +199,11 @@ namespace SpecialAttackExample
             var fx = new GameObject("fx_Adrenaline1");
             fx.SetActive(false);
             netScene.m_prefabs.Add(fx);
-            var creaturePrefab = new GameObject("Greyling");
+            var creaturePrefab = new GameObject(creature);
             creaturePrefab.SetActive(false);
             creaturePrefab.AddComponent<ZSyncAnimation>();
             creaturePrefab.AddComponent<CapsuleCollider>().center = Vector3.up;
-            creaturePrefab.AddComponent<Humanoid>().m_name = "$enemy_greyling";
+            creaturePrefab.AddComponent<Humanoid>().m_name = "$enemy_" + creature.ToLowerInvariant();
             creaturePrefab.AddComponent<MonsterAI>();
             netScene.m_prefabs.Add(creaturePrefab);
             scene.AddComponent<ZNet>();

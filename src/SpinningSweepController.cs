@@ -1,3 +1,4 @@
+using HarmonyLib;
 using UnityEngine;
 
 namespace SpecialAttackPlugin
@@ -7,7 +8,7 @@ namespace SpecialAttackPlugin
     /// held, each finished swing is restarted as another loop through
     /// SpinningSweepSystem.StartRepeatAttack (which scales that loop's stamina cost). Every attached
     /// loop hits with DamageMult / PushMult / StaggerMult and raises the skill by SkillRaiseFactor;
-    /// the animation plays at AnimationSpeed. Releasing, a weapon change or a refused restart ends it.
+    /// the animation plays at AnimationSpeed and the player moves at BattleHammerMoveSpeedFactor. Releasing, a weapon change or a refused restart ends it.
     /// </summary>
     internal sealed class SpinningSweepController : MonoBehaviour
     {
@@ -69,5 +70,16 @@ namespace SpecialAttackPlugin
         }
 
         private void OnDestroy() => End();
+    }
+
+    /// <summary>While a spin runs, the player moves at BattleHammerMoveSpeedFactor.</summary>
+    [HarmonyPatch(typeof(Humanoid), "GetAttackSpeedFactorMovement")]
+    internal static class Patch_Humanoid_GetAttackSpeedFactorMovement_SpinningSweep
+    {
+        private static void Postfix(Humanoid __instance, ref float __result)
+        {
+            var spin = __instance.GetComponent<SpinningSweepController>();
+            if (spin != null && spin.IsActive) __result = Plugin.BattleHammerMoveSpeedFactor.Value;
+        }
     }
 }

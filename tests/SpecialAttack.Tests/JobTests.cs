@@ -13,7 +13,8 @@ namespace SpecialAttack.Tests
         [Fact]
         public void SmokeVanish_drops_the_monsters_target_for_the_duration()
         {
-            var w = World.Load().Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
+            var w = World.Load();
+            w.Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
                 Skills.SkillType.Knives, 30f, creatures: 2, distance: 5f);
             w.Run(1f);
             Assert.All(w.Creatures, c => Assert.Same(w.Player, Target(c)));
@@ -28,7 +29,8 @@ namespace SpecialAttack.Tests
         [Fact]
         public void SmokeVanish_ends_when_the_player_is_hit_after_the_grace()
         {
-            var w = World.Load().Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
+            var w = World.Load();
+            w.Build(World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives),
                 Skills.SkillType.Knives, 30f, creatures: 1, distance: 5f);
             w.Run(1f);
             w.PressSpecialKey();
@@ -58,6 +60,57 @@ namespace SpecialAttack.Tests
             var w = Jobs.HuntersVolley(1);
             Assert.Equal(0, w.Player.GetInventory().CountItems("$item_arrowwood"));
             Assert.False(HuntersVolleyCooldown.CollectEntry(w.Player, out _));
+        }
+    
+        [Fact]
+        public void SpinningSweep_loops_while_held_and_stops_on_release()
+        {
+            var w = Jobs.SpinningSweep(40f);
+            var spin = w.Player.GetComponent<SpinningSweepController>();
+            Assert.False(spin.IsActive);
+            Assert.True(spin.Loops >= 3);
+            // Each loop hits at DamageMult (0.7) of the swing: 30 x skill factor 0.64 x 0.7 per loop.
+            Assert.All(w.Creatures, c => Assert.Equal(100f - spin.Loops * 30f * 0.64f * 0.7f, c.GetHealth(), 2));
+            Assert.True(SpinningSweepCooldown.CollectEntry(w.Player, out var e) && e.Duration == 30f);
+        }
+
+        [Fact]
+        public void SpinningSweep_under_MinSkillLevel_is_a_plain_secondary()
+        {
+            var w = Jobs.SpinningSweep(20f);
+            Assert.Null(w.Player.GetComponent<SpinningSweepController>());
+            Assert.False(SpinningSweepCooldown.CollectEntry(w.Player, out _));
+        }
+
+        [Fact]
+        public void ConcussionBlow_stuns_the_monsters_hit_until_the_stun_ends()
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs),
+                Skills.SkillType.Clubs, 20f, creatures: 2, distance: 1.5f);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            w.Run(0.5f);
+            Assert.All(w.Creatures, c => Assert.True(ConcussionBlowApi.IsStunned(c)));
+            Assert.True(ConcussionBlowCooldown.CollectEntry(w.Player, out var e) && e.Duration == 16f);
+            w.Run(Plugin.CbStunDuration.Value + 0.5f);
+            Assert.All(w.Creatures, c => Assert.False(ConcussionBlowApi.IsStunned(c)));
+        }
+
+        [Fact]
+        public void ConcussionBlow_spares_a_large_monster_under_LargeLevel_and_keeps_the_cooldown()
+        {
+            var w = Jobs.ConcussionBlow("Troll");
+            Assert.All(w.Creatures, c => Assert.False(ConcussionBlowApi.IsStunned(c)));
+            Assert.False(ConcussionBlowCooldown.CollectEntry(w.Player, out _));
+        }
+
+        [Fact]
+        public void Aftershock_wave_reaches_monsters_beyond_the_swing()
+        {
+            var w = Jobs.Aftershock(50f);
+            Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 60f));
+            Assert.True(AftershockCooldown.IsOnCooldown(w.Player));
         }
     }
 }
