@@ -27,6 +27,10 @@ namespace SpecialAttackExample
                     return 0;
                 case "SmokeVanish": Jobs.SmokeVanish(mistake); return 0;
                 case "HuntersVolley": Jobs.HuntersVolley(mistake ? 1 : 10); return 0;
+                case "QuadSlash": Jobs.MeleeSpecial("THSwordKrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, mistake, "QuadSlash", QuadSlashCooldown.CollectEntry); return 0;
+                case "SwordChain": Jobs.MeleeSpecial("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, mistake, "SwordChain", SwordChainCooldown.CollectEntry); return 0;
+                case "CrescentWave": Jobs.MeleeSpecial("SwordBastardIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, mistake, "CrescentWave", CrescentWaveCooldown.CollectEntry, distance: 6f); return 0;
+                case "ChainLoop": Jobs.ChainLoop(mistake ? 10f : 50f); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -143,6 +147,52 @@ namespace SpecialAttackExample
         }
     }
 
+    public static partial class Jobs
+    {
+        /// <summary>A special-key attack with a melee weapon on two monsters in front; `mistake` presses the key again during the cooldown.</summary>
+        internal static World MeleeSpecial(string prefab, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, bool again, string name, World.CooldownQuery cooldown, float distance = 1.5f)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon(prefab, type, skill, damage: 30f), skill, 50f, creatures: 2, distance: distance);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            w.Hits = w.PressSpecialKeyCountingHits(4f);
+            w.PrintHealth("after the key");
+            Console.WriteLine("hits on creature 1: " + w.Hits);
+            w.PrintCooldown(name, cooldown);
+            if (!again) return w;
+            w.PressSpecialKey();
+            w.Run(4f);
+            w.PrintHealth("after the key again, during the cooldown");
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A sword with a three-step primary combo, the attack held for 8 swings: prints each swing's combo step.</summary>
+        public static List<int> ChainLoop(float skill)
+        {
+            var w = World.Load();
+            var sword = World.Weapon("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);
+            sword.m_shared.m_attack.m_attackChainLevels = 3;
+            w.Build(sword, Skills.SkillType.Swords, skill, creatures: 0);
+            var steps = new List<int>();
+            var stepField = HarmonyLib.AccessTools.Field(typeof(Attack), "m_currentAttackCainLevel");
+            Attack last = null;
+            ZInput.SetButton("Attack", true);
+            while (steps.Count < 8)
+            {
+                Host.Step();
+                var current = ValheimAccess.GetCurrentAttack(w.Player);
+                if (current != null && current != last) { steps.Add((int)stepField.GetValue(current)); last = current; }
+            }
+            ZInput.SetButton("Attack", false);
+            Console.WriteLine("combo steps of 8 held swings: " + string.Join(" ", steps));
+            return steps;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
@@ -151,6 +201,7 @@ namespace SpecialAttackExample
         public Plugin Plugin;
         public string ConfigFile;
         public Player Player;
+        public int Hits;
         public readonly List<Humanoid> Creatures = new List<Humanoid>();
 
         public static World Load(string configDir = null)
@@ -199,7 +250,7 @@ namespace SpecialAttackExample
             var fx = new GameObject("fx_Adrenaline1");
             fx.SetActive(false);
             netScene.m_prefabs.Add(fx);
-            var creaturePrefab = new GameObject(creature);
+            var creaturePrefab = new GameObject(creature) { layer = LayerMask.NameToLayer("character") };
             creaturePrefab.SetActive(false);
             creaturePrefab.AddComponent<ZSyncAnimation>();
             creaturePrefab.AddComponent<CapsuleCollider>().center = Vector3.up;
@@ -215,7 +266,7 @@ namespace SpecialAttackExample
             scene.SetActive(true);
             if (weapon.m_dropPrefab != null && !ObjectDB.instance.m_items.Contains(weapon.m_dropPrefab)) ObjectDB.instance.m_items.Add(weapon.m_dropPrefab);
 
-            var go = new GameObject("Player");
+            var go = new GameObject("Player") { layer = LayerMask.NameToLayer("player") };
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<VisEquipment>();
             go.AddComponent<CapsuleCollider>();
@@ -273,6 +324,22 @@ namespace SpecialAttackExample
             Host.Step();
             Input.SetKey(Plugin.SpecialKey.Value, false);
             Host.Step();
+        }
+
+        /// <summary>Presses the special key, runs the given seconds and counts the times creature 1 lost health.</summary>
+        public int PressSpecialKeyCountingHits(float seconds)
+        {
+            int hits = 0;
+            float last = Creatures[0].GetHealth();
+            Input.SetKey(Plugin.SpecialKey.Value, true);
+            for (float t = 0f; t < seconds; t += 0.02f)
+            {
+                Host.Step();
+                Input.SetKey(Plugin.SpecialKey.Value, false);
+                if (Creatures[0].GetHealth() < last) hits++;
+                last = Creatures[0].GetHealth();
+            }
+            return hits;
         }
 
         public void PrintTargets(string when) => Console.WriteLine(when + ": " + string.Join(", ",

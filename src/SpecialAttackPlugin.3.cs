@@ -296,6 +296,7 @@ namespace SpecialAttackPlugin
             bool pri = ZInput.GetButton("Attack") || ZInput.GetButton("JoyAttack");
 
             SafeCall("SpinningSweepSystem.UpdateInput", () => SpinningSweepSystem.UpdateInput(__instance, sec, pri));
+            SafeCall("ChainLoopSystem.Tick", () => ChainLoopSystem.Tick(__instance));
             SafeCall("SmokeVanishSystem.UpdatePlayer", () => SmokeVanishSystem.UpdatePlayer(__instance));
             SafeCall("SpearPinSystem.UpdatePullInteraction", () => SpearPinSystem.UpdatePullInteraction(__instance));
             SafeCall("HatchetHookPull.UpdatePullInteraction", () => HatchetHookPull.UpdatePullInteraction(__instance));

@@ -543,7 +543,7 @@ public class Humanoid : Character
         m_lastCombatTimer += dt;
         if (m_currentAttack == null) return;
         m_currentAttack.Update(dt);
-        if (m_currentAttack != null && m_currentAttack.IsDone()) { m_previousAttack = m_currentAttack; m_currentAttack = null; }
+        if (m_currentAttack != null && m_currentAttack.IsDone()) { m_previousAttack = m_currentAttack; m_currentAttack = null; m_lastCombatTimer = 0f; }
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -684,7 +684,7 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_internalBlockingState = blockHold && !InAttack();
-        if (attack) m_queuedAttackTimer = 0.5f;
+        if (attack || attackHold) m_queuedAttackTimer = 0.5f;
         if (secondaryAttack) m_queuedSecondAttackTimer = 0.5f;
         if (dodge) { m_queuedDodgeTimer = 0.5f; m_queuedDodgeDir = movedir.sqrMagnitude > 0f ? movedir : transform.forward; }
         if (jump) { Jump(); OnJump(); }
@@ -796,7 +796,6 @@ public class Attack
         if (m_attackHealth > 0f) character.UseHealth(m_attackHealth);
         m_zanim?.SetTrigger(m_attackChainLevels > 1 ? m_attackAnimation + m_currentAttackCainLevel : m_attackAnimation);
         m_startEffect.Create(character.transform.position, character.transform.rotation);
-        m_wasInAttack = true;
         return true;
     }
     public float GetAttackEitr() => m_attackEitr;
@@ -806,6 +805,8 @@ public class Attack
         if (m_triggered || m_abortAttack || m_time < m_triggerTime) return;
         m_triggered = true;
         if (m_animEvent != null) m_animEvent.OnAttackTrigger(); else m_character.OnAttackTrigger();
+        // From the hit on the swing is in its recovery, where a held attack chains into the next one.
+        m_wasInAttack = true;
     }
     public bool IsDone() => m_abortAttack || m_time >= m_duration;
     public bool CanStartChainAttack() => m_nextAttackChainLevel > 0 && m_triggered;

@@ -112,5 +112,38 @@ namespace SpecialAttack.Tests
             Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 60f));
             Assert.True(AftershockCooldown.IsOnCooldown(w.Player));
         }
+    
+        [Fact]
+        public void QuadSlash_hits_four_times_and_a_second_key_during_the_cooldown_does_nothing()
+        {
+            var w = Jobs.MeleeSpecial("THSwordKrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, true, "QuadSlash", QuadSlashCooldown.CollectEntry);
+            Assert.Equal(4, w.Hits);
+            float after = w.Creatures[0].GetHealth();
+            Assert.True(QuadSlashCooldown.CollectEntry(w.Player, out var e) && e.Duration == 22f);
+            Assert.Equal(after, w.Creatures[0].GetHealth());
+        }
+
+        [Fact]
+        public void SwordChain_hits_three_times_then_cools_down()
+        {
+            var w = Jobs.MeleeSpecial("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, false, "SwordChain", SwordChainCooldown.CollectEntry);
+            Assert.Equal(3, w.Hits);
+            Assert.True(SwordChainCooldown.CollectEntry(w.Player, out var e) && e.Duration == 20f);
+        }
+
+        [Fact]
+        public void CrescentWave_reaches_monsters_beyond_the_swing()
+        {
+            var w = Jobs.MeleeSpecial("SwordBastardIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, false, "CrescentWave", CrescentWaveCooldown.CollectEntry, distance: 6f);
+            Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 100f));
+            Assert.True(CrescentWaveCooldown.IsOnCooldown(w.Player));
+        }
+
+        [Fact]
+        public void ChainLoop_repeats_the_last_two_steps_only_at_MinLevel()
+        {
+            Assert.Equal(new[] { 0, 1, 2, 1, 2, 1, 2, 1 }, Jobs.ChainLoop(50f));
+            Assert.Equal(new[] { 0, 1, 2, 0, 1, 2, 0, 1 }, Jobs.ChainLoop(10f));
+        }
     }
 }
