@@ -204,11 +204,23 @@ namespace SpecialAttackExample
         public int Hits;
         public readonly List<Humanoid> Creatures = new List<Humanoid>();
 
+        /// <summary>Holds the game's prefabs: inactive here, while their copies are live objects.</summary>
+        static GameObject s_prefabs;
+
+        public static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_prefabs.transform, false);
+            return go;
+        }
+
         public static World Load(string configDir = null)
         {
             Host.Reset();
             Paths.ConfigPath = configDir ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             var world = new World { ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg") };
+            s_prefabs = new GameObject("Prefabs");
+            s_prefabs.SetActive(false);
             world.Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             return world;
         }
@@ -216,7 +228,7 @@ namespace SpecialAttackExample
         /// <summary>A weapon item (made after Load, which clears the scene) with its drop prefab (an ItemDrop with a visible mesh child) and an icon.</summary>
         public static ItemDrop.ItemData Weapon(string prefabName, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float damage = 20f)
         {
-            var prefab = new GameObject(prefabName);
+            var prefab = Prefab(prefabName);
             new GameObject("attach").AddComponent<MeshRenderer>().transform.SetParent(prefab.transform, false);
             var drop = prefab.AddComponent<ItemDrop>();
             var item = drop.m_itemData;
@@ -235,7 +247,6 @@ namespace SpecialAttackExample
                 item.m_shared.m_attack.m_attackAnimation = "bow_fire";
                 item.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.None;
             }
-            prefab.SetActive(false);
             ObjectDB.instance?.m_items.Add(prefab);
             return item;
         }
@@ -247,11 +258,9 @@ namespace SpecialAttackExample
             var scene = new GameObject("_GameMain");
             scene.SetActive(false);
             var netScene = scene.AddComponent<ZNetScene>();
-            var fx = new GameObject("fx_Adrenaline1");
-            fx.SetActive(false);
-            netScene.m_prefabs.Add(fx);
-            var creaturePrefab = new GameObject(creature) { layer = LayerMask.NameToLayer("character") };
-            creaturePrefab.SetActive(false);
+            netScene.m_prefabs.Add(Prefab("fx_Adrenaline1"));
+            var creaturePrefab = Prefab(creature);
+            creaturePrefab.layer = LayerMask.NameToLayer("character");
             creaturePrefab.AddComponent<ZSyncAnimation>();
             creaturePrefab.AddComponent<CapsuleCollider>().center = Vector3.up;
             creaturePrefab.AddComponent<Humanoid>().m_name = "$enemy_" + creature.ToLowerInvariant();
@@ -283,7 +292,6 @@ namespace SpecialAttackExample
             for (int i = 0; i < creatures; i++)
             {
                 var c = UnityEngine.Object.Instantiate(creaturePrefab, new Vector3((i - (creatures - 1) * 0.5f) * 1.5f, 0f, distance), Quaternion.LookRotation(Vector3.back));
-                c.SetActive(true);
                 var h = c.GetComponent<Humanoid>();
                 Creatures.Add(h);
             }
@@ -295,9 +303,8 @@ namespace SpecialAttackExample
         /// <summary>A stack of wood arrows in the player's inventory; each arrow fires a flying projectile.</summary>
         public void GiveArrows(int count)
         {
-            var projectile = new GameObject("bow_projectile");
+            var projectile = Prefab("bow_projectile");
             projectile.AddComponent<Projectile>();
-            projectile.SetActive(false);
             var arrows = new ItemDrop.ItemData { m_stack = count };
             arrows.m_shared.m_name = "$item_arrowwood";
             arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;

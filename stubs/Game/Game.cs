@@ -855,7 +855,6 @@ public class Attack
         {
             var go = prefab != null ? UnityEngine.Object.Instantiate(prefab, origin, Quaternion.LookRotation(aim)) : new GameObject("projectile");
             go.transform.position = origin;
-            go.SetActive(true);
             var proj = go.GetComponent<Projectile>() ?? go.AddComponent<Projectile>();
             var hit = MakeHit(null);
             if (m_ammoItem != null) { var ammoDamage = m_ammoItem.GetDamage(); hit.m_damage.m_pierce += ammoDamage.m_pierce; hit.m_damage.m_damage += ammoDamage.m_damage; }
