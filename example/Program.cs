@@ -31,6 +31,12 @@ namespace SpecialAttackExample
                 case "SwordChain": Jobs.MeleeSpecial("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, mistake, "SwordChain", SwordChainCooldown.CollectEntry); return 0;
                 case "CrescentWave": Jobs.MeleeSpecial("SwordBastardIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, mistake, "CrescentWave", CrescentWaveCooldown.CollectEntry, distance: 6f); return 0;
                 case "ChainLoop": Jobs.ChainLoop(mistake ? 10f : 50f); return 0;
+                case "ImpactBurst": Jobs.Thrown("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, mistake ? 10f : 50f, "ImpactBurst", ImpactBurstCooldown.CollectEntry); return 0;
+                case "HatchetHook": Jobs.HatchetHook(mistake ? 10f : 50f); return 0;
+                case "SpearPin": Jobs.SpearPin(mistake ? 10f : 50f); return 0;
+                case "SpiralThrust": Jobs.MeleeSpecial("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, mistake, "SpiralThrust", SpiralThrustCooldown.CollectEntry); return 0;
+                case "ThrowTuning": Jobs.ThrowTuning(10f); Jobs.ThrowTuning(90f); return 0;
+                case "MapMarker": Jobs.MapMarker(mistake ? 10f : 50f); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -193,6 +199,108 @@ namespace SpecialAttackExample
         }
     }
 
+    public static partial class Jobs
+    {
+        /// <summary>A thrown special (the special key) at two monsters 6 m ahead: prints health, the weapon's place and the cooldown.</summary>
+        internal static World Thrown(string prefab, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float level, string name, World.CooldownQuery cooldown)
+        {
+            var w = World.Load();
+            var weapon = World.Weapon(prefab, type, skill, damage: 30f);
+            w.Build(weapon, skill, level, creatures: 2, distance: 6f);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            w.PressSpecialKey();
+            w.Run(2f);
+            w.PrintHealth("after the throw");
+            Console.WriteLine("weapon in inventory: " + w.Player.GetInventory().ContainsItem(weapon) + ", dropped in the world: " + w.DroppedItems());
+            w.PrintCooldown(name, cooldown);
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A one-handed axe thrown by the special key: it sticks and slows; the area reloads; the player pulls it out.</summary>
+        public static World HatchetHook(float skill)
+        {
+            var w = Thrown("AxeIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, skill, "HatchetHook", HatchetHookCooldown.CollectEntry);
+            Console.WriteLine("stuck axe: " + string.Join(", ", w.Creatures.Select(c => c.GetComponent<HatchetHookEffect>() != null))
+                + "; speed: " + string.Join(", ", w.Creatures.Select(c => c.m_speed.ToString("0.##"))));
+            int stuck = w.Creatures.FindIndex(c => c.GetComponent<HatchetHookEffect>() != null);
+            if (stuck < 0) return w;
+            w.Creatures[stuck] = w.Reload(w.Creatures[stuck]);
+            var monster = w.Creatures[stuck];
+            Console.WriteLine("after the area reloads: stuck axe " + (monster.GetComponent<HatchetHookEffect>() != null) + ", speed " + monster.m_speed.ToString("0.##"));
+            w.Player.transform.position = monster.transform.position + Vector3.back * 2f;
+            w.Run(0.2f);
+            float before = monster.GetHealth();
+            w.PressButton("Use");
+            w.Run(3f);
+            Console.WriteLine("pulled: axe in inventory " + w.Player.GetInventory().GetAllItems().Any(i => i.m_shared.m_skillType == Skills.SkillType.Axes)
+                + ", speed " + monster.m_speed.ToString("0.##") + ", bleeding " + before.ToString("0.#") + " -> " + monster.GetHealth().ToString("0.#"));
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A spear thrown by the special key: it sticks in a monster and slows it; the player takes it back.</summary>
+        public static World SpearPin(float skill)
+        {
+            var w = Thrown("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears, skill, "SpearPin", SpearPinCooldown.CollectEntry);
+            Console.WriteLine("pinned: " + string.Join(", ", w.Creatures.Select(c => c.GetComponent<SpearPinEffect>() != null))
+                + "; speed: " + string.Join(", ", w.Creatures.Select(c => c.m_speed.ToString("0.##"))));
+            var monster = w.Creatures.FirstOrDefault(c => c.GetComponent<SpearPinEffect>() != null);
+            if (monster == null) return w;
+            w.Player.transform.position = monster.transform.position + Vector3.back * 2f;
+            w.Run(0.2f);
+            w.PressButton("Use");
+            w.Run(Plugin.SpPullRestoreTime.Value + 0.5f);
+            Console.WriteLine("taken back: spear in inventory " + w.Player.GetInventory().GetAllItems().Any(i => i.m_shared.m_skillType == Skills.SkillType.Spears)
+                + ", speed " + monster.m_speed.ToString("0.##"));
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A spear thrown by its plain secondary attack: prints the flying spear's speed and gravity.</summary>
+        public static (float speed, float gravity) ThrowTuning(float skill)
+        {
+            var w = World.Load();
+            var spear = World.Weapon("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears);
+            w.Build(spear, Skills.SkillType.Spears, skill, creatures: 0);
+            w.Run(0.2f);
+            ZInput.SetButton("SecondaryAttack", true);
+            Projectile flying = null;
+            for (int i = 0; i < 100 && flying == null; i++)
+            {
+                Host.Step();
+                flying = UnityEngine.Object.FindObjectsOfType<Projectile>().FirstOrDefault(p => p.gameObject.activeInHierarchy);
+            }
+            ZInput.SetButton("SecondaryAttack", false);
+            var result = (ThrowProjectileAccess.GetVelocity(flying).magnitude, ThrowProjectileAccess.GetGravity(flying));
+            Console.WriteLine($"Spears {skill}: thrown spear speed {result.Item1:0.##} m/s, gravity {result.Item2:0.##}");
+            return result;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A battle axe thrown by Impact Burst lands in the world: its map pin shows until the player picks it up.</summary>
+        public static World MapMarker(float skill)
+        {
+            var w = Thrown("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, skill, "ImpactBurst", ImpactBurstCooldown.CollectEntry);
+            w.Run(0.2f);
+            Console.WriteLine("map pins: " + string.Join(", ", Minimap.instance.m_pins.Select(p => p.m_name + " at " + p.m_pos)));
+            var drop = UnityEngine.Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => d.gameObject.activeInHierarchy && d.transform.parent == null);
+            if (drop != null) w.PickUp(drop);
+            w.Run(0.2f);
+            Console.WriteLine("map pins after the pick-up: " + Minimap.instance.m_pins.Count);
+            return w;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
@@ -229,7 +337,14 @@ namespace SpecialAttackExample
         public static ItemDrop.ItemData Weapon(string prefabName, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float damage = 20f)
         {
             var prefab = Prefab(prefabName);
-            new GameObject("attach").AddComponent<MeshRenderer>().transform.SetParent(prefab.transform, false);
+            var model = new GameObject("attach");
+            model.transform.SetParent(prefab.transform, false);
+            model.AddComponent<MeshRenderer>();
+            // A plain long box: the handle along y, the blade wider along x.
+            var mesh = new Mesh();
+            mesh.vertices = new[] { -0.05f, 0.3f }.SelectMany(x => new[] { 0f, 1.2f }.SelectMany(y => new[] { -0.02f, 0.02f }.Select(z => new Vector3(x, y, z)))).ToArray();
+            model.AddComponent<MeshFilter>().sharedMesh = mesh;
+            prefab.AddComponent<ZNetView>();
             var drop = prefab.AddComponent<ItemDrop>();
             var item = drop.m_itemData;
             item.m_dropPrefab = prefab;
@@ -240,6 +355,17 @@ namespace SpecialAttackExample
             item.m_shared.m_damages.m_slash = damage;
             item.m_shared.m_attack.m_attackAnimation = "swing";
             item.m_shared.m_secondaryAttack.m_attackAnimation = "secondary";
+            if (skill == Skills.SkillType.Spears)
+            {
+                // The spear's secondary throws it: the projectile carries the spear and leaves it where it lands.
+                var thrown = Prefab("projectile_" + prefabName.ToLowerInvariant());
+                var thrownProjectile = thrown.AddComponent<Projectile>();
+                thrownProjectile.m_respawnItemOnHit = true;
+                thrownProjectile.m_gravity = 5f;
+                item.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.Projectile;
+                item.m_shared.m_secondaryAttack.m_attackProjectile = thrown;
+                item.m_shared.m_secondaryAttack.m_consumeItem = true;
+            }
             if (type == ItemDrop.ItemData.ItemType.Bow)
             {
                 item.m_shared.m_ammoType = "$ammo_arrows";
@@ -259,6 +385,9 @@ namespace SpecialAttackExample
             scene.SetActive(false);
             var netScene = scene.AddComponent<ZNetScene>();
             netScene.m_prefabs.Add(Prefab("fx_Adrenaline1"));
+            var spearProjectile = Prefab("projectile_spear");
+            spearProjectile.AddComponent<Projectile>().m_gravity = 5f;
+            netScene.m_prefabs.Add(spearProjectile);
             var creaturePrefab = Prefab(creature);
             creaturePrefab.layer = LayerMask.NameToLayer("character");
             creaturePrefab.AddComponent<ZSyncAnimation>();
@@ -347,6 +476,30 @@ namespace SpecialAttackExample
                 last = Creatures[0].GetHealth();
             }
             return hits;
+        }
+
+        /// <summary>Item drops lying in the world (not the models in hands or stuck in monsters).</summary>
+        public int DroppedItems() => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.gameObject.activeInHierarchy && d.transform.parent == null);
+
+        /// <summary>The area unloads (the object goes, its ZDO stays) and loads again: a new object for the same ZDO.</summary>
+        public Humanoid Reload(Humanoid creature)
+        {
+            var zdo = creature.GetComponent<ZNetView>().GetZDO();
+            var prefab = ZNetScene.instance.GetPrefab(creature.name.Replace("(Clone)", ""));
+            Vector3 pos = creature.transform.position;
+            UnityEngine.Object.Destroy(creature.gameObject);
+            Host.Step();
+            ZNetView.m_initZDO = zdo;
+            var again = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(Vector3.back)).GetComponent<Humanoid>();
+            Host.Step();
+            return again;
+        }
+
+        /// <summary>The game's pick-up: the item goes into the inventory and the drop leaves the world.</summary>
+        public void PickUp(ItemDrop drop)
+        {
+            Player.GetInventory().AddItem(drop.m_itemData);
+            ZNetScene.instance.Destroy(drop.gameObject);
         }
 
         public void PrintTargets(string when) => Console.WriteLine(when + ": " + string.Join(", ",

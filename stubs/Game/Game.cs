@@ -93,8 +93,16 @@ public class ZNet : MonoBehaviour
 
 public class ZNetView : MonoBehaviour
 {
+    /// <summary>Set by the host before it creates an object for a ZDO that already exists (an area loaded again).</summary>
+    public static ZDO m_initZDO;
     ZDO m_zdo;
-    void Awake() { m_zdo = new ZDO(); m_zdo.SetPosition(transform.position); ZDOMan.instance.m_objects[m_zdo.m_uid] = m_zdo; }
+    void Awake()
+    {
+        m_zdo = m_initZDO ?? new ZDO();
+        m_initZDO = null;
+        m_zdo.SetPosition(transform.position);
+        ZDOMan.instance.m_objects[m_zdo.m_uid] = m_zdo;
+    }
     public ZDO GetZDO() { if (m_zdo == null) Awake(); return m_zdo; }
     public bool IsValid() => GetZDO() != null;
     public bool IsOwner() => true;
@@ -508,10 +516,16 @@ public class VisEquipment : MonoBehaviour
     public Transform m_rightHand;
     public Transform m_leftHand;
     protected GameObject m_rightItemInstance;
-    internal void SetRightItem(GameObject prefab)
+    GameObject m_rightItem;
+    bool m_dirty;
+    /// <summary>The hand model follows the equipped item at the end of the frame, as the game's does.</summary>
+    internal void SetRightItem(GameObject prefab) { m_rightItem = prefab; m_dirty = true; }
+    void LateUpdate()
     {
+        if (!m_dirty) return;
+        m_dirty = false;
         if (m_rightItemInstance != null) Destroy(m_rightItemInstance);
-        m_rightItemInstance = prefab != null ? Instantiate(prefab, m_rightHand != null ? m_rightHand : transform) : null;
+        m_rightItemInstance = m_rightItem != null ? Instantiate(m_rightItem, m_rightHand != null ? m_rightHand : transform) : null;
     }
 }
 
@@ -755,6 +769,7 @@ public class Attack
     public float m_triggerTime = 0.3f;
     public float m_duration = 0.8f;
     public bool m_requiresReload;
+    public bool m_consumeItem;
     public float m_reloadTime = 2f;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 20f;
@@ -849,6 +864,8 @@ public class Attack
     public void FireProjectileBurst()
     {
         var prefab = m_ammoItem?.m_shared.m_attack.m_attackProjectile ?? m_attackProjectile;
+        // A thrown weapon leaves the hand and the inventory; its projectile carries it.
+        if (m_consumeItem) { m_character.UnequipItem(m_weapon); m_character.GetInventory().RemoveItem(m_weapon); }
         Vector3 origin = GetAttackOrigin().position + Vector3.up * 1.5f;
         Vector3 aim = m_character is Player p ? p.GetLookDir() : m_character.transform.forward;
         for (int i = 0; i < m_projectiles; i++)

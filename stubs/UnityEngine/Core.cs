@@ -52,13 +52,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent);
-        public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot) where T : Object
-        {
-            var o = (T)CloneObject(original, null);
-            var t = o is GameObject g ? g.transform : (o as Component)?.transform;
-            if (t != null) { t.position = pos; t.rotation = rot; }
-            return o;
-        }
+        public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot) where T : Object => (T)CloneObject(original, null, pos, rot);
         public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot, Transform parent) where T : Object
         {
             var o = Instantiate(original, pos, rot);
@@ -66,10 +60,11 @@ namespace UnityEngine
             t?.SetParent(parent, true);
             return o;
         }
-        static Object CloneObject(Object original, Transform parent)
+        /// <summary>The copy is placed (pos/rot) before its components wake, as Unity does.</summary>
+        static Object CloneObject(Object original, Transform parent, Vector3? pos = null, Quaternion? rot = null)
         {
-            if (original is GameObject g) return g.Clone(parent);
-            if (original is Component c) { var go = c.gameObject.Clone(parent); return go.GetComponent(c.GetType()); }
+            if (original is GameObject g) return g.Clone(parent, pos, rot);
+            if (original is Component c) { var go = c.gameObject.Clone(parent, pos, rot); return go.GetComponent(c.GetType()); }
             var copy = (Object)original.MemberwiseClone();
             return copy;
         }
@@ -164,12 +159,13 @@ namespace UnityEngine
             s_all.Remove(this);
         }
 
-        internal GameObject Clone(Transform parent)
+        internal GameObject Clone(Transform parent, Vector3? pos = null, Quaternion? rot = null)
         {
             var go = new GameObject(name + "(Clone)") { layer = layer, tag = tag };
             go.m_activeSelf = m_activeSelf;
             go.transform.CopyFrom(transform);
             go.transform.SetParent(parent, false);
+            if (pos.HasValue) { go.transform.position = pos.Value; go.transform.rotation = rot.Value; }
             var map = new Dictionary<Component, Component>();
             foreach (var c in m_components)
             {

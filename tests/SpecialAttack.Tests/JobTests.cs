@@ -145,5 +145,70 @@ namespace SpecialAttack.Tests
             Assert.Equal(new[] { 0, 1, 2, 1, 2, 1, 2, 1 }, Jobs.ChainLoop(50f));
             Assert.Equal(new[] { 0, 1, 2, 0, 1, 2, 0, 1 }, Jobs.ChainLoop(10f));
         }
+    
+        [Fact]
+        public void ImpactBurst_throws_the_axe_which_bursts_on_every_monster_in_the_radius()
+        {
+            var w = Jobs.Thrown("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, 50f, "ImpactBurst", ImpactBurstCooldown.CollectEntry);
+            Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 50f));
+            Assert.Equal(1, w.DroppedItems());
+            Assert.True(ImpactBurstCooldown.CollectEntry(w.Player, out var e) && e.Duration == 30f);
+        }
+
+        [Fact]
+        public void ImpactBurst_under_MinSkillLevel_keeps_the_axe_in_hand()
+        {
+            var w = Jobs.Thrown("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, 10f, "ImpactBurst", ImpactBurstCooldown.CollectEntry);
+            Assert.All(w.Creatures, c => Assert.Equal(100f, c.GetHealth()));
+            Assert.Equal(0, w.DroppedItems());
+        }
+
+        [Fact]
+        public void HatchetHook_sticks_slows_survives_a_reload_and_bleeds_after_the_pull()
+        {
+            var w = Jobs.HatchetHook(50f);
+            var monster = w.Creatures.Single(c => c.GetHealth() < 100f);
+            Assert.Null(monster.GetComponent<HatchetHookEffect>());
+            Assert.Equal(2f, monster.m_speed);
+            Assert.Contains(w.Player.GetInventory().GetAllItems(), i => i.m_shared.m_skillType == Skills.SkillType.Axes);
+        }
+
+        [Fact]
+        public void SpearPin_pins_one_monster_and_the_pulled_spear_comes_back()
+        {
+            var w = Jobs.SpearPin(50f);
+            Assert.Contains(w.Creatures, c => c.GetHealth() < 100f);
+            Assert.Contains(w.Player.GetInventory().GetAllItems(), i => i.m_shared.m_skillType == Skills.SkillType.Spears);
+            Assert.All(w.Creatures, c => Assert.Equal(2f, c.m_speed));
+            Assert.True(SpearPinCooldown.CollectEntry(w.Player, out var e) && e.Duration == 60f);
+        }
+
+        [Fact]
+        public void SpiralThrust_adds_hits_by_skill_band()
+        {
+            var w = Jobs.MeleeSpecial("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, false, "SpiralThrust", SpiralThrustCooldown.CollectEntry);
+            Assert.Equal(4, w.Hits);
+            Assert.True(SpiralThrustCooldown.CollectEntry(w.Player, out _));
+        }
+
+        [Fact]
+        public void ThrowTuning_throws_faster_and_flatter_with_skill()
+        {
+            var low = Jobs.ThrowTuning(10f);
+            var high = Jobs.ThrowTuning(90f);
+            Assert.True(high.speed > low.speed);
+            Assert.True(high.gravity < low.gravity);
+        }
+
+        [Fact]
+        public void MapMarker_shows_the_landed_axe_until_it_is_picked_up()
+        {
+            var w = Jobs.Thrown("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, 50f, "ImpactBurst", ImpactBurstCooldown.CollectEntry);
+            w.Run(0.2f);
+            Assert.Single(Minimap.instance.m_pins);
+            w.PickUp(UnityEngine.Object.FindObjectsOfType<ItemDrop>().First(d => d.gameObject.activeInHierarchy && d.transform.parent == null));
+            w.Run(0.2f);
+            Assert.Empty(Minimap.instance.m_pins);
+        }
     }
 }
