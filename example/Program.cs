@@ -32,7 +32,7 @@ namespace SpecialAttackExample
                 case "CrescentWave": Jobs.MeleeSpecial("SwordBastardIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, mistake, "CrescentWave", CrescentWaveCooldown.CollectEntry, distance: 6f); return 0;
                 case "ChainLoop": Jobs.ChainLoop(mistake ? 10f : 50f); return 0;
                 case "ImpactBurst": Jobs.Thrown("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, mistake ? 10f : 50f, "ImpactBurst", ImpactBurstCooldown.CollectEntry); return 0;
-                case "HatchetHook": Jobs.HatchetHook(mistake ? 10f : 50f); return 0;
+                case "HatchetHook": Jobs.HatchetHook(mistake ? 5f : 50f); return 0;
                 case "SpearPin": Jobs.SpearPin(mistake ? 10f : 50f); return 0;
                 case "SpiralThrust": Jobs.MeleeSpecial("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, mistake, "SpiralThrust", SpiralThrustCooldown.CollectEntry); return 0;
                 case "ThrowTuning": Jobs.ThrowTuning(10f); Jobs.ThrowTuning(90f); return 0;
