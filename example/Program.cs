@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using BepInEx.Bootstrap;
 using SpecialAttackPlugin;
 using UnityEngine;
 
@@ -37,6 +38,10 @@ namespace SpecialAttackExample
                 case "SpiralThrust": Jobs.MeleeSpecial("AtgeirIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, mistake, "SpiralThrust", SpiralThrustCooldown.CollectEntry); return 0;
                 case "ThrowTuning": Jobs.ThrowTuning(10f); Jobs.ThrowTuning(90f); return 0;
                 case "MapMarker": Jobs.MapMarker(mistake ? 10f : 50f); return 0;
+                case "DoomFist": Jobs.DoomFist(1f, mistake); Jobs.DoomFist(100f, mistake); return 0;
+                case "Quickstep": Jobs.Quickstep(otherPluginLoaded: mistake); return 0;
+                case "Dash": Jobs.Dash(wall: false, skill: mistake ? 10f : 30f); Jobs.Dash(wall: true, skill: 30f); return 0;
+                case "GuardCancel": Jobs.GuardCancel(mistake ? 10f : 50f); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -301,6 +306,100 @@ namespace SpecialAttackExample
         }
     }
 
+    public static partial class Jobs
+    {
+        /// <summary>Bare fists, the special key (twice with `again`): damage dealt to the monsters ahead and the cooldown by Unarmed skill.</summary>
+        public static World DoomFist(float skill, bool again = false)
+        {
+            var w = World.Load();
+            var fists = World.Weapon("PlayerUnarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, damage: 10f);
+            w.Build(fists, Skills.SkillType.Unarmed, skill, creatures: 2, distance: 2.5f);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            w.Run(2f);
+            Console.WriteLine($"Unarmed {skill}: damage dealt " + string.Join(", ", w.Creatures.Select(c => (100f - c.GetHealth()).ToString("0.#"))));
+            w.PrintCooldown("DoomFist", DoomFistCooldown.CollectEntry);
+            if (!again) return w;
+            w.PressSpecialKey();
+            w.Run(1f);
+            Console.WriteLine("the key again during the cooldown: damage dealt " + string.Join(", ", w.Creatures.Select(c => (100f - c.GetHealth()).ToString("0.#"))));
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A sword in hand, the dodge pressed: prints the distance, the stamina spent and the invincibility.</summary>
+        public static (float distance, float stamina, bool invincible) Quickstep(bool otherPluginLoaded)
+        {
+            if (otherPluginLoaded)
+                Chainloader.PluginInfos["shudnal.Quickstep"] = new PluginInfo();
+            var w = World.Load();
+            w.Build(World.Weapon("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords), Skills.SkillType.Swords, 20f, creatures: 0);
+            w.Run(0.2f);
+            Vector3 start = w.Player.transform.position;
+            float stamina = w.Player.GetStamina();
+            ZInput.SetButton("Dodge", true);
+            Host.Step();
+            ZInput.SetButton("Dodge", false);
+            Host.Step();
+            bool invincible = (bool)HarmonyLib.AccessTools.Field(typeof(Player), "m_dodgeInvincible").GetValue(w.Player);
+            w.Run(1f);
+            var result = (Vector3.Distance(start, w.Player.transform.position), stamina - w.Player.GetStamina(), invincible);
+            Console.WriteLine($"dodge: moved {result.Item1:0.##} m, stamina spent {result.Item2:0.#}, invincible at the start {result.Item3}");
+            return result;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>The dash key (V) three times on flat ground, or once with a wall 1.5 m ahead: prints each dash's distance.</summary>
+        public static List<float> Dash(bool wall, float skill)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords), Skills.SkillType.Swords, 20f, creatures: 0);
+            w.Player.GetSkills().SetSkillLevel(Skills.SkillType.Run, skill);
+            w.Player.GetSkills().SetSkillLevel(Skills.SkillType.Jump, skill);
+            if (wall) w.Solid("Wall", new Vector3(0f, 1f, 1.5f + 0.25f), new Vector3(4f, 2f, 0.5f), "static_solid");
+            w.Run(0.2f);
+            var moved = new List<float>();
+            for (int i = 0; i < (wall ? 1 : 3); i++)
+            {
+                Vector3 start = w.Player.transform.position;
+                Input.SetKey(KeyCode.V, true);
+                Host.Step();
+                Input.SetKey(KeyCode.V, false);
+                w.Run(0.5f);
+                moved.Add(Vector3.Distance(start, w.Player.transform.position));
+            }
+            Console.WriteLine((wall ? "dash at a wall 1.5 m ahead: " : $"Run/Jump {skill}, three dashes: ") + string.Join(", ", moved.Select(d => d.ToString("0.##") + " m")));
+            w.PrintCooldown("Dash", DashCooldown.CollectEntry);
+            return moved;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A sword attack started, the block held on the next frame: prints whether the attack ended and the player blocks.</summary>
+        public static (bool inAttack, bool blocking) GuardCancel(float blocking)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords), Skills.SkillType.Swords, 20f, creatures: 0);
+            w.Player.GetSkills().SetSkillLevel(Skills.SkillType.Blocking, blocking);
+            w.Run(0.2f);
+            ZInput.SetButton("Attack", true);
+            Host.Step();
+            ZInput.SetButton("Attack", false);
+            Console.WriteLine("attack started: " + w.Player.InAttack());
+            ZInput.SetButton("Block", true);
+            w.Run(0.1f);
+            var result = (w.Player.InAttack(), w.Player.IsBlocking());
+            ZInput.SetButton("Block", false);
+            Console.WriteLine($"Blocking {blocking}, block held: in attack {result.Item1}, blocking {result.Item2}");
+            return result;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
@@ -404,6 +503,7 @@ namespace SpecialAttackExample
             scene.SetActive(true);
             if (weapon.m_dropPrefab != null && !ObjectDB.instance.m_items.Contains(weapon.m_dropPrefab)) ObjectDB.instance.m_items.Add(weapon.m_dropPrefab);
 
+            Solid("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), "terrain");
             var go = new GameObject("Player") { layer = LayerMask.NameToLayer("player") };
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<VisEquipment>();
@@ -500,6 +600,14 @@ namespace SpecialAttackExample
         {
             Player.GetInventory().AddItem(drop.m_itemData);
             ZNetScene.instance.Destroy(drop.gameObject);
+        }
+
+        /// <summary>A solid box in the world (ground, wall) on the given layer.</summary>
+        public void Solid(string name, Vector3 center, Vector3 size, string layer)
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+            go.transform.position = center;
+            go.AddComponent<BoxCollider>().size = size;
         }
 
         public void PrintTargets(string when) => Console.WriteLine(when + ": " + string.Join(", ",

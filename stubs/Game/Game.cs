@@ -424,7 +424,7 @@ public class Character : MonoBehaviour, IDestructible
         m_seman.Update(dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         if (CanMove()) transform.position += m_currentVel * dt;
-        m_currentVel = Vector3.Lerp(m_currentVel, m_moveDir * m_speed, Mathf.Clamp01(10f * dt));
+        if (!InDodge()) m_currentVel = Vector3.Lerp(m_currentVel, m_moveDir * m_speed, Mathf.Clamp01(10f * dt));
     }
 
     public static List<Character> GetAllCharacters() => s_characters;

@@ -210,5 +210,43 @@ namespace SpecialAttack.Tests
             w.Run(0.2f);
             Assert.Empty(Minimap.instance.m_pins);
         }
+    
+        [Fact]
+        public void DoomFist_hits_harder_and_cools_down_faster_with_Unarmed_skill()
+        {
+            var low = Jobs.DoomFist(1f);
+            float lowDamage = 100f - low.Creatures[0].GetHealth();
+            Assert.True(DoomFistCooldown.CollectEntry(low.Player, out var slow) && slow.Duration == 10f);
+            var high = Jobs.DoomFist(100f);
+            Assert.True(100f - high.Creatures[0].GetHealth() > lowDamage && lowDamage > 0f);
+            Assert.True(DoomFistCooldown.CollectEntry(high.Player, out var fast) && fast.Duration == 4f);
+        }
+
+        [Fact]
+        public void Quickstep_dashes_for_less_stamina_than_the_roll()
+        {
+            var dash = Jobs.Quickstep(otherPluginLoaded: false);
+            Assert.Equal(6f, dash.stamina, 2);
+            Assert.True(dash.invincible);
+            Assert.True(dash.distance > 5f);
+        }
+
+        [Fact]
+        public void Dash_chains_once_then_waits_and_stops_before_a_wall()
+        {
+            var flat = Jobs.Dash(wall: false, skill: 30f);
+            Assert.Equal(3f, flat[0], 1);
+            Assert.Equal(3f, flat[1], 1);
+            Assert.Equal(0f, flat[2], 2);
+            Assert.True(Jobs.Dash(wall: true, skill: 30f)[0] < 1f);
+            Assert.All(Jobs.Dash(wall: false, skill: 10f), d => Assert.Equal(0f, d, 2));
+        }
+
+        [Fact]
+        public void GuardCancel_turns_the_attack_into_a_guard_only_at_BlockLevel()
+        {
+            Assert.Equal((false, true), Jobs.GuardCancel(50f));
+            Assert.Equal((true, false), Jobs.GuardCancel(10f));
+        }
     }
 }
