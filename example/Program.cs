@@ -42,6 +42,9 @@ namespace SpecialAttackExample
                 case "Quickstep": Jobs.Quickstep(otherPluginLoaded: mistake); return 0;
                 case "Dash": Jobs.Dash(wall: false, skill: mistake ? 10f : 30f); Jobs.Dash(wall: true, skill: 30f); return 0;
                 case "GuardCancel": Jobs.GuardCancel(mistake ? 10f : 50f); return 0;
+                case "Crossbow": Jobs.Crossbow(1f, move: false); Jobs.Crossbow(100f, move: false); Jobs.Crossbow(10f, move: true); Jobs.Crossbow(50f, move: true); return 0;
+                case "TranquilizerBolt": Jobs.TranquilizerBolt(mistake ? 5f : 50f); return 0;
+                case "ArrowEmbed": Jobs.ArrowEmbed(mistake ? 0f : 100f); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -400,6 +403,84 @@ namespace SpecialAttackExample
         }
     }
 
+    public static partial class Jobs
+    {
+        /// <summary>A crossbow with 5 bolts reloads (walking all along with `move`): prints the reload time, whether it finished and the XP gained.</summary>
+        public static (float seconds, bool loaded, float xp) Crossbow(float skill, bool move)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("CrossbowArbalest", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Crossbows), Skills.SkillType.Crossbows, skill, creatures: 0);
+            w.GiveArrows(5, "$ammo_bolts", "$item_boltbone");
+            var loadedField = HarmonyLib.AccessTools.Field(typeof(Player), "m_weaponLoaded");
+            float start = Time.time;
+            if (move) w.Player.SetMoveDir(Vector3.forward);
+            while (loadedField.GetValue(w.Player) == null && Time.time - start < 10f) Host.Step();
+            bool loaded = loadedField.GetValue(w.Player) != null;
+            var result = (Time.time - start, loaded, w.Player.GetSkillLevel(Skills.SkillType.Crossbows) - skill);
+            Console.WriteLine($"Crossbows {skill}{(move ? ", walking during the reload" : "")}: " + (loaded ? $"loaded after {result.Item1:0.#} s" : "not loaded")
+                + $", XP gained {result.Item3:0.###}");
+            return result;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A loaded crossbow, the special key swaps in a tranquilizer bolt, the shot hits one of two monsters; then a sword-like hit on the sleeper.</summary>
+        public static (World world, bool[] asleep, bool[] afterHit) TranquilizerBolt(float skill)
+        {
+            var w = World.Load();
+            Plugin.TbSleepDelay.Value = 1f;
+            var crossbow = World.Weapon("CrossbowArbalest", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Crossbows);
+            w.Build(crossbow, Skills.SkillType.Crossbows, skill, creatures: 2, distance: 8f);
+            w.GiveArrows(5, "$ammo_bolts", "$item_boltbone");
+            w.Run(6f);
+            Console.WriteLine("loaded: " + w.Player.IsWeaponLoaded() + ", tranquilizer: " + CrossbowBoltState.IsTranq(crossbow));
+            w.PressSpecialKey();
+            w.Run(6f);
+            Console.WriteLine("after the special key and the reload: tranquilizer " + CrossbowBoltState.IsTranq(crossbow));
+            w.PrintCooldown("TranquilizerBolt", TranquilizerBoltCooldown.CollectEntry);
+            w.Player.SetLookDir((w.Creatures[0].GetCenterPoint() - w.Player.transform.position - Vector3.up * 1.5f).normalized);
+            w.PressButton("Attack");
+            w.Run(0.5f);
+            w.PrintHealth("after the shot");
+            Console.WriteLine("asleep right after the hit: " + string.Join(", ", w.Creatures.Select(c => TranquilizerSleepController.IsCharacterAsleep(c))));
+            w.Run(Plugin.TbSleepDelay.Value + 0.5f);
+            var asleep = w.Creatures.Select(c => TranquilizerSleepController.IsCharacterAsleep(c)).ToArray();
+            Console.WriteLine($"asleep {Plugin.TbSleepDelay.Value} s later: " + string.Join(", ", asleep));
+            var hit = new HitData(5f) { m_point = w.Creatures[0].GetCenterPoint() };
+            hit.SetAttacker(w.Player);
+            w.Creatures[0].Damage(hit);
+            w.Run(0.5f);
+            var afterHit = w.Creatures.Select(c => TranquilizerSleepController.IsCharacterAsleep(c)).ToArray();
+            Console.WriteLine("after another attack on the sleeper: " + string.Join(", ", afterHit));
+            return (w, asleep, afterHit);
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>Three arrows into a monster that then dies, with the recover chance (both levels) set to the given percent.</summary>
+        public static World ArrowEmbed(float recoverPercent)
+        {
+            var w = World.Load();
+            Plugin.ArRecoverChancePercentLv0.Value = recoverPercent;
+            Plugin.ArRecoverChancePercentLv100.Value = recoverPercent;
+            w.Build(World.Weapon("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, damage: 5f), Skills.SkillType.Bows, 30f, creatures: 1, distance: 6f);
+            var arrows = w.GiveArrows(10);
+            var monster = w.Creatures[0];
+            for (int i = 0; i < 3; i++) { w.PressButton("Attack"); w.Run(1f); }
+            Console.WriteLine("arrows left after 3 shots: " + arrows.m_stack + ", health " + monster.GetHealth().ToString("0.#"));
+            var kill = new HitData(1000f) { m_point = monster.GetCenterPoint() };
+            kill.SetAttacker(w.Player);
+            monster.Damage(kill);
+            w.Run(0.5f);
+            foreach (var drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy && d.transform.parent == null).ToList())
+                w.PickUp(drop);
+            Console.WriteLine($"the monster died; recover chance {recoverPercent}%: arrows now " + w.Player.GetInventory().CountItems("$item_arrowwood"));
+            return w;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
@@ -465,6 +546,16 @@ namespace SpecialAttackExample
                 item.m_shared.m_secondaryAttack.m_attackProjectile = thrown;
                 item.m_shared.m_secondaryAttack.m_consumeItem = true;
             }
+            if (skill == Skills.SkillType.Crossbows)
+            {
+                item.m_shared.m_ammoType = "$ammo_bolts";
+                item.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+                item.m_shared.m_attack.m_attackAnimation = "crossbow_fire";
+                item.m_shared.m_attack.m_requiresReload = true;
+                item.m_shared.m_attack.m_reloadTime = 3.2f;
+                item.m_shared.m_attack.m_projectileVel = 60f;
+                item.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.None;
+            }
             if (type == ItemDrop.ItemData.ItemType.Bow)
             {
                 item.m_shared.m_ammoType = "$ammo_arrows";
@@ -491,7 +582,12 @@ namespace SpecialAttackExample
             creaturePrefab.layer = LayerMask.NameToLayer("character");
             creaturePrefab.AddComponent<ZSyncAnimation>();
             creaturePrefab.AddComponent<CapsuleCollider>().center = Vector3.up;
-            creaturePrefab.AddComponent<Humanoid>().m_name = "$enemy_" + creature.ToLowerInvariant();
+            var body = creaturePrefab.AddComponent<Humanoid>();
+            body.m_name = "$enemy_" + creature.ToLowerInvariant();
+            // Its corpse: the ragdoll that the death effect spawns.
+            var ragdoll = Prefab(creature + "_ragdoll");
+            ragdoll.AddComponent<Ragdoll>();
+            body.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
             creaturePrefab.AddComponent<MonsterAI>();
             netScene.m_prefabs.Add(creaturePrefab);
             scene.AddComponent<ZNet>();
@@ -529,19 +625,26 @@ namespace SpecialAttackExample
 
         public void Run(float seconds) => Host.Run(seconds);
 
-        /// <summary>A stack of wood arrows in the player's inventory; each arrow fires a flying projectile.</summary>
-        public void GiveArrows(int count)
+        /// <summary>A stack of wood arrows (or bolts) in the player's inventory; each one fires a flying projectile.</summary>
+        public ItemDrop.ItemData GiveArrows(int count, string ammoType = "$ammo_arrows", string name = "$item_arrowwood")
         {
-            var projectile = Prefab("bow_projectile");
+            var projectile = Prefab(name.Replace("$item_", "projectile_"));
             projectile.AddComponent<Projectile>();
             var arrows = new ItemDrop.ItemData { m_stack = count };
-            arrows.m_shared.m_name = "$item_arrowwood";
+            arrows.m_shared.m_name = name;
             arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
-            arrows.m_shared.m_ammoType = "$ammo_arrows";
+            arrows.m_shared.m_ammoType = ammoType;
             arrows.m_shared.m_maxStackSize = 100;
             arrows.m_shared.m_damages.m_pierce = 22f;
             arrows.m_shared.m_attack.m_attackProjectile = projectile;
+            // The item that lies in the world when an arrow is dropped.
+            var drop = Prefab(name.Replace("$item_", "drop_"));
+            drop.AddComponent<ZNetView>();
+            drop.AddComponent<ItemDrop>().m_itemData = arrows.Clone();
+            arrows.m_dropPrefab = drop;
+            ZNetScene.instance.m_prefabs.Add(drop);
             Player.GetInventory().AddItem(arrows);
+            return arrows;
         }
 
         /// <summary>Presses one of the game's named buttons (ZInput) for one frame.</summary>

@@ -298,6 +298,8 @@ public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    /// <summary>Each copy of an item object carries its own item data, as Unity's copies do.</summary>
+    void Awake() => m_itemData = m_itemData.Clone();
     public class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23 }
@@ -667,6 +669,7 @@ public class Player : Humanoid
             SetControls(m_moveDir, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"),
                 ZInput.GetButton("SecondaryAttack"), ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"),
                 false, ZInput.GetButton("Run"), false, ZInput.GetButtonDown("Dodge"));
+        if (m_moveDir.sqrMagnitude > 0f) CheckRun(m_moveDir, dt);
         UpdateDodge(dt);
         UpdateActionQueue(dt);
         UpdateWeaponLoading(GetCurrentWeapon(), dt);
@@ -690,8 +693,16 @@ public class Player : Humanoid
     public override void ClearActionQueue() => m_actionQueue.Clear();
     protected void CancelReloadAction() => m_actionQueue.RemoveAll(a => a.m_type == MinorActionData.ActionType.Reload);
     protected float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
-    protected bool CheckRun(Vector3 moveDir, float dt) => HaveStamina(dt);
-    protected void OnJump() => UseStamina(10f);
+    /// <summary>Moving (running) breaks off minor actions such as a reload.</summary>
+    protected bool CheckRun(Vector3 moveDir, float dt) { ClearActionQueue(); return HaveStamina(dt); }
+    protected void OnJump() { ClearActionQueue(); UseStamina(10f); }
+    public void ResetLoadedWeapon() => m_weaponLoaded = null;
+    protected void QueueReloadAction()
+    {
+        var weapon = GetCurrentWeapon();
+        if (weapon == null || m_actionQueue.Any(a => a.m_type == MinorActionData.ActionType.Reload)) return;
+        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon, m_duration = weapon.GetWeaponLoadingTime() });
+    }
     protected void OnSneaking(float dt) => UseStamina(dt);
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
@@ -715,6 +726,7 @@ public class Player : Humanoid
         if (m_queuedDodgeTimer > 0f && !InAttack() && HaveStamina(GetDodgeStaminaUse()))
         {
             UseStamina(GetDodgeStaminaUse());
+            ClearActionQueue();
             m_queuedDodgeTimer = 0f; m_inDodge = true; m_dodgeInvincible = true; m_dodgeTimer = 0.7f;
             m_currentVel = m_queuedDodgeDir.normalized * 6f;
             m_zanim?.SetTrigger("dodge");
@@ -734,8 +746,7 @@ public class Player : Humanoid
     protected void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
     {
         if (weapon == null || !weapon.m_shared.m_attack.m_requiresReload || IsWeaponLoaded() || InAttack()) return;
-        if (m_actionQueue.Any(a => a.m_type == MinorActionData.ActionType.Reload)) return;
-        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon, m_duration = weapon.GetWeaponLoadingTime() });
+        if (Attack.HaveAmmo(this, weapon)) QueueReloadAction();
     }
     public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -800,6 +811,7 @@ public class Attack
             m_currentAttackCainLevel = previousAttack.m_nextAttackChainLevel;
         m_nextAttackChainLevel = m_attackChainLevels > 1 ? (m_currentAttackCainLevel + 1) % m_attackChainLevels : 0;
         if (!character.HaveStamina(m_attackStamina) || !character.HaveEitr(GetAttackEitr())) return false;
+        if (m_requiresReload && !(character is Player loader && loader.IsWeaponLoaded())) return false;
         if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType))
         {
             m_ammoItem = character.GetAmmoItem();
@@ -814,6 +826,7 @@ public class Attack
         return true;
     }
     public float GetAttackEitr() => m_attackEitr;
+    public static bool HaveAmmo(Humanoid character, ItemDrop.ItemData weapon) => string.IsNullOrEmpty(weapon.m_shared.m_ammoType) || character.GetAmmoItem() != null;
     public void Update(float dt)
     {
         m_time += dt;
@@ -878,6 +891,7 @@ public class Attack
             proj.Setup(m_character, aim.normalized * m_projectileVel, -1f, hit, m_weapon, m_ammoItem);
             m_weapon.m_lastProjectile = go;
         }
+        if (m_requiresReload) (m_character as Player)?.ResetLoadedWeapon();
     }
 }
 

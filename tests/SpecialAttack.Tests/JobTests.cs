@@ -248,5 +248,41 @@ namespace SpecialAttack.Tests
             Assert.Equal((false, true), Jobs.GuardCancel(50f));
             Assert.Equal((true, false), Jobs.GuardCancel(10f));
         }
+    
+        [Fact]
+        public void TranquilizerBolt_puts_the_hit_monster_to_sleep_until_another_attack_wakes_it()
+        {
+            var run = Jobs.TranquilizerBolt(50f);
+            Assert.Equal(new[] { true, false }, run.asleep);
+            Assert.Equal(new[] { false, false }, run.afterHit);
+            Assert.True(TranquilizerBoltCooldown.CollectEntry(run.world.Player, out var e) && e.Duration == 60f);
+        }
+
+        [Fact]
+        public void TranquilizerBolt_under_MinSkillLevel_keeps_the_plain_bolt()
+        {
+            var run = Jobs.TranquilizerBolt(5f);
+            Assert.Equal(new[] { false, false }, run.asleep);
+            Assert.False(TranquilizerBoltCooldown.CollectEntry(run.world.Player, out _));
+        }
+
+        [Fact]
+        public void Crossbow_reload_time_by_skill_and_the_reload_kept_while_walking_from_MoveReloadLevel()
+        {
+            var slow = Jobs.Crossbow(1f, move: false);
+            Assert.Equal(8f, slow.seconds, 0);
+            Assert.Equal(0.02f, slow.xp, 3);
+            Assert.Equal(2f, Jobs.Crossbow(100f, move: false).seconds, 0);
+            Assert.False(Jobs.Crossbow(10f, move: true).loaded);
+            Assert.True(Jobs.Crossbow(50f, move: true).loaded);
+        }
+
+        [Fact]
+        public void ArrowEmbed_gives_back_the_stuck_arrows_when_the_monster_dies()
+        {
+            var w = Jobs.ArrowEmbed(100f);
+            Assert.Equal(10, w.Player.GetInventory().CountItems("$item_arrowwood"));
+            Assert.Equal(7, Jobs.ArrowEmbed(0f).Player.GetInventory().CountItems("$item_arrowwood"));
+        }
     }
 }
