@@ -45,6 +45,10 @@ namespace SpecialAttackExample
                 case "Crossbow": Jobs.Crossbow(1f, move: false); Jobs.Crossbow(100f, move: false); Jobs.Crossbow(10f, move: true); Jobs.Crossbow(50f, move: true); return 0;
                 case "TranquilizerBolt": Jobs.TranquilizerBolt(mistake ? 5f : 50f); return 0;
                 case "ArrowEmbed": Jobs.ArrowEmbed(mistake ? 0f : 100f); return 0;
+                case "Dispatcher": Jobs.Dispatcher(KeyCode.Mouse4, excluded: false); Jobs.Dispatcher(KeyCode.None, excluded: false); Jobs.Dispatcher(KeyCode.Mouse4, excluded: true); return 0;
+                case "CooldownHud": Jobs.CooldownHud(); return 0;
+                case "SkillLimit": Jobs.SkillLimit(mistake ? 5 : 2); return 0;
+                case "MotionInspector": Jobs.MotionInspector(enable: !mistake); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -481,6 +485,109 @@ namespace SpecialAttackExample
         }
     }
 
+    public static partial class Jobs
+    {
+        /// <summary>Smoke Vanish started by the special key, or with the key set to None by the secondary attack; or a grappling hook (excluded).</summary>
+        public static bool Dispatcher(KeyCode key, bool excluded)
+        {
+            var w = World.Load();
+            Plugin.SpecialKey.Value = key;
+            var weapon = excluded
+                ? World.Weapon("GrapplingHook", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows)
+                : World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives);
+            w.Build(weapon, excluded ? Skills.SkillType.Bows : Skills.SkillType.Knives, 30f, creatures: 1, distance: 5f);
+            w.Run(0.5f);
+            if (key == KeyCode.None) w.PressButton("SecondaryAttack"); else w.PressSpecialKey();
+            bool started = SmokeVanishCooldown.CollectEntry(w.Player, out _) || w.Player.InAttack();
+            Console.WriteLine($"special key {key}, {(excluded ? "grappling hook" : "knife")}: special attack started {started}");
+            Plugin.SpecialKey.Value = KeyCode.Mouse4;
+            return started;
+        }
+
+        /// <summary>Two skills used (Smoke Vanish with a knife, then Concussion Blow with a club): the HUD's entries now and after the cooldowns.</summary>
+        public static List<string> CooldownHud()
+        {
+            var w = World.Load();
+            var knife = World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives);
+            var club = World.Weapon("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs);
+            w.Build(knife, Skills.SkillType.Knives, 30f, creatures: 2, distance: 1.5f);
+            w.Player.GetSkills().SetSkillLevel(Skills.SkillType.Clubs, 30f);
+            w.Player.GetInventory().AddItem(club);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            w.Run(0.5f);
+            w.Player.EquipItem(club);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            w.Run(1f);
+            var entries = w.HudTexts("SA_CooldownHud");
+            Console.WriteLine("cooldown HUD: " + string.Join(" | ", entries));
+            w.Run(Plugin.SvCooldown.Value);
+            Console.WriteLine("after the cooldowns: " + (w.HudTexts("SA_CooldownHud").Count == 0 ? "none" : string.Join(" | ", w.HudTexts("SA_CooldownHud"))));
+            return entries;
+        }
+
+        /// <summary>MaxActive set, three skills tried in turn (Smoke Vanish, Concussion Blow, Quad Slash): the third is refused with the message.</summary>
+        public static World SkillLimit(int maxActive)
+        {
+            var w = World.Load();
+            Plugin.SlMaxActive.Value = maxActive;
+            var weapons = new[]
+            {
+                (World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives), Skills.SkillType.Knives),
+                (World.Weapon("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs), Skills.SkillType.Clubs),
+                (World.Weapon("THSwordKrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords), Skills.SkillType.Swords),
+            };
+            w.Build(weapons[0].Item1, Skills.SkillType.Knives, 30f, creatures: 2, distance: 1.5f);
+            foreach (var (item, skill) in weapons)
+            {
+                w.Player.GetSkills().SetSkillLevel(skill, 30f);
+                w.Player.GetInventory().AddItem(item);
+                w.Player.EquipItem(item);
+                w.Run(0.5f);
+                w.PressSpecialKey();
+                w.Run(0.2f);
+                w.Texts = w.HudTexts("");
+                Console.WriteLine($"{item.m_dropPrefab.name}, the special key: texts shown " + string.Join(" | ", w.Texts));
+                w.Run(4f);
+            }
+            Console.WriteLine("Quad Slash cooldown: " + (QuadSlashCooldown.CollectEntry(w.Player, out _) ? "running" : "none (refused)"));
+            Plugin.SlMaxActive.Value = 5;
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>[MotionInspector] Enable set, two attacks, the toggle key (F8) and the dump key (F9): prints the overlay and the file.</summary>
+        public static string[] MotionInspector(bool enable)
+        {
+            var w = World.Load();
+            Plugin.MiEnable.Value = enable;
+            string file = Path.Combine(Paths.ConfigPath, "SpecialAttack_motions.txt");
+            if (File.Exists(file)) File.Delete(file);
+            w.Build(World.Weapon("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords), Skills.SkillType.Swords, 20f, creatures: 0);
+            w.Run(0.2f);
+            w.PressButton("Attack");
+            w.Run(1f);
+            w.PressButton("SecondaryAttack");
+            w.Run(0.2f);
+            foreach (var key in new[] { Plugin.MiToggleKey.Value, Plugin.MiDumpKey.Value })
+            {
+                Input.SetKey(key, true);
+                Host.Step();
+                Input.SetKey(key, false);
+                Host.Step();
+            }
+            Console.WriteLine("overlay: " + string.Join(" | ", w.HudTexts("")).Replace("\n", " / "));
+            var lines = File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+            Console.WriteLine(File.Exists(file) ? "SpecialAttack_motions.txt:" : "no SpecialAttack_motions.txt");
+            foreach (var line in lines) Console.WriteLine("  " + line);
+            Plugin.MiEnable.Value = false;
+            return lines;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
@@ -490,6 +597,7 @@ namespace SpecialAttackExample
         public string ConfigFile;
         public Player Player;
         public int Hits;
+        public List<string> Texts = new List<string>();
         public readonly List<Humanoid> Creatures = new List<Humanoid>();
 
         /// <summary>Holds the game's prefabs: inactive here, while their copies are live objects.</summary>
@@ -594,8 +702,17 @@ namespace SpecialAttackExample
             if (ObjectDB.instance == null) scene.AddComponent<ObjectDB>();
             scene.AddComponent<Minimap>();
             scene.AddComponent<MessageHud>();
-            scene.AddComponent<Hud>().m_rootObject = new GameObject("HudRoot");
-            scene.AddComponent<GameCamera>();
+            var hud = scene.AddComponent<Hud>();
+            hud.m_rootObject = new GameObject("HudRoot");
+            // The HUD's own hover text carries the game's font, which the mod's HUD parts copy.
+            hud.m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
+            hud.m_hoverName.transform.SetParent(hud.m_rootObject.transform, false);
+            hud.m_hoverName.font = new TMPro.TMP_FontAsset { name = "AveriaSerifLibre" };
+            var camera = new GameObject("Main Camera");
+            camera.transform.SetParent(scene.transform, false);
+            camera.transform.position = new Vector3(0f, 3f, -6f);
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
             scene.SetActive(true);
             if (weapon.m_dropPrefab != null && !ObjectDB.instance.m_items.Contains(weapon.m_dropPrefab)) ObjectDB.instance.m_items.Add(weapon.m_dropPrefab);
 
@@ -712,6 +829,14 @@ namespace SpecialAttackExample
             go.transform.position = center;
             go.AddComponent<BoxCollider>().size = size;
         }
+
+        /// <summary>The texts shown now (HUD and above characters) under parts whose names start with the prefix.</summary>
+        public List<string> HudTexts(string prefix) => UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>()
+            .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrEmpty(t.text)
+                        && Ancestors(t.transform).Any(a => a.gameObject.name.StartsWith(prefix)))
+            .Select(t => t.text).ToList();
+
+        static IEnumerable<Transform> Ancestors(Transform t) { for (; t != null; t = t.parent) yield return t; }
 
         public void PrintTargets(string when) => Console.WriteLine(when + ": " + string.Join(", ",
             Creatures.Select((c, i) => $"creature {i + 1} target={(c.GetComponent<MonsterAI>().GetTargetCreature() is Character t ? t.m_name : "none")}")));

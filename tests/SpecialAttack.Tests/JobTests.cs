@@ -284,5 +284,35 @@ namespace SpecialAttack.Tests
             Assert.Equal(10, w.Player.GetInventory().CountItems("$item_arrowwood"));
             Assert.Equal(7, Jobs.ArrowEmbed(0f).Player.GetInventory().CountItems("$item_arrowwood"));
         }
+    
+        [Fact]
+        public void Dispatcher_starts_the_special_by_the_key_or_by_the_secondary_with_None_but_not_for_an_excluded_weapon()
+        {
+            Assert.True(Jobs.Dispatcher(KeyCode.Mouse4, excluded: false));
+            Assert.True(Jobs.Dispatcher(KeyCode.None, excluded: false));
+            Assert.False(Jobs.Dispatcher(KeyCode.Mouse4, excluded: true));
+        }
+
+        [Fact]
+        public void CooldownHud_shows_one_entry_per_running_cooldown()
+        {
+            Assert.Equal(new[] { "16", "2m" }, Jobs.CooldownHud());
+        }
+
+        [Fact]
+        public void SkillLimit_refuses_the_skill_past_MaxActive_with_the_message()
+        {
+            var w = Jobs.SkillLimit(2);
+            Assert.Contains("기술 한도 초과 (2/2)", w.Texts);
+            Assert.Contains("2/2", w.Texts);
+            Assert.False(QuadSlashCooldown.CollectEntry(w.Player, out _));
+        }
+
+        [Fact]
+        public void MotionInspector_dumps_the_attack_animations_only_when_enabled()
+        {
+            Assert.Contains("$item_swordiron\tSwords\t1차\tswing", Jobs.MotionInspector(enable: true));
+            Assert.Empty(Jobs.MotionInspector(enable: false));
+        }
     }
 }
