@@ -49,6 +49,8 @@ namespace SpecialAttackExample
                 case "CooldownHud": Jobs.CooldownHud(); return 0;
                 case "SkillLimit": Jobs.SkillLimit(mistake ? 5 : 2); return 0;
                 case "MotionInspector": Jobs.MotionInspector(enable: !mistake); return 0;
+                case "TwinCast": Jobs.TwinCast(mistake ? 0f : 100f); return 0;
+                case "Repulse": Jobs.Repulse(mistake ? "StaffIceShards" : "StaffFireball"); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -588,6 +590,52 @@ namespace SpecialAttackExample
         }
     }
 
+    public static partial class Jobs
+    {
+        /// <summary>50 primary casts with a fire staff at ElementalMagic 60, the TwinCast chances set in the .cfg: counts the projectiles.</summary>
+        public static int TwinCast(float chance)
+        {
+            var w = World.Load();
+            Plugin.TcChanceAtMin.Value = chance;
+            Plugin.TcChanceAt100.Value = chance;
+            w.Build(World.Weapon("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, 60f, creatures: 0);
+            var seen = new HashSet<Projectile>();
+            for (int cast = 0; cast < 50; cast++)
+            {
+                ZInput.SetButton("Attack", true);
+                Host.Step();
+                ZInput.SetButton("Attack", false);
+                for (int i = 0; i < 45; i++)
+                {
+                    Host.Step();
+                    foreach (var p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (p.gameObject.activeInHierarchy) seen.Add(p);
+                }
+            }
+            Console.WriteLine($"TwinCast chance {chance}%: 50 casts, {seen.Count} projectiles");
+            Plugin.TcChanceAtMin.Value = 5f;
+            Plugin.TcChanceAt100.Value = 80f;
+            return seen.Count;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>A staff from [MagicBolt] Weapons, the special key, two monsters 2 m away: prints their distance and health.</summary>
+        public static World Repulse(string staff)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon(staff, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, 50f, creatures: 2, distance: 2f);
+            w.Run(0.5f);
+            w.PrintDistances("before");
+            w.PressSpecialKey();
+            w.Run(3f);
+            w.PrintDistances("after the key");
+            w.PrintHealth("after the key");
+            w.PrintCooldown("Repulse", RepulseCooldown.CollectEntry);
+            return w;
+        }
+    }
+
     /// <summary>The loader and the game: the plug-in's GameObject, the scene singletons, a player and creatures.</summary>
     public sealed class World
     {
@@ -653,6 +701,18 @@ namespace SpecialAttackExample
                 item.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.Projectile;
                 item.m_shared.m_secondaryAttack.m_attackProjectile = thrown;
                 item.m_shared.m_secondaryAttack.m_consumeItem = true;
+            }
+            if (skill == Skills.SkillType.ElementalMagic || skill == Skills.SkillType.BloodMagic)
+            {
+                // A staff's primary casts a bolt for a little eitr.
+                var bolt = Prefab("projectile_" + prefabName.ToLowerInvariant());
+                bolt.AddComponent<Projectile>();
+                item.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+                item.m_shared.m_attack.m_attackAnimation = "staff_fireball";
+                item.m_shared.m_attack.m_attackProjectile = bolt;
+                item.m_shared.m_attack.m_attackEitr = 1f;
+                item.m_shared.m_attack.m_attackStamina = 0f;
+                item.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.None;
             }
             if (skill == Skills.SkillType.Crossbows)
             {
@@ -840,6 +900,9 @@ namespace SpecialAttackExample
 
         public void PrintTargets(string when) => Console.WriteLine(when + ": " + string.Join(", ",
             Creatures.Select((c, i) => $"creature {i + 1} target={(c.GetComponent<MonsterAI>().GetTargetCreature() is Character t ? t.m_name : "none")}")));
+
+        public void PrintDistances(string when) => Console.WriteLine(when + ": " + string.Join(", ",
+            Creatures.Select((c, i) => $"creature {i + 1} {Vector3.Distance(c.transform.position, Player.transform.position):0.##} m away")));
 
         public void PrintHealth(string when) => Console.WriteLine(when + ": " + string.Join(", ",
             Creatures.Select((c, i) => $"creature {i + 1} health={c.GetHealth():0.#}")));

@@ -385,6 +385,7 @@ public class Character : MonoBehaviour, IDestructible
     public float m_speed = 2f;
     public float m_runSpeed = 7f;
     public float m_staggerDamageFactor = 0.3f;
+    public float m_mass = 50f;
     public float m_enemyAdrenalineMultiplier = 1f;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_critHitEffects = new EffectList();
@@ -425,8 +426,9 @@ public class Character : MonoBehaviour, IDestructible
         float dt = Time.deltaTime;
         m_seman.Update(dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
-        if (CanMove()) transform.position += m_currentVel * dt;
-        if (!InDodge()) m_currentVel = Vector3.Lerp(m_currentVel, m_moveDir * m_speed, Mathf.Clamp01(10f * dt));
+        // A push moves the body even while it cannot walk; walking follows the move direction.
+        transform.position += m_currentVel * dt;
+        if (!InDodge()) m_currentVel = Vector3.Lerp(m_currentVel, CanMove() ? m_moveDir * m_speed : Vector3.zero, Mathf.Clamp01(10f * dt));
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
@@ -493,7 +495,7 @@ public class Character : MonoBehaviour, IDestructible
         float damage = hit.GetTotalDamage();
         m_hp -= damage;
         m_hitEffects.Create(hit.m_point, Quaternion.identity);
-        if (hit.m_pushForce > 0f && !m_boss) m_currentVel += hit.m_dir.normalized * (hit.m_pushForce / 10f);
+        if (hit.m_pushForce > 0f && !m_boss) m_currentVel += new Vector3(hit.m_dir.x, 0f, hit.m_dir.z).normalized * (hit.m_pushForce / m_mass);
         m_staggerDamage += damage * hit.m_staggerMultiplier;
         if (m_staggerDamage >= GetMaxHealth() * m_staggerDamageFactor) { m_staggerDamage = 0f; Stagger(hit.m_dir); }
         if (m_baseAI != null) m_baseAI.OnDamaged(damage, attacker);
@@ -612,9 +614,10 @@ public class Humanoid : Character
         var template = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (template == null || template.m_attackType == Attack.AttackType.None) return false;
         var attack = template.Clone();
-        if (!attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, weapon, m_previousAttack, GetTimeSinceLastAttack(), 1f)) return false;
-        ClearActionQueue();
+        // The attack is current while it starts, so the motion it plays belongs to it.
         m_currentAttack = attack;
+        if (!attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, weapon, m_previousAttack, GetTimeSinceLastAttack(), 1f)) { m_currentAttack = null; return false; }
+        ClearActionQueue();
         m_currentAttackIsSecondary = secondaryAttack;
         m_lastCombatTimer = 0f;
         return true;
@@ -991,7 +994,17 @@ public class CharacterAnimEvent : MonoBehaviour
     protected bool m_chain;
     void Awake() => m_animator = GetComponent<Animator>();
     void Start() => m_character = GetComponentInParent<Character>();
-    void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
+    float m_hitAt = -1f;
+    void FixedUpdate()
+    {
+        CustomFixedUpdate(Time.deltaTime);
+        if (m_hitAt >= 0f && Time.time >= m_hitAt) { m_hitAt = -1f; Hit(); }
+    }
+    /// <summary>A motion played outside an attack (a staff's cast pose) reaches its hit event after 0.3 s; attacks time their own.</summary>
+    internal void OnTriggerPlayed()
+    {
+        if (!(m_character is Humanoid h && h.InAttack())) m_hitAt = Time.time + 0.3f;
+    }
     void CustomFixedUpdate(float dt) { if (m_animator != null) m_animator.speed = 1f; }
     void Speed(float speedScale) { if (m_animator != null) m_animator.speed = speedScale; }
     internal void OnAttackTrigger() => (m_character as Humanoid)?.OnAttackTrigger();
@@ -1005,7 +1018,12 @@ public class ZSyncAnimation : MonoBehaviour
     public readonly List<string> m_triggers = new List<string>();
     void Awake() => m_animator = GetComponentInChildren<Animator>();
     public static int GetHash(string name) => Animator.StringToHash(name);
-    public void SetTrigger(string name) { m_triggers.Add(name); m_animator?.SetTrigger(name); }
+    public void SetTrigger(string name)
+    {
+        m_triggers.Add(name);
+        m_animator?.SetTrigger(name);
+        GetComponentInChildren<CharacterAnimEvent>()?.OnTriggerPlayed();
+    }
     public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
     public void SetBool(string name, bool value) => m_animator?.SetBool(name, value);
     public void SetFloat(string name, float value) => m_animator?.SetFloat(name, value);
