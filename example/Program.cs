@@ -50,7 +50,13 @@ namespace SpecialAttackExample
                 case "SkillLimit": Jobs.SkillLimit(mistake ? 5 : 2); return 0;
                 case "MotionInspector": Jobs.MotionInspector(enable: !mistake); return 0;
                 case "TwinCast": Jobs.TwinCast(mistake ? 0f : 100f); return 0;
-                case "Repulse": Jobs.Repulse(mistake ? "StaffIceShards" : "StaffFireball"); return 0;
+                case "Repulse": Jobs.Repulse(mistake ? 10f : 50f); return 0;
+                case "Railgun": Jobs.Railgun(10f); Jobs.Railgun(60f); return 0;
+                case "StormField": Jobs.StormField(mistake ? 10f : 50f); return 0;
+                case "GlacialBreath": Jobs.GlacialBreath(mistake ? 10f : 50f); return 0;
+                case "NatureMend": Jobs.NatureMend(mistake ? 10f : 50f); return 0;
+                case "SummonBurst": Jobs.SummonBurst(mistake ? 10f : 50f); return 0;
+                case "PurifyingWard": Jobs.PurifyingWard(mistake ? 30f : 60f); return 0;
                 case "SpinningSweep": Jobs.SpinningSweep(mistake ? 20f : 40f); return 0;
                 case "ConcussionBlow": Jobs.ConcussionBlow(mistake ? "Troll" : "Greyling"); return 0;
                 case "Aftershock": Jobs.Aftershock(mistake ? 20f : 50f); return 0;
@@ -621,10 +627,10 @@ namespace SpecialAttackExample
     public static partial class Jobs
     {
         /// <summary>A staff from [MagicBolt] Weapons, the special key, two monsters 2 m away: prints their distance and health.</summary>
-        public static World Repulse(string staff)
+        public static World Repulse(float skill)
         {
             var w = World.Load();
-            w.Build(World.Weapon(staff, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, 50f, creatures: 2, distance: 2f);
+            w.Build(World.Weapon("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, skill, creatures: 2, distance: 2f);
             w.Run(0.5f);
             w.PrintDistances("before");
             w.PressSpecialKey();
@@ -632,6 +638,163 @@ namespace SpecialAttackExample
             w.PrintDistances("after the key");
             w.PrintHealth("after the key");
             w.PrintCooldown("Repulse", RepulseCooldown.CollectEntry);
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>The lightning staff (loads like a crossbow): one shot, then holstered and drawn again.</summary>
+        public static (int projectiles, bool keptLoaded) Railgun(float skill)
+        {
+            var w = World.Load();
+            var staff = World.LightningStaff();
+            w.Build(staff, Skills.SkillType.ElementalMagic, skill, creatures: 0);
+            w.Run(2f);
+            var seen = new HashSet<Projectile>();
+            w.PressButton("Attack");
+            for (int i = 0; i < 30; i++) { Host.Step(); foreach (var p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (p.gameObject.activeInHierarchy) seen.Add(p); }
+            w.Run(2f);
+            w.Player.UnequipItem(staff);
+            w.Run(0.5f);
+            w.Player.EquipItem(staff);
+            w.Run(0.1f);
+            var result = (seen.Count, w.Player.IsWeaponLoaded());
+            Console.WriteLine($"ElementalMagic {skill}: one shot fires {result.Item1} projectile(s); loaded again after holstering: {result.Item2}");
+            return result;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>The loaded lightning staff, the special key (the reload chambers the special shot), then the shot at two monsters.</summary>
+        public static World StormField(float skill)
+        {
+            var w = World.Load();
+            var staff = World.LightningStaff();
+            w.Build(staff, Skills.SkillType.ElementalMagic, skill, creatures: 2, distance: 8f);
+            w.Run(2f);
+            w.PressSpecialKey();
+            w.Run(2f);
+            Console.WriteLine("special shot chambered: " + StormFieldChamberState.IsSpecial(staff));
+            w.Player.SetLookDir((w.Creatures[0].GetCenterPoint() - w.Player.transform.position - Vector3.up * 1.5f).normalized);
+            w.PrintHealth("before the shot");
+            w.PressButton("Attack");
+            w.Run(0.5f);
+            w.PrintHealth("0.5 s after the shot");
+            w.Run(3f);
+            w.PrintHealth("3.5 s after the shot");
+            w.PrintCooldown("StormField", (Character c, out CooldownEntry e) => StormFieldWeaponCooldown.CollectEntry(staff, out e));
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>The frost staff, the special key held: the breath spends the eitr and hits the monsters in front many times.</summary>
+        public static World GlacialBreath(float skill)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, skill, creatures: 2, distance: 3f);
+            w.Run(0.5f);
+            w.PrintHealth("before");
+            Console.WriteLine("eitr before: " + w.Player.GetEitr().ToString("0"));
+            Input.SetKey(Plugin.SpecialKey.Value, true);
+            w.Hits = 0;
+            float last = w.Creatures[0].GetHealth();
+            for (float t = 0f; t < Plugin.GbDuration.Value + 1f; t += 0.02f)
+            {
+                Host.Step();
+                if (w.Creatures[0].GetHealth() < last) w.Hits++;
+                last = w.Creatures[0].GetHealth();
+            }
+            Input.SetKey(Plugin.SpecialKey.Value, false);
+            w.Run(1f);
+            w.PrintHealth("after the breath");
+            Console.WriteLine("hits on creature 1: " + w.Hits + ", eitr after: " + w.Player.GetEitr().ToString("0"));
+            w.PrintCooldown("GlacialBreath", GlacialBreathCooldown.CollectEntry);
+            return w;
+        }
+
+        /// <summary>The wild staff, the special key: the player and an ally at half health heal over the duration.</summary>
+        public static World NatureMend(float skill)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("StaffGreenRoots", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, skill, creatures: 1, distance: 2f);
+            var ally = w.Creatures[0];
+            ally.m_tamed = true;
+            ally.m_faction = Character.Faction.Players;
+            w.Player.SetHealth(w.Player.GetMaxHealth() / 2f);
+            ally.SetHealth(ally.GetMaxHealth() / 2f);
+            w.Run(0.5f);
+            Console.WriteLine($"before: player {w.Player.GetHealth():0.#}, ally {ally.GetHealth():0.#}");
+            w.PressSpecialKey();
+            w.Run(12f);
+            Console.WriteLine($"after: player {w.Player.GetHealth():0.#}, ally {ally.GetHealth():0.#}, eitr {w.Player.GetEitr():0}");
+            w.PrintCooldown("NatureMend", NatureMendCooldown.CollectEntry);
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>Three skeletons summoned by the staff's primary, monsters beside two of them, then the special key.</summary>
+        public static World SummonBurst(float skill)
+        {
+            var w = World.Load();
+            var staff = World.Weapon("StaffSkeleton", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic);
+            var skeleton = World.Prefab("Skeleton_Friendly");
+            skeleton.layer = LayerMask.NameToLayer("character");
+            skeleton.AddComponent<ZSyncAnimation>();
+            skeleton.AddComponent<CapsuleCollider>().center = Vector3.up;
+            skeleton.AddComponent<Humanoid>().m_name = "$enemy_skelpet";
+            skeleton.AddComponent<MonsterAI>();
+            skeleton.AddComponent<Tameable>();
+            var summoner = World.Prefab("staff_skeleton_action");
+            summoner.AddComponent<SpawnAbility>().m_spawnPrefab = new[] { skeleton };
+            staff.m_shared.m_attack.m_attackProjectile = summoner;
+            w.Build(staff, Skills.SkillType.BloodMagic, skill, creatures: 2, distance: 20f);
+            for (int i = 0; i < 3; i++) { w.PressButton("Attack"); w.Run(1f); }
+            var summons = UnityEngine.Object.FindObjectsOfType<Humanoid>().Where(h => h.m_name == "$enemy_skelpet" && h.gameObject.activeInHierarchy).ToList();
+            // The summons stand apart, and each monster walks up beside one of the first two.
+            for (int i = 0; i < summons.Count; i++) summons[i].transform.position = new Vector3(-8f + 8f * i, 0f, 10f);
+            for (int i = 0; i < w.Creatures.Count; i++) w.Creatures[i].transform.position = summons[i].transform.position + Vector3.right * 1.5f;
+            w.Run(0.2f);
+            Console.WriteLine("summons: " + summons.Count);
+            w.PrintHealth("before");
+            w.PressSpecialKey();
+            w.Run(2f);
+            Console.WriteLine("summons left: " + summons.Count(h => h != null && !h.IsDead()));
+            w.PrintHealth("after the key");
+            Console.WriteLine($"SummonBurst cooldown: {SummonBurstCooldown.GetRemaining(w.Player, "StaffSkeleton"):0} s left");
+            return w;
+        }
+    }
+
+    public static partial class Jobs
+    {
+        /// <summary>The player and an ally burning and poisoned; the shield staff's special key.</summary>
+        public static World PurifyingWard(float skill)
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("StaffShield", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic), Skills.SkillType.BloodMagic, skill, creatures: 1, distance: 2f);
+            var ally = w.Creatures[0];
+            ally.m_tamed = true;
+            ally.m_faction = Character.Faction.Players;
+            foreach (var c in new Character[] { w.Player, ally })
+                foreach (var name in new[] { "Burning", "Poison" })
+                {
+                    var se = ScriptableObject.CreateInstance<StatusEffect>();
+                    se.m_name = name;
+                    se.m_ttl = 30f;
+                    c.GetSEMan().AddStatusEffect(se);
+                }
+            w.Run(0.5f);
+            w.PrintStatuses("before", ally);
+            w.PressSpecialKey();
+            w.Run(2f);
+            w.PrintStatuses("after the key", ally);
+            Console.WriteLine($"PurifyingWard cooldown: {PurifyingWardCooldown.GetRemaining(w.Player):0} s left");
             return w;
         }
     }
@@ -733,6 +896,16 @@ namespace SpecialAttackExample
             }
             ObjectDB.instance?.m_items.Add(prefab);
             return item;
+        }
+
+        /// <summary>The lightning staff: a staff whose bolt is loaded first, as a crossbow's.</summary>
+        public static ItemDrop.ItemData LightningStaff()
+        {
+            var staff = Weapon("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic);
+            staff.m_shared.m_attack.m_requiresReload = true;
+            staff.m_shared.m_attack.m_reloadTime = 1f;
+            staff.m_shared.m_attack.m_projectileVel = 40f;
+            return staff;
         }
 
         /// <summary>The scene, a player holding the weapon at the skill level, and creatures in front of the player.</summary>
@@ -903,6 +1076,9 @@ namespace SpecialAttackExample
 
         public void PrintDistances(string when) => Console.WriteLine(when + ": " + string.Join(", ",
             Creatures.Select((c, i) => $"creature {i + 1} {Vector3.Distance(c.transform.position, Player.transform.position):0.##} m away")));
+
+        public void PrintStatuses(string when, Character ally) => Console.WriteLine($"{when}: player [" + string.Join(", ", Player.GetSEMan().GetStatusEffects().Select(e => e.m_name))
+            + "], ally [" + string.Join(", ", ally.GetSEMan().GetStatusEffects().Select(e => e.m_name)) + "]");
 
         public void PrintHealth(string when) => Console.WriteLine(when + ": " + string.Join(", ",
             Creatures.Select((c, i) => $"creature {i + 1} health={c.GetHealth():0.#}")));

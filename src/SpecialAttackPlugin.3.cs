@@ -105,6 +105,11 @@ namespace SpecialAttackPlugin
                 __result = false;
                 return false;
             }
+            if (SummonBurstSystem.TryIntercept(__instance) || PurifyingWardSystem.TryIntercept(__instance))
+            {
+                __result = false;
+                return false;
+            }
             // ── 스핀 휩쓸기 스태미나 스케일 시작 ──────────────────
             SpinningSweepSystem.BeginStaminaScale(__instance);
             return true;

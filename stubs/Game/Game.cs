@@ -888,7 +888,7 @@ public class Attack
         {
             var go = prefab != null ? UnityEngine.Object.Instantiate(prefab, origin, Quaternion.LookRotation(aim)) : new GameObject("projectile");
             go.transform.position = origin;
-            var proj = go.GetComponent<Projectile>() ?? go.AddComponent<Projectile>();
+            var proj = go.GetComponent<IProjectile>() ?? go.AddComponent<Projectile>();
             var hit = MakeHit(null);
             if (m_ammoItem != null) { var ammoDamage = m_ammoItem.GetDamage(); hit.m_damage.m_pierce += ammoDamage.m_pierce; hit.m_damage.m_damage += ammoDamage.m_damage; }
             proj.Setup(m_character, aim.normalized * m_projectileVel, -1f, hit, m_weapon, m_ammoItem);
@@ -1108,6 +1108,12 @@ public class SpawnAbility : MonoBehaviour, IProjectile
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
+        StartCoroutine(Spawn(owner, velocity));
+    }
+    /// <summary>The creatures come out over the next frames, after the cast has been set up.</summary>
+    System.Collections.IEnumerator Spawn(Character owner, Vector3 velocity)
+    {
+        yield return null;
         int count = UnityEngine.Random.Range(m_minToSpawn, m_maxToSpawn + 1);
         for (int i = 0; i < count && m_spawnPrefab.Length > 0; i++)
         {
@@ -1116,6 +1122,7 @@ public class SpawnAbility : MonoBehaviour, IProjectile
             if (creature == null) continue;
             SetupAoe(creature, velocity, null);
         }
+        Destroy(gameObject);
     }
     void SetupAoe(Character owner, Vector3 velocity, GameObject aoe) { owner.m_tamed = true; owner.m_faction = Character.Faction.Players; }
 }

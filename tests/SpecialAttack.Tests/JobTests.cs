@@ -314,5 +314,69 @@ namespace SpecialAttack.Tests
             Assert.Contains("$item_swordiron\tSwords\t1차\tswing", Jobs.MotionInspector(enable: true));
             Assert.Empty(Jobs.MotionInspector(enable: false));
         }
+    
+        [Fact]
+        public void TwinCast_adds_one_projectile_per_cast_at_full_chance_and_none_at_zero()
+        {
+            Assert.Equal(100, Jobs.TwinCast(100f));
+            Assert.Equal(50, Jobs.TwinCast(0f));
+        }
+
+        [Fact]
+        public void Repulse_pushes_the_monsters_away_and_cools_down()
+        {
+            var w = Jobs.Repulse(50f);
+            Assert.All(w.Creatures, c => Assert.True(Vector3.Distance(c.transform.position, w.Player.transform.position) > 2.5f));
+            Assert.True(RepulseCooldown.CollectEntry(w.Player, out var e) && e.Duration == 10f);
+        }
+
+        [Fact]
+        public void Railgun_multiplies_the_shot_and_keeps_the_load_from_its_levels()
+        {
+            Assert.Equal((1, false), Jobs.Railgun(10f));
+            Assert.Equal((2, true), Jobs.Railgun(60f));
+        }
+
+        [Fact]
+        public void StormField_leaves_a_field_that_keeps_damaging_the_monsters_in_it()
+        {
+            var w = Jobs.StormField(50f);
+            Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 50f));
+        }
+
+        [Fact]
+        public void GlacialBreath_spends_all_eitr_on_repeated_hits()
+        {
+            var w = Jobs.GlacialBreath(50f);
+            Assert.True(w.Hits >= 2);
+            Assert.Equal(0f, w.Player.GetEitr());
+            Assert.True(GlacialBreathCooldown.CollectEntry(w.Player, out _));
+        }
+
+        [Fact]
+        public void NatureMend_heals_the_player_and_the_ally_over_time()
+        {
+            var w = Jobs.NatureMend(50f);
+            Assert.True(w.Player.GetHealth() > 50f);
+            Assert.True(w.Creatures[0].GetHealth() > 50f);
+            Assert.Equal(0f, w.Player.GetEitr());
+        }
+
+        [Fact]
+        public void SummonBurst_detonates_every_summon_on_the_monsters_beside_them()
+        {
+            var w = Jobs.SummonBurst(50f);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Humanoid>(), h => h.m_name == "$enemy_skelpet" && h.gameObject.activeInHierarchy && !h.IsDead());
+            Assert.All(w.Creatures, c => Assert.True(c.GetHealth() < 100f));
+        }
+
+        [Fact]
+        public void PurifyingWard_clears_the_statuses_of_the_player_and_the_ally_and_wards_them()
+        {
+            var w = Jobs.PurifyingWard(60f);
+            foreach (var c in new Character[] { w.Player, w.Creatures[0] })
+                Assert.Equal(new[] { "$se_purifyingward_name" }, c.GetSEMan().GetStatusEffects().Select(e => e.m_name));
+            Assert.True(PurifyingWardCooldown.IsOnCooldown(w.Player));
+        }
     }
 }
