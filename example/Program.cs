@@ -155,6 +155,7 @@ namespace SpecialAttackExample
             w.PrintCooldown("ConcussionBlow", ConcussionBlowCooldown.CollectEntry);
             string list = Path.Combine(Paths.ConfigPath, "SpecialAttack_CreatureList.txt");
             if (File.Exists(list)) foreach (var line in File.ReadAllLines(list)) Console.WriteLine("creature list: " + line);
+            Plugin.CbExportCreatureList.Value = false;
             return w;
         }
 
@@ -465,6 +466,7 @@ namespace SpecialAttackExample
             w.Run(0.5f);
             var afterHit = w.Creatures.Select(c => TranquilizerSleepController.IsCharacterAsleep(c)).ToArray();
             Console.WriteLine("after another attack on the sleeper: " + string.Join(", ", afterHit));
+            Plugin.TbSleepDelay.Value = 3f;
             return (w, asleep, afterHit);
         }
     }
@@ -489,6 +491,8 @@ namespace SpecialAttackExample
             foreach (var drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy && d.transform.parent == null).ToList())
                 w.PickUp(drop);
             Console.WriteLine($"the monster died; recover chance {recoverPercent}%: arrows now " + w.Player.GetInventory().CountItems("$item_arrowwood"));
+            Plugin.ArRecoverChancePercentLv0.Value = 0f;
+            Plugin.ArRecoverChancePercentLv100.Value = 100f;
             return w;
         }
     }
