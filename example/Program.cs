@@ -533,7 +533,8 @@ namespace SpecialAttackExample
             w.PressSpecialKey();
             w.Run(1f);
             var entries = w.HudTexts("SA_CooldownHud");
-            Console.WriteLine("cooldown HUD: " + string.Join(" | ", entries));
+            var place = UnityEngine.Object.FindObjectsOfType<RectTransform>().First(r => r.gameObject.name == "SA_CooldownHud").anchoredPosition;
+            Console.WriteLine("cooldown HUD: " + string.Join(" | ", entries) + $" at {place} (HudX {Plugin.HudX.Value}, HudY {Plugin.HudY.Value} of the screen)");
             w.Run(Plugin.SvCooldown.Value);
             Console.WriteLine("after the cooldowns: " + (w.HudTexts("SA_CooldownHud").Count == 0 ? "none" : string.Join(" | ", w.HudTexts("SA_CooldownHud"))));
             return entries;
