@@ -450,7 +450,8 @@ namespace SpecialAttackExample
             Console.WriteLine("loaded: " + w.Player.IsWeaponLoaded() + ", tranquilizer: " + CrossbowBoltState.IsTranq(crossbow));
             w.PressSpecialKey();
             w.Run(6f);
-            Console.WriteLine("after the special key and the reload: tranquilizer " + CrossbowBoltState.IsTranq(crossbow));
+            Console.WriteLine("after the special key and the reload: tranquilizer " + CrossbowBoltState.IsTranq(crossbow)
+                + ", indicator shown " + UnityEngine.Object.FindObjectsOfType<RectTransform>().Any(r => r.gameObject.name == "TB_Indicator" && r.gameObject.activeInHierarchy));
             w.PrintCooldown("TranquilizerBolt", TranquilizerBoltCooldown.CollectEntry);
             w.Player.SetLookDir((w.Creatures[0].GetCenterPoint() - w.Player.transform.position - Vector3.up * 1.5f).normalized);
             w.PressButton("Attack");
@@ -459,7 +460,7 @@ namespace SpecialAttackExample
             Console.WriteLine("asleep right after the hit: " + string.Join(", ", w.Creatures.Select(c => TranquilizerSleepController.IsCharacterAsleep(c))));
             w.Run(Plugin.TbSleepDelay.Value + 0.5f);
             var asleep = w.Creatures.Select(c => TranquilizerSleepController.IsCharacterAsleep(c)).ToArray();
-            Console.WriteLine($"asleep {Plugin.TbSleepDelay.Value} s later: " + string.Join(", ", asleep));
+            Console.WriteLine($"asleep {Plugin.TbSleepDelay.Value} s later: " + string.Join(", ", asleep) + "; sleep time shown: " + string.Join(" | ", w.HudTexts("TB_SleepTimer")));
             var hit = new HitData(5f) { m_point = w.Creatures[0].GetCenterPoint() };
             hit.SetAttacker(w.Player);
             w.Creatures[0].Damage(hit);
