@@ -419,7 +419,7 @@ namespace SpecialAttackExample
     public static partial class Jobs
     {
         /// <summary>A crossbow with 5 bolts reloads (walking all along with `move`): prints the reload time, whether it finished and the XP gained.</summary>
-        public static (float seconds, bool loaded, float xp) Crossbow(float skill, bool move)
+        public static (float seconds, bool loaded, float xp, bool kept) Crossbow(float skill, bool move)
         {
             var w = World.Load();
             w.Build(World.Weapon("CrossbowArbalest", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Crossbows), Skills.SkillType.Crossbows, skill, creatures: 0);
@@ -429,9 +429,16 @@ namespace SpecialAttackExample
             if (move) w.Player.SetMoveDir(Vector3.forward);
             while (loadedField.GetValue(w.Player) == null && Time.time - start < 10f) Host.Step();
             bool loaded = loadedField.GetValue(w.Player) != null;
-            var result = (Time.time - start, loaded, w.Player.GetSkillLevel(Skills.SkillType.Crossbows) - skill);
+            var result = (Time.time - start, loaded, w.Player.GetSkillLevel(Skills.SkillType.Crossbows) - skill, false);
+            // Holstered and drawn again: the load stays from KeepLoadedLevel on.
+            var crossbow = w.Player.GetCurrentWeapon();
+            w.Player.UnequipItem(crossbow);
+            w.Run(0.5f);
+            w.Player.EquipItem(crossbow);
+            w.Run(0.1f);
+            result.Item4 = loaded && w.Player.IsWeaponLoaded();
             Console.WriteLine($"Crossbows {skill}{(move ? ", walking during the reload" : "")}: " + (loaded ? $"loaded after {result.Item1:0.#} s" : "not loaded")
-                + $", XP gained {result.Item3:0.###}");
+                + $", XP gained {result.Item3:0.###}" + (loaded ? $", still loaded after holstering {result.Item4}" : ""));
             return result;
         }
     }

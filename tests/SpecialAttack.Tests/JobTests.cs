@@ -272,7 +272,10 @@ namespace SpecialAttack.Tests
             var slow = Jobs.Crossbow(1f, move: false);
             Assert.Equal(8f, slow.seconds, 0);
             Assert.Equal(0.02f, slow.xp, 3);
-            Assert.Equal(2f, Jobs.Crossbow(100f, move: false).seconds, 0);
+            Assert.False(slow.kept);
+            var fast = Jobs.Crossbow(100f, move: false);
+            Assert.Equal(2f, fast.seconds, 0);
+            Assert.True(fast.kept);
             Assert.False(Jobs.Crossbow(10f, move: true).loaded);
             Assert.True(Jobs.Crossbow(50f, move: true).loaded);
         }
