@@ -515,10 +515,18 @@ namespace SpecialAttackExample
             var weapon = excluded
                 ? World.Weapon("GrapplingHook", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows)
                 : World.Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives);
+            // The grappling hook has a vanilla secondary (its hook shot), which GrappleBlockSecondary blocks.
+            if (excluded) weapon.m_shared.m_secondaryAttack.m_attackType = Attack.AttackType.Horizontal;
             w.Build(weapon, excluded ? Skills.SkillType.Bows : Skills.SkillType.Knives, 30f, creatures: 1, distance: 5f);
             w.Run(0.5f);
             if (key == KeyCode.None) w.PressButton("SecondaryAttack"); else w.PressSpecialKey();
             bool started = SmokeVanishCooldown.CollectEntry(w.Player, out _) || w.Player.InAttack();
+            if (excluded)
+            {
+                w.Run(1f);
+                w.PressButton("SecondaryAttack");
+                started |= w.Player.InAttack();
+            }
             Console.WriteLine($"special key {key}, {(excluded ? "grappling hook" : "knife")}: special attack started {started}");
             Plugin.SpecialKey.Value = KeyCode.Mouse4;
             return started;
