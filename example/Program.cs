@@ -99,6 +99,7 @@ namespace SpecialAttackExample
             w.Run(0.5f);
             w.PrintHealth("before");
             w.PressSpecialKey();
+            Console.WriteLine("volley ready, indicator shown: " + UnityEngine.Object.FindObjectsOfType<RectTransform>().Any(r => r.gameObject.name == "HV_Indicator" && r.gameObject.activeInHierarchy));
             w.PressButton("Attack");
             w.Run(0.4f);
             Console.WriteLine("projectiles in flight: " + UnityEngine.Object.FindObjectsOfType<Projectile>().Count(p => p.gameObject.activeInHierarchy));

@@ -55,6 +55,21 @@ namespace SpecialAttack.Tests
         }
 
         [Fact]
+        public void HuntersVolley_pressed_again_is_cancelled_and_the_shot_stays_plain()
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows), Skills.SkillType.Bows, 45f);
+            w.GiveArrows(10);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            w.PressSpecialKey();
+            w.PressButton("Attack");
+            w.Run(1f);
+            Assert.Equal(9, w.Player.GetInventory().CountItems("$item_arrowwood"));
+            Assert.False(HuntersVolleyCooldown.CollectEntry(w.Player, out _));
+        }
+
+        [Fact]
         public void HuntersVolley_with_too_few_arrows_shoots_once_and_keeps_the_cooldown()
         {
             var w = Jobs.HuntersVolley(1);
