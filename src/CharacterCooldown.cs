@@ -25,8 +25,9 @@ namespace SpecialAttackPlugin
         {
             if (cooldown <= 0f) return true;
             var state = _states.GetValue(c, _ => new State());
-            if (Now < state.ReadyAt) return false;
-            state.ReadyAt = Now + cooldown;
+            double now = Now;
+            if (now < state.ReadyAt) return false;
+            state.ReadyAt = now + cooldown;
             state.Duration = cooldown;
             state.Icon = icon;
             return true;

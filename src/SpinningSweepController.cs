@@ -14,7 +14,6 @@ namespace SpecialAttackPlugin
     {
         private Humanoid _humanoid;
         private ItemDrop.ItemData _weapon;
-        private WeaponGroup _group;
         private bool _held;
         private bool _stopAfterCurrent;
         private ZSyncAnimation _zanim;
@@ -25,7 +24,6 @@ namespace SpecialAttackPlugin
         internal void Begin(Humanoid humanoid, Attack attack, ItemDrop.ItemData weapon, WeaponGroup group)
         {
             _humanoid = humanoid;
-            _group = group;
             _held = true;
             _stopAfterCurrent = false;
             Loops = 0;
