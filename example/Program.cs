@@ -102,7 +102,7 @@ namespace SpecialAttackExample
             Console.WriteLine("volley ready, indicator shown: " + UnityEngine.Object.FindObjectsOfType<RectTransform>().Any(r => r.gameObject.name == "HV_Indicator" && r.gameObject.activeInHierarchy));
             w.PressButton("Attack");
             w.Run(0.4f);
-            Console.WriteLine("projectiles in flight: " + UnityEngine.Object.FindObjectsOfType<Projectile>().Count(p => p.gameObject.activeInHierarchy));
+            Console.WriteLine("projectiles in flight: " + World.Flying().Count());
             w.Run(1f);
             Console.WriteLine("arrows left: " + w.Player.GetInventory().CountItems("$item_arrowwood"));
             w.PrintHealth("after");
@@ -298,7 +298,7 @@ namespace SpecialAttackExample
             for (int i = 0; i < 100 && flying == null; i++)
             {
                 Host.Step();
-                flying = UnityEngine.Object.FindObjectsOfType<Projectile>().FirstOrDefault(p => p.gameObject.activeInHierarchy);
+                flying = World.Flying().FirstOrDefault();
             }
             ZInput.SetButton("SecondaryAttack", false);
             var result = (ThrowProjectileAccess.GetVelocity(flying).magnitude, ThrowProjectileAccess.GetGravity(flying));
@@ -356,10 +356,7 @@ namespace SpecialAttackExample
             w.Run(0.2f);
             Vector3 start = w.Player.transform.position;
             float stamina = w.Player.GetStamina();
-            ZInput.SetButton("Dodge", true);
-            Host.Step();
-            ZInput.SetButton("Dodge", false);
-            Host.Step();
+            w.PressButton("Dodge");
             bool invincible = (bool)HarmonyLib.AccessTools.Field(typeof(Player), "m_dodgeInvincible").GetValue(w.Player);
             w.Run(1f);
             var result = (Vector3.Distance(start, w.Player.transform.position), stamina - w.Player.GetStamina(), invincible);
@@ -383,9 +380,7 @@ namespace SpecialAttackExample
             for (int i = 0; i < (wall ? 1 : 3); i++)
             {
                 Vector3 start = w.Player.transform.position;
-                Input.SetKey(KeyCode.V, true);
-                Host.Step();
-                Input.SetKey(KeyCode.V, false);
+                w.PressKey(KeyCode.V);
                 w.Run(0.5f);
                 moved.Add(Vector3.Distance(start, w.Player.transform.position));
             }
@@ -602,13 +597,8 @@ namespace SpecialAttackExample
             w.Run(1f);
             w.PressButton("SecondaryAttack");
             w.Run(0.2f);
-            foreach (var key in new[] { Plugin.MiToggleKey.Value, Plugin.MiDumpKey.Value })
-            {
-                Input.SetKey(key, true);
-                Host.Step();
-                Input.SetKey(key, false);
-                Host.Step();
-            }
+            w.PressKey(Plugin.MiToggleKey.Value);
+            w.PressKey(Plugin.MiDumpKey.Value);
             Console.WriteLine("overlay: " + string.Join(" | ", w.HudTexts("")).Replace("\n", " / "));
             var lines = File.Exists(file) ? File.ReadAllLines(file) : new string[0];
             Console.WriteLine(File.Exists(file) ? "SpecialAttack_motions.txt:" : "no SpecialAttack_motions.txt");
@@ -636,7 +626,7 @@ namespace SpecialAttackExample
                 for (int i = 0; i < 45; i++)
                 {
                     Host.Step();
-                    foreach (var p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (p.gameObject.activeInHierarchy) seen.Add(p);
+                    seen.UnionWith(World.Flying());
                 }
             }
             Console.WriteLine($"TwinCast chance {chance}%: 50 casts, {seen.Count} projectiles");
@@ -675,7 +665,7 @@ namespace SpecialAttackExample
             w.Run(2f);
             var seen = new HashSet<Projectile>();
             w.PressButton("Attack");
-            for (int i = 0; i < 30; i++) { Host.Step(); foreach (var p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (p.gameObject.activeInHierarchy) seen.Add(p); }
+            for (int i = 0; i < 30; i++) { Host.Step(); seen.UnionWith(World.Flying()); }
             w.Run(2f);
             w.Player.UnequipItem(staff);
             w.Run(0.5f);
@@ -721,16 +711,7 @@ namespace SpecialAttackExample
             w.Run(0.5f);
             w.PrintHealth("before");
             Console.WriteLine("eitr before: " + w.Player.GetEitr().ToString("0"));
-            Input.SetKey(Plugin.SpecialKey.Value, true);
-            w.Hits = 0;
-            float last = w.Creatures[0].GetHealth();
-            for (float t = 0f; t < Plugin.GbDuration.Value + 1f; t += 0.02f)
-            {
-                Host.Step();
-                if (w.Creatures[0].GetHealth() < last) w.Hits++;
-                last = w.Creatures[0].GetHealth();
-            }
-            Input.SetKey(Plugin.SpecialKey.Value, false);
+            w.Hits = w.PressSpecialKeyCountingHits(Plugin.GbDuration.Value + 1f, hold: true);
             w.Run(1f);
             w.PrintHealth("after the breath");
             Console.WriteLine("hits on creature 1: " + w.Hits + ", eitr after: " + w.Player.GetEitr().ToString("0"));
@@ -1028,17 +1009,20 @@ namespace SpecialAttackExample
             Host.Step();
         }
 
-        /// <summary>Presses the special attack key ([General] SpecialAttackKey) for one frame.</summary>
-        public void PressSpecialKey()
+        /// <summary>Presses a key for one frame.</summary>
+        public void PressKey(KeyCode key)
         {
-            Input.SetKey(Plugin.SpecialKey.Value, true);
+            Input.SetKey(key, true);
             Host.Step();
-            Input.SetKey(Plugin.SpecialKey.Value, false);
+            Input.SetKey(key, false);
             Host.Step();
         }
 
-        /// <summary>Presses the special key, runs the given seconds and counts the times creature 1 lost health.</summary>
-        public int PressSpecialKeyCountingHits(float seconds)
+        /// <summary>Presses the special attack key ([General] SpecialAttackKey) for one frame.</summary>
+        public void PressSpecialKey() => PressKey(Plugin.SpecialKey.Value);
+
+        /// <summary>Presses the special key (held all along with `hold`), runs the given seconds and counts the times creature 1 lost health.</summary>
+        public int PressSpecialKeyCountingHits(float seconds, bool hold = false)
         {
             int hits = 0;
             float last = Creatures[0].GetHealth();
@@ -1046,12 +1030,16 @@ namespace SpecialAttackExample
             for (float t = 0f; t < seconds; t += 0.02f)
             {
                 Host.Step();
-                Input.SetKey(Plugin.SpecialKey.Value, false);
+                if (!hold) Input.SetKey(Plugin.SpecialKey.Value, false);
                 if (Creatures[0].GetHealth() < last) hits++;
                 last = Creatures[0].GetHealth();
             }
+            Input.SetKey(Plugin.SpecialKey.Value, false);
             return hits;
         }
+
+        /// <summary>The projectiles flying now.</summary>
+        public static IEnumerable<Projectile> Flying() => UnityEngine.Object.FindObjectsOfType<Projectile>().Where(p => p.gameObject.activeInHierarchy);
 
         /// <summary>Item drops lying in the world (not the models in hands or stuck in monsters).</summary>
         public int DroppedItems() => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.gameObject.activeInHierarchy && d.transform.parent == null);
