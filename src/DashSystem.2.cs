@@ -190,8 +190,11 @@ namespace SpecialAttackPlugin
             // _active, so the new entry is written after the stop.
             if (_active.TryGetValue(player, out Coroutine existing) && existing != null)
                 player.StopCoroutine(existing);
-            _active[player] = player.StartCoroutine(DashCoroutine(player, swimMode));
             _startedAt[player] = Time.time;
+            Coroutine started = player.StartCoroutine(DashCoroutine(player, swimMode));
+            // A dash that ends before its first yield has already cleared its entries.
+            if (_startedAt.ContainsKey(player))
+                _active[player] = started;
         }
 
         /// <summary>
