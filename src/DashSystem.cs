@@ -239,8 +239,10 @@ namespace SpecialAttackPlugin
             if (_active.TryGetValue(player, out Coroutine prev) && prev != null)
                 player.StopCoroutine(prev);
 
-            _active[player] = player.StartCoroutine(DashCoroutine(player, swimMode));
             _startedAt[player] = Time.time;
+            Coroutine started = player.StartCoroutine(DashCoroutine(player, swimMode));
+            // A dash that ends before its first yield has already cleared both entries.
+            if (_startedAt.ContainsKey(player)) _active[player] = started;
         }
 
         /// <summary>
