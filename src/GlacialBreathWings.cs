@@ -58,17 +58,22 @@ namespace SpecialAttackPlugin
                 root.transform.SetParent(attach, false);
 
                 var renderers = new List<MeshRenderer>();
+                var ownedMaterials = new List<Material>();
                 var mirrorX = new List<float>();
                 var rotationSign = new List<float>();
                 foreach (WingPieceSpec piece in result.Pieces)
                 {
-                    renderers.Add(CreateWingPiece(root.transform, piece.Mesh, piece.Material));
+                    MeshRenderer wingRenderer = CreateWingPiece(root.transform, piece.Mesh, piece.Material);
+                    renderers.Add(wingRenderer);
+                    if (wingRenderer.sharedMaterial != null && wingRenderer.sharedMaterial != piece.Material)
+                        ownedMaterials.Add(wingRenderer.sharedMaterial);
                     mirrorX.Add(piece.MirrorX);
                     rotationSign.Add(piece.RotationSign);
                 }
 
                 var handle = root.AddComponent<WingInstanceHandle>();
                 handle.Renderers = renderers;
+                handle.OwnedMaterials = ownedMaterials;
                 handle.MirrorX = mirrorX;
                 handle.RotationSign = rotationSign;
                 handle.Bone = attach;
@@ -411,6 +416,7 @@ namespace SpecialAttackPlugin
                     }
                 }
 
+                guard.Restore();
                 if (bestClip != null)
                     bestClip.SampleAnimation(prefab, bestTime);
                 else
@@ -768,6 +774,7 @@ namespace SpecialAttackPlugin
             private static readonly HashSet<WingInstanceHandle> _active = new HashSet<WingInstanceHandle>();
 
             internal List<MeshRenderer> Renderers;
+            internal List<Material> OwnedMaterials;
             internal List<float> MirrorX;
             internal List<float> RotationSign;
             internal Transform Bone;
@@ -780,7 +787,16 @@ namespace SpecialAttackPlugin
 
             private void Awake() => _active.Add(this);
 
-            private void OnDestroy() => _active.Remove(this);
+            private void OnDestroy()
+            {
+                _active.Remove(this);
+                if (OwnedMaterials == null) return;
+                foreach (Material mat in OwnedMaterials)
+                {
+                    if (mat != null) UnityEngine.Object.Destroy(mat);
+                }
+                OwnedMaterials.Clear();
+            }
         }
 
         /// <summary>본들의 로컬 위치/회전/스케일을 저장했다가 복원.</summary>
