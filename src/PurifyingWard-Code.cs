@@ -138,6 +138,16 @@ namespace SpecialAttackPlugin
         /// </summary>
         private static bool _materialLogged;
 
+        private sealed class MaterialCleanup : MonoBehaviour
+        {
+            internal readonly List<Material> Owned = new List<Material>();
+
+            private void OnDestroy()
+            {
+                foreach (Material mat in Owned) if (mat != null) UnityEngine.Object.Destroy(mat);
+            }
+        }
+
         // 몬스터/아이템/건축물 프리팹은 VFX로 쓰지 않는다.
         private static bool IsDangerousPrefab(GameObject prefab)
         {
@@ -206,11 +216,15 @@ namespace SpecialAttackPlugin
             foreach (Light light in go.GetComponentsInChildren<Light>(true)) light.color = color;
             try
             {
+                MaterialCleanup cleanup = go.GetComponent<MaterialCleanup>();
+                if (cleanup == null) cleanup = go.AddComponent<MaterialCleanup>();
                 foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
                 {
                     // Reading renderer.materials gives this renderer its own material copies, so
                     // the prefab's shared materials keep their colour.
                     Material[] materials = renderer.materials;
+                    foreach (Material owned in materials)
+                        if (owned != null && !cleanup.Owned.Contains(owned)) cleanup.Owned.Add(owned);
                     List<string> applied = new List<string>();
                     List<string> shaders = new List<string>();
                     foreach (Material mat in materials)

@@ -2,6 +2,7 @@
 // members hold the values the mod sets. The Animator keeps its speed, triggers and current state. Not Unity's code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -102,11 +103,17 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set => m_materials = new[] { value }; }
+        public Material material { get => materials.Length > 0 ? materials[0] : null; set => sharedMaterial = value; }
+        public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set => sharedMaterials = new[] { value }; }
         Material[] m_materials = new Material[0];
-        public Material[] materials { get => m_materials; set => m_materials = value; }
-        public Material[] sharedMaterials { get => m_materials; set => m_materials = value; }
+        bool m_instanced;
+        /// <summary>The first read gives this renderer its own copies, as Unity does.</summary>
+        public Material[] materials
+        {
+            get { if (!m_instanced) { m_materials = m_materials.Select(m => m == null ? null : new Material(m)).ToArray(); m_instanced = true; } return m_materials; }
+            set => sharedMaterials = value;
+        }
+        public Material[] sharedMaterials { get => m_materials; set { m_materials = value; m_instanced = false; } }
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public int sortingOrder { get; set; }
