@@ -95,8 +95,8 @@ internal sealed class QuadSlashController : MonoBehaviour
         // Waits one frame so the attack start happens after the intercepted secondary attack has
         // returned.
         yield return null;
-        if (_humanoid != null && _hitsLeft > 0)
-            ((Character)(object)_humanoid).StartAttack(null, false);
+        if (_humanoid != null && _hitsLeft > 0 && !((Character)(object)_humanoid).StartAttack(null, false))
+            Finish();
     }
 
     internal void OnAttackTriggered()
@@ -124,6 +124,7 @@ internal sealed class QuadSlashController : MonoBehaviour
         Character ch = (Character)(object)_humanoid;
         // Gives up after two seconds so a chain that never becomes ready cannot poll forever.
         float timeout = Time.time + 2f;
+        bool started = false;
 
         while (ch != null && !ch.IsDead() && Time.time < timeout)
         {
@@ -132,7 +133,7 @@ internal sealed class QuadSlashController : MonoBehaviour
             if (!ch.InAttack())
             {
                 if (_humanoid != null && _hitsLeft > 0)
-                    ch.StartAttack(null, false);
+                    started = ch.StartAttack(null, false);
                 break;
             }
             if (_animEvent != null && _fAnimChain != null && (bool)_fAnimChain.GetValue(_animEvent)
@@ -141,12 +142,13 @@ internal sealed class QuadSlashController : MonoBehaviour
                 // Set only around StartAttack so the HaveQueuedChain patch reports a queued chain
                 // just for this call.
                 IsFiringNext = true;
-                ch.StartAttack(null, false);
+                started = ch.StartAttack(null, false);
                 IsFiringNext = false;
                 break;
             }
             yield return null;
         }
+        if (!started) Finish();
     }
 
     internal void InjectAnimOverride(Attack attack, ref float timeSinceLastAttack)

@@ -139,6 +139,19 @@ namespace SpecialAttack.Tests
         }
 
         [Fact]
+        public void QuadSlash_ends_when_the_next_swing_is_refused_for_stamina()
+        {
+            var w = World.Load();
+            var sword = World.Weapon("THSwordKrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords);
+            sword.m_shared.m_attack.m_attackStamina = 60f;
+            w.Build(sword, Skills.SkillType.Swords, 50f, creatures: 1, distance: 1.5f);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            w.Run(4f);
+            Assert.Equal(1f, w.Player.GetComponentInChildren<Animator>().speed);
+        }
+
+        [Fact]
         public void SwordChain_hits_three_times_then_cools_down()
         {
             var w = Jobs.MeleeSpecial("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, false, "SwordChain", SwordChainCooldown.CollectEntry);
