@@ -116,8 +116,8 @@ namespace SpecialAttackPlugin
         {
             // Waits one frame, then starts a light attack only if hits still remain.
             yield return null;
-            if (_humanoid != null && _hitsLeft > 0)
-                ((Character)_humanoid).StartAttack(null, false);
+            if (_humanoid != null && _hitsLeft > 0 && !((Character)_humanoid).StartAttack(null, false))
+                Finish();
         }
 
         internal void OnAttackTriggered()
@@ -160,7 +160,7 @@ namespace SpecialAttackPlugin
                         break;
                     }
                     // idle 상태 — 강제 주입
-                    ch.StartAttack(null, false);
+                    if (ch.StartAttack(null, false)) yield break;
                     break;
                 }
 
@@ -171,13 +171,16 @@ namespace SpecialAttackPlugin
                 if (canChain && _humanoid != null && _hitsLeft > 0)
                 {
                     IsFiringNext = true;
-                    ch.StartAttack(null, false);
+                    bool started = ch.StartAttack(null, false);
                     IsFiringNext = false;
+                    if (started) yield break;
                     break;
                 }
 
                 yield return null;
             }
+
+            Finish();
         }
 
         /// <summary>
