@@ -165,13 +165,14 @@ namespace SpecialAttackPlugin
             if (mwts.Length == 0) { Plugin.Log.LogWarning("[QS-VFX] 무기 모델에 MeleeWeaponTrail 없음"); return; }
             var origMats  = new System.Collections.Generic.List<Material>();
             var origNodes = new System.Collections.Generic.List<Renderer>();
+            var origTrails = new System.Collections.Generic.List<MeleeWeaponTrail>();
             foreach (var mwt in mwts)
             {
                 if (_trailMatField != null && _trailMatField.GetValue(mwt) is Material orig && orig != null)
                 {
                     _trailMatField.SetValue(mwt, dvMat);
                     // A null renderer slot marks a change made through the reflected field.
-                    origMats.Add(orig); origNodes.Add(null);
+                    origMats.Add(orig); origNodes.Add(null); origTrails.Add(mwt);
                 }
                 else
                 {
@@ -179,24 +180,31 @@ namespace SpecialAttackPlugin
                     // A trail with no usable field value and no Renderer is skipped and adds no
                     // entry, which keeps the two lists aligned.
                     if (r == null) continue;
-                    origMats.Add(r.sharedMaterial); origNodes.Add(r);
+                    origMats.Add(r.sharedMaterial); origNodes.Add(r); origTrails.Add(null);
                     r.sharedMaterial = dvMat;
                 }
             }
             saved = origMats.ToArray(); renderers = origNodes.ToArray();
+            _fieldTrails.Add(saved, origTrails.ToArray());
         }
 
         /// <summary>
-        /// Writes back only the entries that have a renderer; entries changed through the reflected
-        /// field are passed over here.
+        /// Writes back entries that have a renderer to that renderer, and entries changed through
+        /// the reflected field to the trail recorded for them by Apply.
         /// </summary>
         internal static void Restore(Material[] saved, Renderer[] renderers)
         {
             if (saved == null || renderers == null) return;
+            _fieldTrails.TryGetValue(saved, out var trails);
+            _fieldTrails.Remove(saved);
             int len = Math.Min(saved.Length, renderers.Length);
             for (int i = 0; i < len; i++)
                 if (renderers[i] != null) renderers[i].sharedMaterial = saved[i];
+                else if (trails != null && i < trails.Length && trails[i] != null) _trailMatField?.SetValue(trails[i], saved[i]);
         }
+
+        // Trails changed through the reflected field, parallel to the saved array from Apply.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Material[], MeleeWeaponTrail[]> _fieldTrails = new();
     }
 
     // Quad Slash 스킬
@@ -358,8 +366,8 @@ namespace SpecialAttackPlugin
         private IEnumerator FireFirstPA()
         {
             yield return null; // SA animation 정리 후
-            if (_humanoid != null && _hitsLeft > 0)
-                ((Character)(object)_humanoid).StartAttack(null, false);
+            if (_humanoid != null && _hitsLeft > 0 && !((Character)(object)_humanoid).StartAttack(null, false))
+                Finish();
         }
 
         // StartAttack 내부에서 호출됨
@@ -388,8 +396,7 @@ namespace SpecialAttackPlugin
 
         /// <summary>
         /// Waits up to 2 seconds for the current swing to end or open its chain window and then
-        /// starts exactly one more; after a timeout or death it starts nothing and the controller
-        /// stays active.
+        /// starts exactly one more; after a timeout, death or a failed start the combo ends.
         /// </summary>
         private IEnumerator FireNextPA()
         {
@@ -397,12 +404,13 @@ namespace SpecialAttackPlugin
 
             // 현재 PA가 InAttack인 동안 대기 → 끝나면 즉시 다음 PA 발사 (최대 2초)
             float timeout = Time.time + 2f;
+            bool started = false;
             while (ch != null && !ch.IsDead() && Time.time < timeout)
             {
                 if (!ch.InAttack())
                 {
                     // The swing already ended, so a plain StartAttack can start the next one.
-                    if (_humanoid != null && _hitsLeft > 0) ch.StartAttack(null, false);
+                    if (_humanoid != null && _hitsLeft > 0) started = ch.StartAttack(null, false);
                     break;
                 }
                 // chain 창이 열리면 즉시 다음 PA 발사
@@ -417,12 +425,13 @@ namespace SpecialAttackPlugin
                     // IsFiringNext is set only for the duration of this call, so the
                     // HaveQueuedChain override cannot apply to any other attack.
                     IsFiringNext = true;
-                    ch.StartAttack(null, false);
+                    started = ch.StartAttack(null, false);
                     IsFiringNext = false;
                     break;
                 }
                 yield return null;
             }
+            if (!started) Finish();
         }
 
         // timeSinceLastAttack을 0으로 강제
