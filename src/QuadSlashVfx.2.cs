@@ -27,6 +27,9 @@ internal static class QuadSlashVfx
     private static Material? _trailMat;
     private static bool _searched;
 
+    private static readonly Dictionary<Material[], MeleeWeaponTrail?[]> _fieldTrails =
+        new Dictionary<Material[], MeleeWeaponTrail?[]>();
+
     /// <summary>BattleaxeDvergr_TW 로드 → MeleeWeaponTrail 머티리얼 캐시. 1회만 수행.</summary>
     internal static Material? GetDvergrMat()
     {
@@ -90,6 +93,7 @@ internal static class QuadSlashVfx
 
         var savedList = new List<Material>();
         var rendList = new List<Renderer?>();
+        var trailList = new List<MeleeWeaponTrail?>();
 
         foreach (var trail in trails)
         {
@@ -102,6 +106,7 @@ internal static class QuadSlashVfx
                     savedList.Add(cur);
                     // A null slot keeps both lists aligned by index with the saved materials.
                     rendList.Add(null); // A 방식은 Renderer 없음
+                    trailList.Add(trail);
                     continue;
                 }
             }
@@ -111,6 +116,7 @@ internal static class QuadSlashVfx
             if (rend == null) continue;
             savedList.Add(rend.sharedMaterial);
             rendList.Add(rend);
+            trailList.Add(null);
             // Changes sharedMaterial, which is the material asset shared by every renderer using
             // it, not a per-instance copy.
             rend.sharedMaterial = dvergr;
@@ -118,19 +124,24 @@ internal static class QuadSlashVfx
 
         saved = savedList.ToArray();
         renderers = rendList.ToArray();
+        _fieldTrails[saved] = trailList.ToArray();
     }
 
     /// <summary>Apply 에서 저장한 원본 머티리얼 복구.</summary>
     internal static void Restore(Material[]? saved, Renderer[]? renderers)
     {
         if (saved == null || renderers == null) return;
-        // Only renderer-based swaps are undone here; field-based entries have a null renderer and
-        // are skipped.
+        _fieldTrails.TryGetValue(saved, out var fieldTrails);
+        _fieldTrails.Remove(saved);
+        // Renderer-based swaps are undone through the renderer; field-based entries have a null
+        // renderer and are written back to their trail's field.
         int count = Math.Min(saved.Length, renderers.Length);
         for (int i = 0; i < count; i++)
         {
             if (renderers[i] != null)
                 renderers[i].sharedMaterial = saved[i];
+            else if (fieldTrails != null && i < fieldTrails.Length && fieldTrails[i] != null)
+                _trailMatField?.SetValue(fieldTrails[i], saved[i]);
         }
     }
 }
