@@ -2,13 +2,15 @@
  * Swaps the trail material on the wielder's right-hand weapon for one taken from the
  * BattleaxeDvergr_TW prefab. GetDvergrMat finds that material once and caches it. Apply replaces
  * each trail's material and returns index-aligned arrays of the original materials and their
- * renderers, and Restore writes the originals back to the renderers listed in those arrays.
+ * renderers, and Restore writes the originals back to the renderers listed in those arrays and
+ * to the trails that were changed through the field.
  */
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using HarmonyLib;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace SpecialAttackPlugin
 {
@@ -26,6 +28,7 @@ namespace SpecialAttackPlugin
 
         private static Material _trailMat;
         private static bool _searched;
+        private static readonly ConditionalWeakTable<Material[], MeleeWeaponTrail[]> _fieldTrails = new ConditionalWeakTable<Material[], MeleeWeaponTrail[]>();
 
         internal static Material GetDvergrMat()
         {
@@ -85,6 +88,7 @@ namespace SpecialAttackPlugin
 
             var savedList = new List<Material>();
             var rendererList = new List<Renderer>();
+            var trailList = new List<MeleeWeaponTrail>();
             foreach (MeleeWeaponTrail t in trails)
             {
                 if (_trailMatField != null && _trailMatField.GetValue(t) is Material origMat && origMat != null)
@@ -94,6 +98,7 @@ namespace SpecialAttackPlugin
                     // The null slot keeps both arrays index-aligned for a trail that was changed
                     // through the field rather than through a Renderer.
                     rendererList.Add(null);
+                    trailList.Add(t);
                     continue;
                 }
 
@@ -103,11 +108,13 @@ namespace SpecialAttackPlugin
                 if (r == null) continue;
                 savedList.Add(r.sharedMaterial);
                 rendererList.Add(r);
+                trailList.Add(null);
                 r.sharedMaterial = dvergr;                                            // Dvergr 트레일로 교체
             }
 
             saved = savedList.ToArray();
             renderers = rendererList.ToArray();
+            _fieldTrails.Add(saved, trailList.ToArray());
         }
 
         internal static void Restore(Material[] saved, Renderer[] renderers)
@@ -121,6 +128,14 @@ namespace SpecialAttackPlugin
                 {
                     renderers[i].sharedMaterial = saved[i];
                 }
+            }
+            if (_fieldTrails.TryGetValue(saved, out MeleeWeaponTrail[] fieldTrails))
+            {
+                for (int i = 0; i < Math.Min(saved.Length, fieldTrails.Length); i++)
+                {
+                    if (fieldTrails[i] != null) _trailMatField?.SetValue(fieldTrails[i], saved[i]);
+                }
+                _fieldTrails.Remove(saved);
             }
         }
     }
