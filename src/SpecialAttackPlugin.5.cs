@@ -845,7 +845,11 @@ namespace SpecialAttackPlugin
 
         private void Pulse()
         {
-            StormFieldVfx.SpawnPulse(null, _center, _radius);
+            ItemDrop.ItemData fxWeapon = _weapon ?? (_attacker as Humanoid)?.GetCurrentWeapon();
+            GameObject fxProjectile = fxWeapon?.m_shared?.m_attack?.m_attackProjectile;
+            StormFieldVfx.SpawnPulse(
+                fxProjectile != null ? fxProjectile.GetComponent<Projectile>() : null,
+                _center, _radius);
 
             List<Character> candidates = StormFieldSystem.FindCandidates(
                 _attacker, _center, _radius);
