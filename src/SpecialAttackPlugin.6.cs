@@ -314,10 +314,13 @@ namespace SpecialAttackPlugin
                     var rb = go.GetComponent<Rigidbody>();
                     float mass = rb != null ? rb.mass : 0f;
 
-                    // Height is the world-space bounds of the first collider found, on a prefab
-                    // that is not spawned. It reads 0 when there is no collider.
+                    // Height is the scaled shape size of the first collider found, since a prefab
+                    // that is not spawned has empty bounds. It reads 0 when there is no collider.
                     var col = go.GetComponentInChildren<Collider>();
-                    float height = col != null ? col.bounds.size.y : 0f;
+                    float height = col is CapsuleCollider cap ? cap.height * cap.transform.lossyScale.y
+                                 : col is BoxCollider box ? box.size.y * box.transform.lossyScale.y
+                                 : col is SphereCollider sph ? sph.radius * 2f * sph.transform.lossyScale.y
+                                 : col != null ? col.bounds.size.y : 0f;
 
                     bool vanilla = VanillaCreaturePrefabs.Contains(prefab);
                     var tier = Classify(ch);
