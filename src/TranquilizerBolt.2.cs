@@ -415,8 +415,11 @@ namespace SpecialAttackPlugin
 
             if (TryFindGroundBelow(torsoPos, out Vector3 groundPos))
             {
-                _lastValidPosition = groundPos;
-                _hasValidPosition = true;
+                if (_sleepStartPos.y - groundPos.y <= Mathf.Max(0f, Plugin.TbWakeMaxDrop.Value))
+                {
+                    _lastValidPosition = groundPos;
+                    _hasValidPosition = true;
+                }
                 _clippedThroughTerrain = false;
             }
             else
