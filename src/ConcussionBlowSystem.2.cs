@@ -40,7 +40,7 @@ internal static class ConcussionBlowSystem
             && plCb.GetSkillLevel(Skills.SkillType.Clubs) < Plugin.CbMinSkillLevel.Value)
             return;
 
-        Character attackerChar = (Character)humanoid;
+        Character attackerChar = humanoid;
         if (ConcussionBlowCooldown.IsOnCooldown(attackerChar)) return;
         if (SkillLimitSystem.ShouldBlock(attackerChar, "ConcussionBlow")) return;
 
@@ -64,7 +64,7 @@ internal static class ConcussionBlowSystem
             Player? pl = Player.m_localPlayer;
             if (pl != null)
             {
-                Character plChar = (Character)pl;
+                Character plChar = pl;
                 ItemDrop.ItemData? wp = ((Humanoid)pl).GetCurrentWeapon();
                 Sprite? icon = (wp?.m_shared?.m_icons?.Length > 0) ? wp.m_shared.m_icons[0] : null;
                 ConcussionBlowCooldown.TryConsume(plChar, Plugin.CbCooldown.Value, icon);

@@ -100,7 +100,7 @@ namespace SpecialAttackPlugin
             // Humanoids that are not players skip the skill gate, and a minimum of 0 or below
             // turns it off.
             if (player != null && Plugin.CbMinSkillLevel.Value > 0f && player.GetSkillLevel(Skills.SkillType.Clubs) < Plugin.CbMinSkillLevel.Value) return;
-            var character = (Character)(object)humanoid;
+            var character = (Character)humanoid;
             // The cooldown is only checked here; it is consumed later in OnSwingProcessed and only
             // if a target was affected, so a swing that misses costs nothing.
             if (ConcussionBlowCooldown.IsOnCooldown(character) || SkillLimitSystem.ShouldBlock(character, "ConcussionBlow")) return;
@@ -120,7 +120,7 @@ namespace SpecialAttackPlugin
                 var character = Player.m_localPlayer;
                 if (character != null)
                 {
-                    var humanoid = (Humanoid)(object)character;
+                    var humanoid = (Humanoid)character;
                     var weapon = humanoid.GetCurrentWeapon();
                     Sprite icon = weapon?.m_shared?.m_icons?.Length > 0 ? weapon.m_shared.m_icons[0] : null;
                     ConcussionBlowCooldown.TryConsume(character, Plugin.CbCooldown.Value, icon);
@@ -161,7 +161,7 @@ namespace SpecialAttackPlugin
             // Targets classified as Boss are never affected.
             if (cb_tier == CreatureTier.Boss) return;
 
-            var weapon = ((Humanoid)(object)localPlayer).GetCurrentWeapon();
+            var weapon = ((Humanoid)localPlayer).GetCurrentWeapon();
             float requiredLevel = CreatureClassification.GetRequiredLevel(target);
             float level = SkillLevelResolver.GetLevel(localPlayer, weapon, Skills.SkillType.Clubs);
             // The player's club skill must reach the level the target's classification requires.

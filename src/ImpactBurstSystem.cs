@@ -110,7 +110,7 @@ namespace SpecialAttackPlugin
             // instead of retrying.
             _pending = false;
 
-            Character c = (Character)_pendingPlayer;
+            Character c = _pendingPlayer;
             Sprite icon = _pendingWeapon.m_shared?.m_icons?.Length > 0
                 ? _pendingWeapon.m_shared.m_icons[0]
                 : null;
@@ -124,7 +124,7 @@ namespace SpecialAttackPlugin
 
         private static void SpawnThrowProjectile(Player player, ItemDrop.ItemData weapon)
         {
-            Character c = (Character)player;
+            Character c = player;
             GameObject carrier = FindCarrierPrefab();
             if (carrier == null)
             {

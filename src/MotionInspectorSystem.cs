@@ -232,14 +232,14 @@ namespace SpecialAttackPlugin
         private static void AppendWeaponInfo(System.Text.StringBuilder sb, Player player)
         {
             // When not attacking, only the weapon line is written.
-            ItemDrop.ItemData wpn = ((Humanoid)(object)player).GetCurrentWeapon();
+            ItemDrop.ItemData wpn = ((Humanoid)player).GetCurrentWeapon();
             sb.AppendLine("무기: " + (wpn?.m_shared != null ? wpn.m_shared.m_name : "(없음)"));
 
-            var ch = (Character)(object)player;
+            var ch = (Character)player;
             if (!ch.InAttack()) return;
 
-            var attack = ValheimAccess.GetCurrentAttack((Humanoid)(object)player);
-            bool isSecondary = ValheimAccess.GetCurrentAttackIsSecondary((Humanoid)(object)player);
+            var attack = ValheimAccess.GetCurrentAttack((Humanoid)player);
+            bool isSecondary = ValheimAccess.GetCurrentAttackIsSecondary((Humanoid)player);
             sb.AppendLine($"공격중: {(isSecondary ? "2차" : "1차")} anim={attack?.m_attackAnimation ?? "?"}");
         }
         
@@ -321,7 +321,7 @@ namespace SpecialAttackPlugin
             // message instead of firing nothing silently.
             bool defined = anim.parameters.Any(p => p.type == AnimatorControllerParameterType.Trigger && p.name == name);
             if (!defined) { ShowMessage($"[MotionInspector] 트리거 없음: {name}"); return; }
-            var ch = (Character)(object)player;
+            var ch = (Character)player;
             ZSyncAnimation zanim = ch.GetZAnim();
             // Sent through the synced animation, so it also reaches RecordTrigger by way of the
             // SetTrigger postfix.

@@ -213,7 +213,7 @@ namespace SpecialAttackPlugin
             ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
             if (!NatureMendFilter.Matches(weapon)) return false;
 
-            Character ch0 = (Character)(object)humanoid;
+            Character ch0 = humanoid;
             // Only the owning client casts, so each cast is run once instead of on every peer.
             if (!ch0.IsOwner()) return false;
 
@@ -225,7 +225,7 @@ namespace SpecialAttackPlugin
             // An ongoing attack or an active heal session swallows the input without casting
             // again.
             if (humanoid.InAttack()) return true;
-            if (NatureMendHealLock.TryGet((Character)(object)humanoid, out _)) return true;
+            if (NatureMendHealLock.TryGet((Character)humanoid, out _)) return true;
 
             // Cooldown and skill limits also consume the attack, so a blocked cast never falls
             // back to a normal swing.
@@ -247,14 +247,14 @@ namespace SpecialAttackPlugin
 
         private static void TriggerNow(Player player, ItemDrop.ItemData weapon, float level, float eitrAmount)
         {
-            Character ch = (Character)(object)player;
+            Character ch = player;
             ZSyncAnimation zAnim = ch.GetZAnim();
             zAnim?.SetTrigger("staff_shield");
 
             // 발동 즉시 아드레날린 VFX 1회 출력.
             SaVfx.PlayAdrenaline1(ch.transform.position);
 
-            GameObject go = ((Component)(object)player).gameObject;
+            GameObject go = player.gameObject;
             // The controller runs the activation window; StartHeal is the entry point for the
             // lasting heal that follows.
             NatureMendController ctrl = go.AddComponent<NatureMendController>();
@@ -264,7 +264,7 @@ namespace SpecialAttackPlugin
         internal static void StartHeal(Player player, ItemDrop.ItemData weapon, float level, float eitrAmount)
         {
             // 지속 회복 진입 — 메인 VFX 출력 + 힐 세션 기동.
-            Character ch = (Character)(object)player;
+            Character ch = player;
             // Radius is floored at 0.5, so a 0 or negative setting still reaches nearby targets.
             float radius = Mathf.Max(0.5f, Plugin.NmRadius.Value);
 
@@ -284,18 +284,18 @@ namespace SpecialAttackPlugin
             Sprite icon = (weapon.m_shared != null && weapon.m_shared.m_icons != null && weapon.m_shared.m_icons.Length > 0)
                 ? weapon.m_shared.m_icons[0] : null;
 
-            GameObject go = ((Component)(object)player).gameObject;
+            GameObject go = player.gameObject;
             NatureMendHealSession session = go.AddComponent<NatureMendHealSession>();
             session.Initialize(ch, targets, total, ticks, interval, icon);
         }
 
         private static List<Character> BuildTargetList(Player caster, float radius)
         {
-            Character casterC = (Character)(object)caster;
+            Character casterC = caster;
             var list = new List<Character> { casterC };
             // The caster's own object starts in the seen set and the caster is listed first, so it
             // is always healed exactly once.
-            var seen = new HashSet<GameObject> { ((Component)(object)caster).gameObject };
+            var seen = new HashSet<GameObject> { caster.gameObject };
 
             Vector3 origin = casterC.transform.position;
             // The shared 64-slot buffer caps the results; colliders beyond 64 in a crowd are left

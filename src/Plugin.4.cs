@@ -649,8 +649,8 @@ namespace SpecialAttackPlugin
 
             if (target != null)
             {
-                ArrowEmbedTracker tracker = ((Component)target).gameObject.GetComponent<ArrowEmbedTracker>();
-                if (tracker == null) tracker = ((Component)target).gameObject.AddComponent<ArrowEmbedTracker>();
+                ArrowEmbedTracker tracker = target.gameObject.GetComponent<ArrowEmbedTracker>();
+                if (tracker == null) tracker = target.gameObject.AddComponent<ArrowEmbedTracker>();
                 tracker.RegisterHit(player, ammo);
 
                 if (Plugin.ArEmbedEnable.Value)
@@ -711,7 +711,7 @@ namespace SpecialAttackPlugin
 
         private static GameObject CreateArrowVisual(Projectile proj, Vector3 hitPoint, Character target)
         {
-            GameObject projGo = ((Component)proj).gameObject;
+            GameObject projGo = proj.gameObject;
             GameObject src = GetVisualChild(projGo);
             if (src == null) return null;
 
@@ -735,10 +735,10 @@ namespace SpecialAttackPlugin
             // The first child that contains a renderer is preferred as the visual. Otherwise the
             // first renderer anywhere in the projectile is used.
             foreach (Transform child in prefab.transform)
-                if (((Component)child).GetComponentInChildren<Renderer>(true) != null)
-                    return ((Component)child).gameObject;
+                if (child.GetComponentInChildren<Renderer>(true) != null)
+                    return child.gameObject;
             Renderer r = prefab.GetComponentInChildren<Renderer>(true);
-            return r != null ? ((Component)r).gameObject : null;
+            return r != null ? r.gameObject : null;
         }
     }
 

@@ -44,7 +44,7 @@ internal sealed class QuadSlashController : MonoBehaviour
 
     internal static QuadSlashController Begin(Humanoid humanoid, ItemDrop.ItemData weapon, int maxHits)
     {
-        GameObject go = ((Component)(object)humanoid).gameObject;
+        GameObject go = humanoid.gameObject;
         var existing = go.GetComponent<QuadSlashController>();
         if (existing != null)
         {
@@ -64,11 +64,11 @@ internal sealed class QuadSlashController : MonoBehaviour
         _hitsLeft = Mathf.Clamp(maxHits, 1, 4);
         _currentHit = 0;
 
-        Component? zsync = ((Component)(object)humanoid).GetComponentInChildren<ZSyncAnimation>();
+        Component? zsync = humanoid.GetComponentInChildren<ZSyncAnimation>();
         _animator = (_fZsyncAnimator != null && zsync != null)
             ? _fZsyncAnimator.GetValue(zsync) as Animator
-            : ((Component)(object)humanoid).GetComponentInChildren<Animator>();
-        _animEvent = ((Component)(object)humanoid).GetComponentInChildren<CharacterAnimEvent>();
+            : humanoid.GetComponentInChildren<Animator>();
+        _animEvent = humanoid.GetComponentInChildren<CharacterAnimEvent>();
 
         if (_animator != null)
         {
@@ -95,7 +95,7 @@ internal sealed class QuadSlashController : MonoBehaviour
         // Waits one frame so the attack start happens after the intercepted secondary attack has
         // returned.
         yield return null;
-        if (_humanoid != null && _hitsLeft > 0 && !((Character)(object)_humanoid).StartAttack(null, false))
+        if (_humanoid != null && _hitsLeft > 0 && !((Character)_humanoid).StartAttack(null, false))
             Finish();
     }
 
@@ -121,7 +121,7 @@ internal sealed class QuadSlashController : MonoBehaviour
 
     private IEnumerator FireNextPA()
     {
-        Character ch = (Character)(object)_humanoid;
+        Character ch = _humanoid;
         // Gives up after two seconds so a chain that never becomes ready cannot poll forever.
         float timeout = Time.time + 2f;
         bool started = false;
@@ -281,9 +281,9 @@ internal static class QuadSlash_CharAnimHelper
         Player player = Player.m_localPlayer;
         if (player == null) return;
         // Only acts on the local player's own animation events.
-        if (((Component)instance).GetComponentInParent<Character>() != (Character)(object)player) return;
+        if (instance.GetComponentInParent<Character>() != player) return;
 
-        var ctrl = ((Component)(object)player).GetComponent<QuadSlashController>();
+        var ctrl = player.GetComponent<QuadSlashController>();
         if (ctrl == null || !ctrl.IsActive) return;
 
         // 애니메이터 속도를 현재 베기의 속도로 유지한다.
@@ -314,7 +314,7 @@ internal static class QuadSlash_Patch_HaveQueuedChain
     private static void Postfix(Player __instance, ref bool __result)
     {
         if (__result) return;
-        var ctrl = ((Component)(object)__instance).GetComponent<QuadSlashController>();
+        var ctrl = __instance.GetComponent<QuadSlashController>();
         if (ctrl != null && ctrl.IsActive && ctrl.IsFiringNext)
             __result = true;
     }
@@ -329,7 +329,7 @@ internal static class QuadSlash_Patch_Damage
         // Only hits made by the local player are scaled.
         if (hit.m_attacker != ((Character)Player.m_localPlayer).GetZDOID()) return;
 
-        var ctrl = ((Component)(object)Player.m_localPlayer).GetComponent<QuadSlashController>();
+        var ctrl = Player.m_localPlayer.GetComponent<QuadSlashController>();
         // MonoBehaviour may be Destroyed via object.Destroy; Unity overloads == null to test that.
         if (ctrl == null || !ctrl.IsActive) return;
 

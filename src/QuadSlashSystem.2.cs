@@ -219,7 +219,7 @@ namespace SpecialAttackPlugin
             if (!Plugin.QsEnable.Value) return false;
             var weapon = humanoid.GetCurrentWeapon();
             if (!QuadSlashFilter.Matches(weapon)) return false;
-            var character = (Character)(object)humanoid;
+            var character = (Character)humanoid;
             // Only the owning client runs the combo, and only a Player can, because skill level
             // and the hit count require one.
             if (!character.IsOwner()) return false;
@@ -366,7 +366,7 @@ namespace SpecialAttackPlugin
         private IEnumerator FireFirstPA()
         {
             yield return null; // SA animation 정리 후
-            if (_humanoid != null && _hitsLeft > 0 && !((Character)(object)_humanoid).StartAttack(null, false))
+            if (_humanoid != null && _hitsLeft > 0 && !((Character)_humanoid).StartAttack(null, false))
                 Finish();
         }
 
@@ -400,7 +400,7 @@ namespace SpecialAttackPlugin
         /// </summary>
         private IEnumerator FireNextPA()
         {
-            var ch = (Character)(object)_humanoid;
+            var ch = (Character)_humanoid;
 
             // 현재 PA가 InAttack인 동안 대기 → 끝나면 즉시 다음 PA 발사 (최대 2초)
             float timeout = Time.time + 2f;

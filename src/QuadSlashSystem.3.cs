@@ -76,7 +76,7 @@ internal static class QuadSlashSystem
     /// <summary>SA 타이밍 윈도우 안에서 호출. 체인의 다음 베기로 진행한다.</summary>
     internal static void ExecuteIfQueued(Humanoid humanoid)
     {
-        var ctrl = ((Component)(object)humanoid).GetComponent<QuadSlashController>();
+        var ctrl = humanoid.GetComponent<QuadSlashController>();
         if (ctrl != null && ctrl.IsActive)
             ctrl.OnAttackTriggered();
     }

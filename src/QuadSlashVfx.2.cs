@@ -77,7 +77,7 @@ internal static class QuadSlashVfx
         Material? dvergr = GetDvergrMat();
         if (dvergr == null) return;
 
-        VisEquipment? visEq = ((Component)(object)humanoid).GetComponent<VisEquipment>();
+        VisEquipment? visEq = humanoid.GetComponent<VisEquipment>();
         if (visEq == null) return;
 
         // The right-hand weapon instance is read through reflection; no weapon model means no VFX.

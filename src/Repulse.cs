@@ -141,7 +141,7 @@ namespace SpecialAttackPlugin
 
             SaVfx.PlayAdrenaline1(ch.transform.position);
 
-            var go       = ((Component)player).gameObject;
+            var go       = player.gameObject;
             // The controller keeps the attack locked until its impact frame; the impact itself is
             // fired from the animation event patches, not from here.
             var ctrl = go.AddComponent<RepulseController>();

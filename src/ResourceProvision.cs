@@ -252,7 +252,7 @@ internal static class NatureMendSystem
         // The caster is always the first target, whatever the friendliness rules. Seeding seen
         // with the caster's object skips its own colliders.
         var list = new List<Character> { self };
-        var seen = new HashSet<GameObject> { ((Component)caster).gameObject };
+        var seen = new HashSet<GameObject> { caster.gameObject };
 
         var center = self.transform.position;
         var n = Physics.OverlapSphereNonAlloc(center, Mathf.Max(0.1f, radius),

@@ -403,7 +403,7 @@ internal static class SpinningSweepSystem
     internal static void UpdateInput(Player player, bool secondaryHold, bool primaryHold)
     {
         if (player == null) return; SpinningSweepController ctrl =
-    ((Component)(object)player).GetComponent<SpinningSweepController>(); ctrl?.UpdateInput(secondaryHold, primaryHold);
+    player.GetComponent<SpinningSweepController>(); ctrl?.UpdateInput(secondaryHold, primaryHold);
     }
     internal static bool StartRepeatAttack(Humanoid h)
     {

@@ -542,7 +542,7 @@ namespace SpecialAttackPlugin
             int   extra = ResolveShotCountForLevel(level);
             if (extra <= 1) return;
 
-            var host = ((Component)player).gameObject;
+            var host = player.gameObject;
             var old  = host.GetComponent<CrescentWaveController>();
             // A new chain replaces any chain still running on this player, rather than overlapping
             // it.

@@ -41,13 +41,13 @@ namespace SpecialAttackPlugin
         internal void Initialize(Player player, string staffName, List<Character> targets)
         {
             _player = player;
-            _ch = (Character)(object)player;
+            _ch = player;
             _staffName = staffName;
             _targets = targets;
             _startTime = Time.time;
             _started = false;
             _enteredAttackState = false;
-            _animator = ((Component)(object)player).GetComponentInChildren<Animator>();
+            _animator = player.GetComponentInChildren<Animator>();
 
             // 발동 동안 게임의 1차 투사체/AoE 발동을 차단한다(잠금).
             SummonBurstLock.Add(_ch, this);
@@ -141,7 +141,7 @@ namespace SpecialAttackPlugin
         {
             if (_animator == null)
             {
-                _animator = ((Component)(object)_player)?.GetComponentInChildren<Animator>();
+                _animator = _player?.GetComponentInChildren<Animator>();
             }
 
             return _animator != null ? _animator.speed : 1f;

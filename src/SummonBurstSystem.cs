@@ -118,7 +118,7 @@ namespace SpecialAttackPlugin
             // chain through SummonBurstController.
             character.GetZAnim()?.SetTrigger(attackAnimation);
 
-            var go = ((Component)(object)player).gameObject;
+            var go = player.gameObject;
             // Initialize registers the lock that makes a repeated press return early above until
             // this controller is destroyed.
             var controller = go.AddComponent<SummonBurstController>();
@@ -135,7 +135,7 @@ namespace SpecialAttackPlugin
         {
             var targets = new List<Character>();
             var playerId = caster.GetPlayerID();
-            var origin = ((Component)(object)caster).transform.position;
+            var origin = caster.transform.position;
             var maxRange = Plugin.SbMaxRange.Value;
             var taggedCount = 0;
             var fallbackCount = 0;
@@ -166,7 +166,7 @@ namespace SpecialAttackPlugin
                 else
                 {
                     belongs = creatureNames.Contains(
-                        SummonBurstNaming.StripClone(((UnityEngine.Object)(object)ch.gameObject).name));
+                        SummonBurstNaming.StripClone(ch.gameObject.name));
                     viaFallback = belongs;
                 }
 
@@ -220,7 +220,7 @@ namespace SpecialAttackPlugin
             Plugin.Log.LogInfo($"[SB-DIAG] 발동 — 지팡이={staffName}, 대상 {targets.Count}마리, "
                 + $"간격={Plugin.SbChainInterval.Value:F2}s");
 
-            var go = ((Component)(object)caster).gameObject;
+            var go = caster.gameObject;
             var runner = go.AddComponent<SummonBurstChainRunner>();
             runner.Initialize(caster, targets, Plugin.SbChainInterval.Value);
         }
@@ -245,7 +245,7 @@ namespace SpecialAttackPlugin
                     return;
                 }
 
-                var summonName = SummonBurstNaming.StripClone(((UnityEngine.Object)(object)summon.gameObject).name);
+                var summonName = SummonBurstNaming.StripClone(summon.gameObject.name);
                 var maxHp = summon.GetMaxHealth();
                 // Damage scales with the summon's max health, e.g. 200 HP with a multiplier of 1.5
                 // gives 300. A negative multiplier gives 0.
@@ -253,8 +253,8 @@ namespace SpecialAttackPlugin
                 // The radius has a floor of 0.1 so a zero or negative setting still forms a usable
                 // sphere.
                 var radius = Mathf.Max(0.1f, Plugin.SbRadius.Value);
-                var origin = ((Component)(object)summon).transform.position;
-                var casterCharacter = (Character)(object)caster;
+                var origin = summon.transform.position;
+                var casterCharacter = (Character)caster;
 
                 // 폭발(판정)을 소환수 삭제보다 먼저 수행한다.
                 int hitCount = 0;
@@ -283,7 +283,7 @@ namespace SpecialAttackPlugin
                         continue;
                     }
 
-                    if (Vector3.Distance(((Component)(object)other).transform.position, origin) > radius)
+                    if (Vector3.Distance(other.transform.position, origin) > radius)
                     {
                         continue;
                     }
@@ -296,7 +296,7 @@ namespace SpecialAttackPlugin
 
                     ApplyExplosionHit(caster, other, origin, damage);
                     hitCount++;
-                    hitNames.Add(SummonBurstNaming.StripClone(((UnityEngine.Object)(object)other.gameObject).name));
+                    hitNames.Add(SummonBurstNaming.StripClone(other.gameObject.name));
                 }
 
                 PlayExplosionVfx(origin, radius);
@@ -318,7 +318,7 @@ namespace SpecialAttackPlugin
         /// </summary>
         private static void ApplyExplosionHit(Player caster, Character target, Vector3 origin, float damage)
         {
-            var attacker = (Character)(object)caster;
+            var attacker = (Character)caster;
 
             var hit = new HitData();
             hit.m_damage = BuildDamage(damage, Plugin.SbDamageType.Value);
@@ -334,7 +334,7 @@ namespace SpecialAttackPlugin
             // direction is unstable, so the caster's facing is used instead.
             var dir = target.GetCenterPoint() - origin;
             dir.y = 0f;
-            hit.m_dir = dir.sqrMagnitude > 0.001f ? dir.normalized : ((Component)attacker).transform.forward;
+            hit.m_dir = dir.sqrMagnitude > 0.001f ? dir.normalized : attacker.transform.forward;
 
             hit.SetAttacker(attacker);
             target.Damage(hit);
@@ -367,7 +367,7 @@ namespace SpecialAttackPlugin
         {
             // Without a valid ZNetView the object is not networked, so a plain Unity destroy is
             // the only option.
-            var view = ((Component)(object)summon).GetComponent<ZNetView>();
+            var view = summon.GetComponent<ZNetView>();
             if (view == null || !view.IsValid())
             {
                 // ZNetView가 없거나 유효하지 않으면 로컬 파괴만 시도.

@@ -173,7 +173,7 @@ namespace SpecialAttackPlugin
             }
 
             // 시전 시점 이펙트 1회.
-            SaVfx.PlayAdrenaline1(((Component)(object)humanoid).transform.position);
+            SaVfx.PlayAdrenaline1(humanoid.transform.position);
 
             // 1차 타격 대미지 배수. TryApplyChainDamage에서 첫 유효 명중에 소비한다.
             PendingDamageMultiplier = Plugin.ScDamage1.Value;
@@ -181,7 +181,7 @@ namespace SpecialAttackPlugin
             // 시전자 본인의 ZDOID를 시전 시점에 캡처한다.
             _chainAttackerZdoid = character.GetZDOID();
 
-            var go = ((Component)(object)humanoid).gameObject;
+            var go = humanoid.gameObject;
             // An existing controller on the character is reused rather than stacked.
             var controller = go.GetComponent<SwordChainController>() ?? go.AddComponent<SwordChainController>();
             controller.Begin(humanoid, weapon, ComputeAllowedHits(humanoid as Player, weapon));
@@ -212,7 +212,7 @@ namespace SpecialAttackPlugin
         internal static void TryInjectChainLevel(Humanoid humanoid, Attack attack, ref float timeSinceLastAttack)
         {
             // No controller, or an inactive one, leaves the attack untouched.
-            var controller = ((Component)(object)humanoid)?.GetComponent<SwordChainController>();
+            var controller = humanoid?.GetComponent<SwordChainController>();
             if (controller == null || !controller.IsActive)
             {
                 return;

@@ -89,7 +89,7 @@ namespace SpecialAttackPlugin
             if (currentAttack == null) return;
             ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
             if (!SwordChainFilter.Matches(weapon)) return;
-            Character character = (Character)humanoid;
+            Character character = humanoid;
             if (!character.IsOwner()) return;
             if (!(humanoid is Player)) return;
             if (Plugin.ScMinSkillLevel.Value > 0f)
@@ -278,7 +278,7 @@ namespace SpecialAttackPlugin
                 return;
             }
 
-            Character ch = (Character)_humanoid;
+            Character ch = _humanoid;
             if (ch.IsDead() || !ch.IsOwner())
             {
                 Destroy(this);

@@ -95,7 +95,7 @@ namespace SpecialAttackPlugin
             if ((object)player == null) return false;
 
             // 자신의 크로스보우만 가로챈다
-            Character character = (Character)player;
+            Character character = player;
             // Only the owning client changes reload state, so a remote copy of another player
             // never books or cancels a shot.
             if (!character.IsOwner()) return false;

@@ -33,9 +33,9 @@ namespace SpecialAttackPlugin
         {
             naturalTrigger = null;
 
-            var c = (Character)(object)humanoid;
+            var c = (Character)humanoid;
             var zanim = c.GetZAnim();
-            var animator = ((Component)(object)humanoid).GetComponentInChildren<Animator>();
+            var animator = humanoid.GetComponentInChildren<Animator>();
             if (zanim == null || animator == null) return;
 
             naturalTrigger = BuildNaturalTrigger(attack);
