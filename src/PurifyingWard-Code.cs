@@ -140,7 +140,7 @@ namespace SpecialAttackPlugin
 
         private sealed class MaterialCleanup : MonoBehaviour
         {
-            internal readonly List<Material> Owned = new List<Material>();
+            internal readonly HashSet<Material> Owned = new HashSet<Material>();
 
             private void OnDestroy()
             {
@@ -224,7 +224,7 @@ namespace SpecialAttackPlugin
                     // the prefab's shared materials keep their colour.
                     Material[] materials = renderer.materials;
                     foreach (Material owned in materials)
-                        if (owned != null && !cleanup.Owned.Contains(owned)) cleanup.Owned.Add(owned);
+                        if (owned != null) cleanup.Owned.Add(owned);
                     List<string> applied = new List<string>();
                     List<string> shaders = new List<string>();
                     foreach (Material mat in materials)

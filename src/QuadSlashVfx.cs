@@ -120,6 +120,8 @@ namespace SpecialAttackPlugin
         internal static void Restore(Material[] saved, Renderer[] renderers)
         {
             if (saved == null || renderers == null) return;
+            _fieldTrails.TryGetValue(saved, out MeleeWeaponTrail[] fieldTrails);
+            _fieldTrails.Remove(saved);
             // Using the shorter length keeps mismatched arrays from indexing out of range.
             int count = Math.Min(saved.Length, renderers.Length);
             for (int i = 0; i < count; i++)
@@ -128,14 +130,10 @@ namespace SpecialAttackPlugin
                 {
                     renderers[i].sharedMaterial = saved[i];
                 }
-            }
-            if (_fieldTrails.TryGetValue(saved, out MeleeWeaponTrail[] fieldTrails))
-            {
-                for (int i = 0; i < Math.Min(saved.Length, fieldTrails.Length); i++)
+                else if (fieldTrails != null && i < fieldTrails.Length && fieldTrails[i] != null)
                 {
-                    if (fieldTrails[i] != null) _trailMatField?.SetValue(fieldTrails[i], saved[i]);
+                    _trailMatField?.SetValue(fieldTrails[i], saved[i]);
                 }
-                _fieldTrails.Remove(saved);
             }
         }
     }
