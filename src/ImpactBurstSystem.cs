@@ -210,8 +210,6 @@ namespace SpecialAttackPlugin
 
             // Removed first so a second hit report for the same projectile does nothing.
             _thrown.Remove(projectile);
-            // A dead or missing attacker skips the drop, marker and burst.
-            if (state.Attacker == null || state.Attacker.IsDead()) return;
 
             ImpactBurstWeaponSpin spin = projectile.GetComponentInChildren<ImpactBurstWeaponSpin>(true);
             if (spin != null) spin.enabled = false;
@@ -222,6 +220,8 @@ namespace SpecialAttackPlugin
                 ? hitPoint + Vector3.up * 1f
                 : hitPoint + Vector3.up * 0.3f;
             ZDOID dropId = DropWeaponItem(state.WeaponData, landingPos);
+            // The axe is dropped whoever threw it; a dead or missing attacker skips the marker and burst.
+            if (state.Attacker == null || state.Attacker.IsDead()) return;
             WeaponMapMarker.RegisterDropped(
                 dropId,
                 state.WeaponData,

@@ -192,6 +192,20 @@ namespace SpecialAttack.Tests
         }
 
         [Fact]
+        public void ImpactBurst_drops_the_axe_when_the_thrower_dies_before_it_lands()
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("BattleaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes), Skills.SkillType.Axes, 50f, creatures: 2, distance: 6f);
+            w.Run(0.5f);
+            w.PressSpecialKey();
+            for (int i = 0; i < 50 && w.Player.GetInventory().GetAllItems().Count > 0; i++) w.Run(0.02f);
+            w.Player.Damage(new HitData { m_damage = { m_blunt = 1000f } });
+            w.Run(2f);
+            Assert.True(w.Player.IsDead());
+            Assert.Equal(1, w.DroppedItems());
+        }
+
+        [Fact]
         public void HatchetHook_sticks_slows_survives_a_reload_and_bleeds_after_the_pull()
         {
             var w = Jobs.HatchetHook(50f);
