@@ -17,18 +17,24 @@ namespace SpecialAttackPlugin
         private static bool _resolved;
         private static WingMeshResult _result;
 
-        private static void RecenterMesh(Mesh mesh)
+        private static void RecenterMesh(List<WingPieceSpec> pieces)
         {
-            Vector3 center = mesh.bounds.center;
-            // Vertices are shifted so the bounds center sits at the origin. The piece then scales
-            // and rotates around its own middle, which is what keeps the span correction and
-            // mirroring lined up.
+            Bounds all = pieces[0].Mesh.bounds;
+            foreach (WingPieceSpec piece in pieces)
+                all.Encapsulate(piece.Mesh.bounds);
+            Vector3 center = all.center;
+            // Vertices are shifted so the center of all pieces together sits at the origin. Left
+            // and right pieces keep their places on either side, and the pair scales and rotates
+            // around its middle, which is what keeps the span correction and mirroring lined up.
             if (center == Vector3.zero) return;
-            Vector3[] vertices = mesh.vertices;
-            for (int i = 0; i < vertices.Length; i++)
-                vertices[i] -= center;
-            mesh.vertices = vertices;
-            mesh.RecalculateBounds();
+            foreach (Mesh mesh in new HashSet<Mesh>(pieces.ConvertAll(p => p.Mesh)))
+            {
+                Vector3[] vertices = mesh.vertices;
+                for (int i = 0; i < vertices.Length; i++)
+                    vertices[i] -= center;
+                mesh.vertices = vertices;
+                mesh.RecalculateBounds();
+            }
         }
 
         internal static GameObject TryCreate(Player player)
@@ -274,6 +280,7 @@ namespace SpecialAttackPlugin
             // was missing on the first call is never retried later; every call after that goes
             // straight to the frost fallback.
             _result = ResolveFromHatchling() ?? ResolveFromFallbackPrefabs();
+            if (_result != null) RecenterMesh(_result.Pieces);
             return _result;
         }
 
@@ -310,7 +317,6 @@ namespace SpecialAttackPlugin
                         wingRenderers[i].BakeMesh(baked);
                         baked.RecalculateBounds();
                         baked.RecalculateNormals();
-                        RecenterMesh(baked);
                         pieces.Add(new WingPieceSpec
                         {
                             Mesh = baked,
@@ -643,7 +649,6 @@ namespace SpecialAttackPlugin
             mesh.SetUVs(0, newUv);
             mesh.SetTriangles(newTriangles, 0);
             mesh.RecalculateBounds();
-            RecenterMesh(mesh);
             return mesh;
         }
 
@@ -682,7 +687,6 @@ namespace SpecialAttackPlugin
                     wingRenderers[i].BakeMesh(baked);
                     baked.RecalculateBounds();
                     baked.RecalculateNormals();
-                    RecenterMesh(baked);
                     // Material is left null here, so ApplyMaterial always uses Sprites/Default for
                     // these prefabs, whatever the Original setting says.
                     pieces.Add(new WingPieceSpec { Mesh = baked, Material = null, MirrorX = 1f, RotationSign = 1f });

@@ -399,6 +399,27 @@ namespace SpecialAttack.Tests
         }
 
         [Fact]
+        public void GlacialBreath_wings_from_two_renderers_stand_on_either_side()
+        {
+            var w = World.Load();
+            w.Build(World.Weapon("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic), Skills.SkillType.ElementalMagic, 50f);
+            var hatchling = World.Prefab("Hatchling");
+            foreach (float side in new[] { -1f, 1f })
+            {
+                var wing = new GameObject(side < 0f ? "WingL" : "WingR");
+                wing.transform.SetParent(hatchling.transform, false);
+                wing.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { vertices = new[] { new Vector3(side * 0.2f, 0f, 0f), new Vector3(side, 0f, 0f), new Vector3(side, 0.5f, 0f) } };
+            }
+            ZNetScene.instance.m_prefabs.Add(hatchling);
+            Plugin.GbShowWings.Value = Plugin.GbWingPreview.Value = true;
+            w.Run(0.2f);
+            Plugin.GbShowWings.Value = Plugin.GbWingPreview.Value = false;
+            var wings = Object.FindObjectsOfType<MeshRenderer>().Where(r => r.gameObject.name == "Wing").Select(r => w.Player.transform.InverseTransformPoint(r.bounds.center).x).ToList();
+            Assert.Equal(2, wings.Count);
+            Assert.True(wings.Max() - wings.Min() > 0.5f);
+        }
+
+        [Fact]
         public void NatureMend_heals_the_player_and_the_ally_over_time()
         {
             var w = Jobs.NatureMend(50f);
